@@ -1,0 +1,38 @@
+internal sealed class ObjectValue2 : TypedValue
+{
+    private object objectValue;
+
+    public ObjectValue2() : base(7) { }
+
+    public object GetObjectValue()
+    {
+        return objectValue;
+    }
+
+    public void SetObjectValue(object value)
+    {
+        objectValue = value;
+    }
+
+    public override object obj
+    {
+        get => GetObjectValue();
+        set => SetObjectValue(value);
+    }
+
+    public override TypedValue Set(TypedValue source)
+    {
+        bgx(source.mvv());
+        SetObjectValue(source.obj);
+        return this;
+    }
+
+    public override TypedValue Clone()
+    {
+        var copy = new ObjectValue2();
+        copy.SetObjectValue(objectValue);
+        copy.bgx(mvv());
+
+        return copy;
+    }
+}

@@ -735,6 +735,7 @@ namespace talrario
                     if (!string.IsNullOrWhiteSpace(outPath))
                     {
                         WriteTextFile(outPath, yaml);
+                        parsed.OutputPath = null;
                         return EmitYamlResult(new JObject { ["written"] = Path.GetFullPath(outPath), ["formName"] = formName }, parsed);
                     }
 

@@ -8,27 +8,6 @@ using Microsoft.CSharp.RuntimeBinder;
 
 internal sealed partial class ComponentExporter
 {
-    private static class BinderCache
-    {
-        public static CallSite<Func<CallSite, object, object>> ObjectProbe;
-        public static CallSite<Func<CallSite, object, object>> ValueGetter;
-        public static CallSite<Func<CallSite, object, string>> TextGetter;
-        public static CallSite<Func<CallSite, object, object>> ObjectInvoker;
-        public static CallSite<Func<CallSite, object, object>> ObjectGetter;
-        public static CallSite<Func<CallSite, object, string>> TextReader;
-        public static CallSite<Func<CallSite, object, object>> ObjectConverter;
-        public static CallSite<Func<CallSite, object, int>> CountReader;
-        public static CallSite<Action<CallSite, ComponentExporter, object>> BridgeSetter;
-    }
-
-    private static class ExportSites
-    {
-        public static CallSite<Func<CallSite, object, object>> ObjectExporter;
-        public static CallSite<Func<CallSite, object, string>> TextExporter;
-        public static CallSite<Func<CallSite, ComponentExporter, object, object>> BridgeExporter;
-        public static CallSite<Action<CallSite, ComponentExporter, string, string, string, object>> ExportWriter;
-    }
-
     private static class PathBinderCache
     {
         public static CallSite<Func<CallSite, object, object>> NameGetter;

@@ -525,16 +525,6 @@ internal sealed partial class ComponentExporter
 		return site.Target(site, target);
 	}
 
-	private void InvokeOwnMethod(string methodName, object argument)
-	{
-		CallSite<Action<CallSite, ComponentExporter, object>> site = CallSite<Action<CallSite, ComponentExporter, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.InvokeSimpleName | CSharpBinderFlags.ResultDiscarded, methodName, null, typeof(ComponentExporter), new[]
-		{
-			CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
-			CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
-		}));
-		site.Target(site, this, argument);
-	}
-
 	private void InvokeOwnMethod(string methodName, object argument, Dictionary<string, string> pathMap)
 	{
 		CallSite<Action<CallSite, ComponentExporter, object, Dictionary<string, string>>> site = CallSite<Action<CallSite, ComponentExporter, object, Dictionary<string, string>>>.Create(Binder.InvokeMember(CSharpBinderFlags.InvokeSimpleName | CSharpBinderFlags.ResultDiscarded, methodName, null, typeof(ComponentExporter), new[]

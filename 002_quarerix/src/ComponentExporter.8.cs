@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
-using ComAddIn;
+using quarerix;
 using Microsoft.CSharp.RuntimeBinder;
 
 internal sealed partial class ComponentExporter {
@@ -98,16 +98,6 @@ internal sealed partial class ComponentExporter {
                 CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
             }));
         return site.Target(site, this, argument);
-    }
-
-    private void CallOwn(string name, object first, object second) {
-        var site = CallSite<Action<CallSite, ComponentExporter, object, object>>.Create(
-            Binder.InvokeMember(CSharpBinderFlags.InvokeSimpleName | CSharpBinderFlags.ResultDiscarded, name, null, typeof(ComponentExporter), new[] {
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
-            }));
-        site.Target(site, this, first, second);
     }
 
     private static dynamic InvokeStatic(Type type, string name, object argument) {

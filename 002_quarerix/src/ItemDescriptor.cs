@@ -1,3 +1,4 @@
+using quarerix;
 /// <summary>
 /// Plain holder for an item's flags, name and related runtime states. The arrays start empty rather
 /// than null, so callers can iterate them before any setter runs.

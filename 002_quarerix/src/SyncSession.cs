@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using quarerix;
 
 internal sealed partial class SyncSession
 {

@@ -1,7 +1,6 @@
 using System;
+using quarerix;
 
-namespace quarerix
-{
     internal sealed partial class ComponentExporter
     {
         private void ProcessModuleChange(dynamic sender)
@@ -82,4 +81,3 @@ namespace quarerix
             }
         }
     }
-}

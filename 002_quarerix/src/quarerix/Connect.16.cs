@@ -120,13 +120,6 @@ namespace quarerix
         /// member or a wrong argument type throws a RuntimeBinderException on the call, not at
         /// compile time.
         /// </summary>
-        private static object GetMemberByName(object target, string memberName)
-        {
-            CallSite<Func<CallSite, object, object>> site = CallSite<Func<CallSite, object, object>>.Create(
-                Binder.GetMember(CSharpBinderFlags.None, memberName, typeof(Connect),
-                    new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
-            return site.Target(site, target);
-        }
         private static object InvokeByName<T>(T target, string methodName, object argument)
         {
             CallSite<Func<CallSite, T, object, object>> site = CallSite<Func<CallSite, T, object, object>>.Create(

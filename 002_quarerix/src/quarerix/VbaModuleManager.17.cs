@@ -5,7 +5,6 @@ namespace quarerix
 {
     public partial class VbaModuleManager
     {
-        private readonly object hostObject; // 用于查找其他属性的 COM 对象 
 
         private Dictionary<string, string> BuildNameMap(object vbExtComp, string projectId)
         {

@@ -161,8 +161,7 @@ namespace quarerix
                 {
                     // An empty or missing group fails TryParse here. Short-circuiting leaves later
                     // groups unparsed.
-                    bool flag3 = !int.TryParse(match.Groups[1].Value, out int year) || !int.TryParse(match.Groups[2].Value, out int month) || !int.TryParse(match.Groups[3].Value, out int day);
-                    if (flag3)
+                    if (!int.TryParse(match.Groups[1].Value, out int year) || !int.TryParse(match.Groups[2].Value, out int month) || !int.TryParse(match.Groups[3].Value, out int day))
                     {
                         result = null;
                     }

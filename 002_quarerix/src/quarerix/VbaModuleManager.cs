@@ -7,7 +7,7 @@ namespace quarerix
     /// <summary>
     /// VBA模块管理接口
     /// </summary>
-    public class VbaModuleManager
+    public partial class VbaModuleManager
     {
         #region 字段
         private readonly object hostObject;

@@ -65,7 +65,7 @@ namespace Microsoft.Vbe.Interop
 
     public class Window
     {
-        public Window(int hWnd)
+        internal Window(int hWnd)
         {
             HWnd = hWnd;
         }

@@ -12,6 +12,24 @@ internal sealed class ActivationService
     // 静态复用 HttpClient，避免端口耗尽
     private static readonly HttpClient Http = new HttpClient();
     private static string CacheFile;
+    // The licence server's address is the LicenceServerUrl setting; without one it is the address
+    // the add-in was built with.
+    private const string DefaultServerUrl = "http://203.0.113.10/aip.php";
+
+    internal static string ServerUrl
+    {
+        get
+        {
+            try
+            {
+                string url = quarerix.UserConfig.AppSettings.Instance.LicenceServerUrl;
+                if (!string.IsNullOrWhiteSpace(url))
+                    return url.Trim();
+            }
+            catch { }
+            return DefaultServerUrl;
+        }
+    }
 
     internal static void SetCachePath(string tmltfilestr)
     {
@@ -86,8 +104,8 @@ internal sealed class ActivationService
     {
         try
         {
-            var url = string.Format("{0}?k={1}", "http://203.0.113.10/aip.php", Uri.EscapeDataString(keyText));
-            VolumeInfo.ndn(string.Format("[req] url='{0}?k=***'", "http://203.0.113.10/aip.php"));
+            var url = string.Format("{0}?k={1}", ServerUrl, Uri.EscapeDataString(keyText));
+            VolumeInfo.ndn(string.Format("[req] url='{0}?k=***'", ServerUrl));
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 HttpStatusCode status = 0;
@@ -145,7 +163,7 @@ internal sealed class ActivationService
             return 0;
         try
         {
-            var url = "http://203.0.113.10/aip.php?k=" + Uri.EscapeDataString(keyText);
+            var url = ServerUrl + "?k=" + Uri.EscapeDataString(keyText);
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 var resp = Http.GetAsync(url, cts.Token).Result;
@@ -172,7 +190,7 @@ internal sealed class ActivationService
     {
         try
         {
-            var url = "http://203.0.113.10/aip.php?k=" + Uri.EscapeDataString(keyText);
+            var url = ServerUrl + "?k=" + Uri.EscapeDataString(keyText);
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 var resp = await Http.GetAsync(url, cts.Token);
@@ -204,7 +222,7 @@ internal sealed class ActivationService
         if (string.IsNullOrWhiteSpace(keyText)) return 0;
         try
         {
-            var url = "http://203.0.113.10/aip.php?k=" + Uri.EscapeDataString(keyText);
+            var url = ServerUrl + "?k=" + Uri.EscapeDataString(keyText);
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
                 var resp = await Http.GetAsync(url, cts.Token);
@@ -235,7 +253,7 @@ internal sealed class ActivationService
         {
             try
             {
-                var url = "http://203.0.113.10/aip.php?k=" + Uri.EscapeDataString(keyText);
+                var url = ServerUrl + "?k=" + Uri.EscapeDataString(keyText);
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
                 {
                     var resp = Http.GetAsync(url, cts.Token).Result;

@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 
 internal static class AppInfo
@@ -30,5 +33,25 @@ internal static class AppInfo
 		{
 		}
 		return assembly.GetName().Version?.ToString() ?? Strings.dkd(-281379148);
+	}
+
+	/// <summary>
+	/// The first IPv4 address of this machine that is not a loopback address, else 127.0.0.1.
+	/// </summary>
+	internal static string GetLocalIpAddress()
+	{
+		try
+		{
+			IPAddress address = Dns.GetHostAddresses(Dns.GetHostName())
+				.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+			if (address != null)
+			{
+				return address.ToString();
+			}
+		}
+		catch
+		{
+		}
+		return IPAddress.Loopback.ToString();
 	}
 }

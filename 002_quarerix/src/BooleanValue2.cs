@@ -32,7 +32,7 @@ internal sealed class BooleanValue2 : TypedValue
                 SetBoolValue(((BooleanValue2)source).GetBoolValue());
                 break;
             case 1:
-                SetBoolValue(Convert.ToBoolean(((Int32Value)source).Value));
+                SetBoolValue(Convert.ToBoolean(((Int32Value)source).Value()));
                 break;
             case 13:
                 SetBoolValue(Convert.ToBoolean(((LongVariant)source).GetValue()));
@@ -41,7 +41,7 @@ internal sealed class BooleanValue2 : TypedValue
                 SetBoolValue(Convert.ToBoolean(((Int16Node)source).GetValue()));
                 break;
             case 3:
-                SetBoolValue(Convert.ToBoolean(((UintValueNode)source).Value));
+                SetBoolValue(Convert.ToBoolean(((UintValueNode)source).Value()));
                 break;
             case 14:
                 SetBoolValue(Convert.ToBoolean(((UInt64Node)source).GetValue()));

@@ -28,7 +28,7 @@ internal sealed partial class ComponentExporter
 				started = true;
 			}
 			dynamic componentName = component.Name;
-			filePath = GetComponentPath(component);
+			filePath = ResolvePath(component);
 			if (string.IsNullOrEmpty(filePath))
 			{
 				return false;
@@ -42,11 +42,11 @@ internal sealed partial class ComponentExporter
 			if ((int)component.Type == 3)
 			{
 				ComDeployer.ExportForm(component, directoryName, true);
-				UpdateFormMetadata(component, filePath);
+				WriteMetadata(component, filePath);
 			}
 			else
 			{
-				string text3 = GetComponentCode(component);
+				string text3 = ReadFirstElement(component);
 				if (text3 == null)
 				{
 					// A null code result counts as a failed save and writes nothing.
@@ -55,7 +55,7 @@ internal sealed partial class ComponentExporter
 				// The file is written as UTF-8 without a byte order mark.
 				File.WriteAllText(filePath, text3, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 				File.SetLastWriteTime(filePath, DateTime.Now);
-				UpdateModuleMetadata(component, filePath);
+				WriteMetadata(component, filePath);
 			}
 			if (canNotify && EvaluateActiveCheck() && !string.IsNullOrEmpty(projectKey))
 			{
@@ -244,7 +244,7 @@ internal sealed partial class ComponentExporter
 		}
 		string text = component.Name;
 		int type = component.Type;
-		string text2 = GetRelativePath(component, componentName: text);
+		string text2 = ResolvePath(component, moduleNameOverride: text);
 		lock (syncLock)
 		{
 			if (disposed)

@@ -65,9 +65,9 @@ internal sealed partial class ComponentExporter
             // Find target component
             dynamic projectc = null;
             // Matches by exact, case-sensitive name; the first match wins.
-            foreach (var p in project.Collection)
+            foreach (var p in project.VBComponents)
             {
-                if (p.DevKastname == devKastname)
+                if (p.Name == devKastname)
                 {
                     projectc = p;
                     break;
@@ -79,7 +79,7 @@ internal sealed partial class ComponentExporter
                 return false;
             }
 
-            pathOfDevKastnameimportasfile = GetComponentFilePath(projectc, codeFolderPath);
+            pathOfDevKastnameimportasfile = ResolvePath(projectc, codeFolderPath);
             if (string.IsNullOrEmpty(pathOfDevKastnameimportasfile))
             {
                 SetModuleName("Could not determine the file for '" + devKastname + "'");
@@ -153,7 +153,7 @@ internal sealed partial class ComponentExporter
             {
                 // Failures here are ignored so the export still counts as successful and
                 // notifications still go out.
-                EnsureOptionExplicit(projectc, pathOfDevKastnameimportasfile, codeFolderPath);
+                WriteMetadata(projectc, pathOfDevKastnameimportasfile, codeFolderPath);
             }
             catch (Exception)
             {

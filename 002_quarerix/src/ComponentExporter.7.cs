@@ -33,12 +33,12 @@ internal sealed partial class ComponentExporter
 					return;
 				}
 				string key = (string)component.Name;
-				dynamic content = ReadComponentCode(component);
+				dynamic content = ReadFirstElement(component);
 				if (content == null)
 				{
 					return;
 				}
-				dynamic hash = ComputeHash(content);
+				dynamic hash = HashToBase64(content);
 				bool changed = false;
 				lock (syncLock)
 				{
@@ -69,7 +69,7 @@ internal sealed partial class ComponentExporter
 				// here.
 				if ((int)component.Type == 3)
 				{
-					ExportForm(component);
+					ArchiveDirectory(component);
 					lock (syncLock)
 					{
 						contentHashes[key] = hash;
@@ -78,7 +78,7 @@ internal sealed partial class ComponentExporter
 				}
 				else
 				{
-					ExportComponent(component, content, hash);
+					TryRegister(component, content, hash);
 				}
 			}
 			catch (Exception)

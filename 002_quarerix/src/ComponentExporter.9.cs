@@ -92,9 +92,9 @@ internal sealed partial class ComponentExporter
                             }
                             else
                             {
-                                MarkExporting(id);
+                                MarkAttempt(id);
                                 lastProbeTime = DateTime.Now;
-                                if (ExportItem(process, module, content))
+                                if (TryRegister(process, content, HashToBase64(content)))
                                 {
                                     // The snapshot moves only when the export succeeds, so a
                                     // failed export is tried again on a later pass.

@@ -382,7 +382,7 @@ internal sealed class DeviceCodeDialog : Form
                 this.statusLabel.Text = Strings.dkd(-281438225);
             }
             // The window title repeats the status line, so it must be set after statusLabel.Text.
-            this.Text = Strings.dkd(-281438258) + AppInfo.hxe() + Strings.dkd(-281319318) + this.statusLabel.Text;
+            this.Text = Strings.dkd(-281438258) + AppInfo.GetAssemblyVersion() + Strings.dkd(-281319318) + this.statusLabel.Text;
         }
         catch
         {
@@ -653,7 +653,7 @@ internal sealed class ProjectResponse : StatusMessage
     /// <summary>
     /// Null when the JSON omits the field. No empty list is created by default.
     /// </summary>
-    private System.Collections.Generic.List<ProjectInfo3> availableProjects;
+    private System.Collections.Generic.List<ProjectInfo2> availableProjects;
     public ProjectResponse()
     {
     }
@@ -730,7 +730,7 @@ internal sealed class ProjectResponse : StatusMessage
         }
     }
     [Newtonsoft.Json.JsonPropertyAttribute("availableProjects")]
-    public System.Collections.Generic.List<ProjectInfo3> AvailableProjects
+    public System.Collections.Generic.List<ProjectInfo2> AvailableProjects
     {
         get
         {

@@ -51,7 +51,7 @@ internal static partial class DynamicCallSites7
 			{
 				ObjectSites.ApplyScaleX = CallSite<Func<CallSite, object, float, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, Strings.Get(-281382488), typeof(DynamicCallSites7), new[] { dyn, typed }));
 			}
-			ObjectSites.ApplyScaleX.Target(ObjectSites.ApplyScaleX, control, GetFloat(node.GetAttributes(), Strings.Get(-281382488), 0f));
+			ObjectSites.ApplyScaleX.Target(ObjectSites.ApplyScaleX, control, GetFloatOrDefault(node.GetAttributes(), Strings.Get(-281382488), 0f));
 		}
 		catch
 		{
@@ -62,7 +62,7 @@ internal static partial class DynamicCallSites7
 			{
 				ObjectSites.ApplyScaleY = CallSite<Func<CallSite, object, float, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, Strings.Get(-281382497), typeof(DynamicCallSites7), new[] { dyn, typed }));
 			}
-			ObjectSites.ApplyScaleY.Target(ObjectSites.ApplyScaleY, control, GetFloat(node.GetAttributes(), Strings.Get(-281382497), 0f));
+			ObjectSites.ApplyScaleY.Target(ObjectSites.ApplyScaleY, control, GetFloatOrDefault(node.GetAttributes(), Strings.Get(-281382497), 0f));
 		}
 		catch
 		{
@@ -73,7 +73,7 @@ internal static partial class DynamicCallSites7
 			{
 				ObjectSites.ApplyScaleZ = CallSite<Func<CallSite, object, float, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, Strings.Get(-281382523), typeof(DynamicCallSites7), new[] { dyn, typed }));
 			}
-			ObjectSites.ApplyScaleZ.Target(ObjectSites.ApplyScaleZ, control, GetFloat(node.GetAttributes(), Strings.Get(-281382523), 200f));
+			ObjectSites.ApplyScaleZ.Target(ObjectSites.ApplyScaleZ, control, GetFloatOrDefault(node.GetAttributes(), Strings.Get(-281382523), 200f));
 		}
 		catch
 		{
@@ -84,7 +84,7 @@ internal static partial class DynamicCallSites7
 			{
 				ObjectSites.ApplyScaleW = CallSite<Func<CallSite, object, float, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, Strings.Get(-281382519), typeof(DynamicCallSites7), new[] { dyn, typed }));
 			}
-			ObjectSites.ApplyScaleW.Target(ObjectSites.ApplyScaleW, control, GetFloat(node.GetAttributes(), Strings.Get(-281382519), 150f));
+			ObjectSites.ApplyScaleW.Target(ObjectSites.ApplyScaleW, control, GetFloatOrDefault(node.GetAttributes(), Strings.Get(-281382519), 150f));
 		}
 		catch
 		{

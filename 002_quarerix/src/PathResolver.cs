@@ -105,7 +105,7 @@ internal static partial class PathResolver
                 {
                   // The parent's handle is turned into an IntPtr through a dynamic conversion; a
                   // missing cache entry ends the search quietly.
-                  CacheEntry entry = DynamicCallSiteCache.FromHandle(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
+                  DynamicCallSiteCache.CacheEntry entry = DynamicCallSiteCache.FromHandle(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
                   object application = entry != null ? entry.Application : null;
                   if (application != null)
                   {
@@ -450,7 +450,7 @@ internal static partial class PathResolver
           return null;
         // Uses the same dynamic handle conversion as the application lookup, but through the
         // context state's primary value.
-        DynamicCallSites5.ContextState state = DynamicCallSites5.GetState(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
+        DynamicCallSites5.ContextState state = DynamicCallSites5.FindRunningObjectByWindow(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
         object primary = state != null ? state.PrimaryValue : null;
         if (primary == null)
           return null;
@@ -586,7 +586,7 @@ internal static partial class PathResolver
         if (parent == null)
           return null;
         // Each item's owner is compared by COM identity; the first match gives that item's path.
-        CacheEntry entry = DynamicCallSiteCache.FromHandle(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
+        DynamicCallSiteCache.CacheEntry entry = DynamicCallSiteCache.FromHandle(new IntPtr((dynamic) ReadMember(ReadMember(parent, Strings.Get(-281311430)), Strings.Get(-281311459))));
         object application = entry != null ? entry.Application : null;
         if (application == null)
           return null;

@@ -178,6 +178,15 @@ internal static class ProcessIdentity
 		}
 	}
 
+	/// <summary>
+	/// Records the host process that exported a workspace (VbaModuleManager.ExportProject): writes
+	/// the identity file for the workspace folder and the host document, as RunSingleInstance does.
+	/// </summary>
+	internal static void Save(string baseDirectory, string hostFile)
+	{
+		RunSingleInstance(baseDirectory, hostFile);
+	}
+
 	internal static string ComputeMutexName(string path)
 	{
 		using (SHA256 sha = SHA256.Create())

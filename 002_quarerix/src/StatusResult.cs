@@ -77,4 +77,55 @@ internal sealed class StatusResult
 	{
 		this._updatedAt = value;
 	}
+
+	// The short names SyncSession and DeviceCodeDialog call, each one of the pairs above.
+	internal void hws(string value)
+	{
+		this.SetName(value);
+	}
+
+	internal void hws(DateTime value)
+	{
+		this.SetCreatedAt(value);
+	}
+
+	internal void hwr(int value)
+	{
+		this.SetCount(value);
+	}
+
+	internal void hwr(bool value)
+	{
+		this.SetIsActive(value);
+	}
+
+	internal void hwr(string value)
+	{
+		this.SetLabel(value);
+	}
+
+	internal void hwr(DateTime value)
+	{
+		this.SetUpdatedAt(value);
+	}
+
+	internal bool hwr()
+	{
+		return this.GetIsActive();
+	}
+
+	internal int nfa()
+	{
+		return this.GetCount();
+	}
+
+	internal DateTime nfb()
+	{
+		return this.GetCreatedAt();
+	}
+
+	internal string ney()
+	{
+		return this.GetLabel();
+	}
 }

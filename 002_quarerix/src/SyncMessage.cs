@@ -7,7 +7,7 @@ using quarerix;
 /// 协议消息结构
 /// 使用JSON格式进行序列化，所有字段使用camelCase命名
 /// </summary>
-internal sealed class SyncMessage
+internal sealed partial class SyncMessage
 {
     /// <summary>
     /// 消息类型

@@ -76,13 +76,6 @@ internal sealed class SessionKey<T0, T1, T2>
 		return string.Format((System.IFormatProvider)null, format, values);
 	}
 }
-internal static class EntryFactory
-{
-	internal static SyncSession CreateEntry(string pkgName, string entryKey, System.Collections.Generic.Dictionary<string, ConfigEntry2> paths, int limit, string sharedName)
-	{
-		return new SyncSession(pkgName, entryKey, paths, limit, sharedName);
-	}
-}
 internal static class ArrayInitializer
 {
 	/// <summary>
@@ -92,7 +85,7 @@ internal static class ArrayInitializer
 
 	public static void InitArray(System.Array array, System.RuntimeFieldHandle fieldHandle)
 	{
-		if (TypeAvailability.IsEnabled())
+		if (TypeAvailability.IsAvailable())
 		{
 			int metadataToken = System.Reflection.FieldInfo.GetFieldFromHandle(fieldHandle).MetadataToken;
 		}

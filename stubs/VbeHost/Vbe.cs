@@ -206,6 +206,7 @@ namespace Microsoft.Vbe.Interop
         string Name { get; set; }
         vbext_ComponentType Type { get; }
         CodeModule CodeModule { get; }
+        object Designer { get; }
         void Export(string FileName);
     }
 
@@ -224,6 +225,7 @@ namespace Microsoft.Vbe.Interop
             this.type = type;
             this.header = header ?? ModuleHeader.Default(type, name);
             CodeModule = new CodeModule(this);
+            Designer = type == vbext_ComponentType.vbext_ct_MSForm ? new MSForms.UserForm(name) : null;
         }
 
         public string Name
@@ -245,6 +247,9 @@ namespace Microsoft.Vbe.Interop
         vbext_ComponentType VBComponent.Type => type;
 
         public CodeModule CodeModule { get; }
+
+        /// <summary>A UserForm's designer (its form and controls); null for other components.</summary>
+        public object Designer { get; }
 
         internal VBComponents Collection { get; }
 
@@ -327,6 +332,9 @@ namespace Microsoft.Vbe.Interop
         }
 
         public CodeModule CodeModule { get; }
+
+        /// <summary>The first line shown in the pane.</summary>
+        public int TopLine { get; set; } = 1;
 
         public void GetSelection(out int StartLine, out int StartColumn, out int EndLine, out int EndColumn)
         {

@@ -38,12 +38,13 @@ using quarerix;
                     lastCheckTime = System.DateTime.Now;
 
                     VbaModuleType? moduleType = ToModuleType((int)component.Type);
-                    dynamic code = ReadComponentCode(component);
+                    dynamic code = ReadFirstElement(component);
 
                     string projectKey = GetProjectKey();
                     if (!string.IsNullOrEmpty(projectKey) && EvaluateActiveCheck())
                     {
-                        dynamic message = SyncMessage.Create(projectKey, name, moduleType, code);
+                        dynamic message = SyncMessage.Create(projectKey, name, moduleType);
+                        message.Content = code;
 
                         // 2021 05 26 增加一个回调事件
                         System.Action<SyncMessage> handler = GetChangeHandler();

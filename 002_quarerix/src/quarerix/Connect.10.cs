@@ -34,7 +34,7 @@ namespace quarerix
                     // the lookup ends in false.
                     if (string.Equals(moduleInfo.Name, path, StringComparison.OrdinalIgnoreCase))
                     {
-                        moduleType = moduleInfo.ModuleType;
+                        moduleType = moduleInfo.Type;
 
                         return true;
                     }

@@ -42,10 +42,10 @@ namespace quarerix
                 if (project == null) return;
 
                 dynamic component = null;
-                foreach (var inst in project.Instances)
+                foreach (var inst in project.VBComponents)
                 {
-                    // The first instance whose Caption matches wins; later duplicates are ignored.
-                    if (inst.Caption == moduleName) { component = inst; break; }
+                    // The first component whose Name matches wins; later duplicates are ignored.
+                    if (inst.Name == moduleName) { component = inst; break; }
                 }
 
                 // A missing module, code module or pane ends the call quietly. The foreground
@@ -152,7 +152,7 @@ namespace quarerix
 
                             // A zero-length selection sets only the caret.
                             codePane.SetSelection(targetLine, targetCol, targetLine, targetCol);
-                            codePane.SelectionMargin = endLine;
+                            codePane.TopLine = endLine;
                         }
                         catch (Exception) { }
                     }

@@ -25,20 +25,20 @@ namespace quarerix
             {
                 if (command == StringTable.Get(-281296684))
                 {
-                    AddInInterop.ComponentHandle handle = AddInInterop.FromWindowHandle(new IntPtr(vbe.MainWindow.HWnd));
+                    DynamicCallSites5.ContextState handle = DynamicCallSites5.FindRunningObjectByWindow(new IntPtr(vbe.MainWindow.HWnd));
                     var notFound = handle == null || handle.PrimaryValue == null;
                     // Searches by project path only when the editor's own window gives no usable
                     // handle and a path is known.
                     if (notFound && !string.IsNullOrWhiteSpace(projectPath))
                     {
-                        handle = AddInInterop.FindWindow(projectPath);
+                        handle = DynamicCallSites5.FindWindow(projectPath);
                     }
                     if (handle == null || handle.PrimaryValue == null)
                     {
                         message = StringTable.Get(-281296155);
                         return false;
                     }
-                    var response = AddInInterop.ExecuteMacroAndCollectDialogs(handle, projectPath, target, argumentList);
+                    var response = DynamicCallSites5.ExecuteMacroAndCollectDialogs(handle, projectPath, target, argumentList);
                     // A missing or false success entry in the response counts as failure.
                     object successValue; bool succeeded = response.TryGetValue(StringTable.Get(-281345495), out successValue) && Convert.ToBoolean(successValue);
                     object messageValue; message = response.TryGetValue(StringTable.Get(-281342616), out messageValue) ? Convert.ToString(messageValue) : null;
@@ -83,7 +83,7 @@ namespace quarerix
                     {
                         // The active document must match projectPath only when a project path is
                         // set; otherwise any active application is used.
-                        if (string.IsNullOrWhiteSpace(documentPath) || !CodeUnit.ArePathsEquivalent(documentPath, projectPath))
+                        if (string.IsNullOrWhiteSpace(documentPath) || !PathResolver.ArePathsEquivalent(documentPath, projectPath))
                         { message = StringTable.Get(-281293506) + projectPath; return false; }
                     }
                     // For a qualified target, only the text after the last '.' is passed as the

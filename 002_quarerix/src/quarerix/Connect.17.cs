@@ -26,25 +26,25 @@ namespace quarerix
       ref bool cancelDefault) // 处理按钮点击事件：导出
         {
             ExportContext4 context = new ExportContext4();
-            context.owner = this;
+            context.Host = this;
             // Set before any work so the host skips its own handling even when the export fails.
             cancelDefault = true;
 
             try
             { if (this.moduleManager == null)
                     this.moduleManager = new VbaModuleManager(this.vbe);
-                context.project = ResolveTargetProject();
+                context.Sender = ResolveTargetProject();
                 // With no project to resolve there is nothing to export, so this goes straight to
                 // the error message box.
-                if (context.project == null)
+                if (context.Sender == null)
                     throw new InvalidOperationException(StringTable.dkd(-281282536));
-                context.exportFolder = (string)this.moduleManager.GetType().InvokeMember(StringTable.dkd(-281281549), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, this.moduleManager, new object[] { context.project });
-                context.title = (string)this.moduleManager.GetType().InvokeMember(StringTable.dkd(-281281562), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, this.moduleManager, new object[] { context.project });
+                context.AppName = (string)this.moduleManager.GetType().InvokeMember(StringTable.dkd(-281281549), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, this.moduleManager, new object[] { context.Sender });
+                context.AppVersion = (string)this.moduleManager.GetType().InvokeMember(StringTable.dkd(-281281562), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, this.moduleManager, new object[] { context.Sender });
                 // Both delegates point at overloads on the same context, so the payload builder
                 // can call back into it with either three strings or one.
-                dynamic payload = typeof(ModuleUtils).InvokeMember(StringTable.dkd(-281281555), BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, null, new object[]
+                dynamic payload = typeof(PatchUtilities).InvokeMember(StringTable.dkd(-281281555), BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, null, new object[]
                 {
-                    context.project,
+                    context.Sender,
                     null,
                     false,
                     new Func<string, string, string, JObject>(context.BuildPayload),
@@ -52,7 +52,7 @@ namespace quarerix
                 });
                 // A fresh GUID in the file name means each export writes a new file and never
                 // overwrites an earlier one.
-                string path = Path.Combine(context.exportFolder, StringTable.dkd(-281344348), StringTable.dkd(-281343617), Guid.NewGuid().ToString(StringTable.dkd(-281344380)) + StringTable.dkd(-281306462));
+                string path = Path.Combine(context.AppName, StringTable.dkd(-281344348), StringTable.dkd(-281343617), Guid.NewGuid().ToString(StringTable.dkd(-281344380)) + StringTable.dkd(-281306462));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 object content = payload.GetType().InvokeMember(StringTable.dkd(-281333359), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, (object)payload, null);
                 // UTF8Encoding(false) writes UTF-8 without a byte-order mark.

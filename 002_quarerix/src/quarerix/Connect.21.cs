@@ -240,10 +240,10 @@ namespace quarerix
                         // close is only logged so that the sync still runs.
                         try
                         {
-                            if (HostConnection != null && HostConnection.IsServerRunning())
+                            if (HostConnection != null && HostConnection.IsRunning())
                             {
                                 LogWriter.WriteLog("应用新adui：正在优雅关机");
-                                HostConnection.Close();
+                                HostConnection.Stop();
                                 SavedResult = null;
                                 HostProjectPath = null;
                                 projectPath = null;
@@ -323,7 +323,7 @@ namespace quarerix
                                 if (!string.IsNullOrEmpty(exportFolder))
                                 {
                                     Directory.CreateDirectory(exportFolder);
-                                    WorkspaceExporter.WriteWorkbookInfo(exportFolder, BuildWorkbookInfo(workbook, workbookFilePath));
+                                    ProcessIdentity.WriteInfoFile(exportFolder, BuildWorkbookInfo(workbook, workbookFilePath));
                                     exportTask = StartWorkspaceExportAsync(exportFolder);
                                     LogWriter.WriteLog($"工作区导出任务已启动: {exportFolder}");
                                 }
@@ -527,7 +527,7 @@ namespace quarerix
                                             // The exit watcher is attached only to a process
                                             // started here. A reused instance has no Process
                                             // object to watch.
-                                            Task.Run(new Action(new ProcessExitWatcher2 { Process = traeProcess }.Watch));
+                                            Task.Run(new Action(new ProcessExitWatcher { Process = traeProcess }.WatchExit));
                                         }
                                     }
                                     catch (Exception launchEx)

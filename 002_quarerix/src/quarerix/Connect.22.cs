@@ -6,6 +6,7 @@ using Extensibility;
 using Microsoft.Vbe.Interop;
 using System.Text;
 using quarerix.UserConfig;
+using LocateResult = BuildOptions;
 
 namespace quarerix
 {

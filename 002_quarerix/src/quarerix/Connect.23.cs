@@ -59,9 +59,9 @@ namespace quarerix
                         openWorkbook = null;
                         // Gives the host time to release its file handle before the overwrite;
                         // slow mode waits 400 ms instead of 150 ms.
-                        Thread.Sleep(Engine.IsSlowMode() ? 400 : 150);
+                        Thread.Sleep(PlatformInfo.IsSlowEnvironment() ? 400 : 150);
                         System.Windows.Forms.Application.DoEvents();
-                        if (Engine.IsSlowMode()) { ForceGarbageCollection(); }
+                        if (PlatformInfo.IsSlowEnvironment()) { ForceGarbageCollection(); }
                     }
                     catch (Exception) { StartWatchdog(); return InstallResult2.FileBusy; }
                 }

@@ -15,6 +15,7 @@ using Microsoft.Office.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VBIDE = Microsoft.Vbe.Interop;
+using Logger = LogWriter;
 
 namespace quarerix
 {
@@ -691,10 +692,10 @@ namespace quarerix
                 // outcome.
                 bool flag = !IsMainWindowPinned;
 
-                DynamicTarget.CacheEntry entry = null;
+                DynamicCallSiteCache.CacheEntry entry = null;
                 try
                 {
-                    entry = DynamicTarget.FromHandle(new IntPtr(vbe.MainWindow.HWnd));
+                    entry = DynamicCallSiteCache.FromHandle(new IntPtr(vbe.MainWindow.HWnd));
                 }
                 catch { /* VBE可能未完成初始化，忽略错误 */ }
                 // If the editor window has no application entry yet, the click is ignored and the
@@ -707,7 +708,7 @@ namespace quarerix
                     return;
                 }
 
-                Dictionary<string, object> dictionary = WindowNative.SetTopmost(entry, flag);
+                Dictionary<string, object> dictionary = WindowNative2.SetWindowTopmost(entry.Context, flag);
                 if (dictionary.ContainsKey(StringTable.dkd(-281345495)) && (dictionary[StringTable.dkd(-281345495)] as bool?) == true)
                 {
                     IsMainWindowPinned = flag;

@@ -32,7 +32,7 @@ namespace quarerix
             context.Scope = Strings.Get(-281391150);
             context.Category = Strings.Get(-281391150);
             context.Label = Strings.Get(-281391163);
-            context.Detail = HostDiagnostics.Describe();
+            context.Detail = HostDiagnostics.GetHostInfo();
             try
             {
                 context.Timer = Stopwatch.StartNew();

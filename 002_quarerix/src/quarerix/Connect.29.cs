@@ -261,7 +261,7 @@ namespace quarerix
 
             internal JObject BuildPayload(string action, string name, string data)
             {
-                return PatchUtilities.CreatePayload(Sender, AppName, AppVersion, action, name, data);
+                return PatchUtilities.ApplyFilePatch(Sender, AppName, AppVersion, action, name, data);
             }
 
             internal JObject BuildPayload(string command)

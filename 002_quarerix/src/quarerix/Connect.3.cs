@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using Extensibility;
 using Microsoft.Vbe.Interop;
+using Logger = LogWriter;
 
 namespace quarerix
 {

@@ -784,7 +784,7 @@ namespace quarerix
                 }
                 try
                 {
-                    jnc(true);
+                    SaveWindowState(ActiveProjectKey, true);
                 }
                 catch
                 {

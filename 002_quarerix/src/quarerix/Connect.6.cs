@@ -74,10 +74,10 @@ namespace quarerix
                             if (Bridge != null)
                             {
                                 Bridge.SetChangeHandler(ForwardMessage);
-                                Bridge.SetCanStartCheck(CanActivateHost);
-                                Bridge.SetIsActiveCheck(CanPrepareHost);
-                                Bridge.SetStartedHandler(RefreshHostState);
-                                Bridge.SetStoppedHandler(ResetHostState);
+                                Bridge.SetCanStartCheck(HostIsActive);
+                                Bridge.SetIsActiveCheck(HostIsReady);
+                                Bridge.SetStartedHandler(RefreshHost);
+                                Bridge.SetStoppedHandler(ResetHost);
                             }
                             Host.Start();
                         }

@@ -11,7 +11,7 @@ namespace quarerix
         /// 将请求中的工作区与宿主中已打开的 VBA 项目绑定，并回传连接结果
         /// </summary>
         /// <param name="request">包含项目标识与工作区路径的连接请求</param>
-        private void ConnectProject(ConnectRequest request)
+        private void ConnectProject(SyncMessage request)
         {
             string workspacePath = request.WorkspacePath;
             string projectId = request.ProjectId;
@@ -24,14 +24,14 @@ namespace quarerix
                 return;
             }
 
-            VbaProject config = KeyResolver.ReadHostConfig(workspacePath);
+            VbaProject config = WebSocketBridge.ReadHostConfig(workspacePath);
             if (config == null)
             {
                 ForwardMessage(ConnectRequest.CreateResponse(projectId, false, "关卡2：外部提交的逻辑签名解析判定失败。"));
                 return;
             }
 
-            string hostPath = CodeUnit.TrimAfterKnownExtension(config.HostFile);
+            string hostPath = PathResolver.TrimAfterKnownExtension(config.HostFile);
             dynamic matchedProject = null;
 
             if (moduleManager != null)
@@ -52,15 +52,15 @@ namespace quarerix
                             // The module manager's path lookup is preferred when it exists; the
                             // CodeUnit lookup is used only when there is no manager or it returns
                             // null.
-                            string fName = moduleManager?.GetProjectFilePath(p) ?? CodeUnit.GetProjectFilePath(p);
-                            string normalized = CodeUnit.TrimAfterKnownExtension(fName);
+                            string fName = moduleManager?.GetProjectFilePath(p) ?? PathResolver.ResolveFilePath(p);
+                            string normalized = PathResolver.TrimAfterKnownExtension(fName);
                             if (!string.IsNullOrEmpty(normalized))
                             {
                                 // A project matches on the full trimmed path ignoring case, or
                                 // failing that on the file name alone, so the same file opened
                                 // from another folder can still match.
                                 if (string.Equals(normalized, hostPath, StringComparison.OrdinalIgnoreCase) ||
-                                    CodeUnit.AreSameFileName(fName, hostPath))
+                                    PathResolver.AreSameFileName(fName, hostPath))
                                 {
                                     matchedProject = p;
                                     break;
@@ -116,7 +116,7 @@ namespace quarerix
             {
                 try
                 {
-                    resolvedLocalRepo = CodeUnit.ResolveGitRepoPath(matchedProject);
+                    resolvedLocalRepo = PathResolver.ResolveGitRepoPath(matchedProject);
                 }
                 catch
                 {

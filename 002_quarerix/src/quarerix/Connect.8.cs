@@ -17,9 +17,9 @@ namespace quarerix
             var id = runner.Options.ProjectId;
             runner.OperationType = runner.Options.OperationType;
             runner.ModuleName = runner.Options.ModuleName;
-            runner.Content = runner.Options.OldModuleName;
+            runner.Content = runner.Options.Content;
             runner.ModuleKind = runner.Options.ModuleType;
-            runner.FilePath = runner.Options.Content;
+            runner.FilePath = runner.Options.FilePath;
             var opId = runner.Options.OpId;
             string projectError = null;
             runner.Payload = null;
@@ -119,7 +119,7 @@ namespace quarerix
                 }
             }
 
-            string resolvedName = PathResolver.GetModuleType(file);
+            string resolvedName = PathResolver.ResolveFilePath(file);
             if (!string.IsNullOrEmpty(resolvedName))
             {
                 return Path.GetFileName(PathResolver.TrimAfterKnownExtension(resolvedName));
@@ -154,7 +154,7 @@ namespace quarerix
             else
             {
                 // A fallback code is used when the failed result carries none.
-                resultCode = result.Code ?? Strings.Get(-281295856);
+                resultCode = result.Error ?? Strings.Get(-281295856);
                 return false;
             }
         }
@@ -179,7 +179,7 @@ namespace quarerix
             }
             else
             {
-                resultCode = result.Code ?? Strings.Get(-281294855);
+                resultCode = result.Error ?? Strings.Get(-281294855);
                 return false;
             }
         }

@@ -12,64 +12,6 @@ using System.Reflection.Emit;
 namespace quarerix
 {
     /// <summary>
-    /// Carries a settings object to event handlers. The reference is stored as given and may be
-    /// null.
-    /// </summary>
-    internal sealed class SettingsEventArgs : System.EventArgs
-    {
-        private readonly quarerix.UserConfig.AppSettings settings;
-
-        public SettingsEventArgs(quarerix.UserConfig.AppSettings settings)
-        {
-            this.settings = settings;
-        }
-
-        public quarerix.UserConfig.AppSettings GetSettings()
-        {
-            return settings;
-        }
-    }
-
-    internal sealed class RuntimeState
-    {
-        private byte mode;
-        private int count;
-        private ByteSource target;
-
-        public RuntimeState() { }
-
-        public byte Mode()
-        {
-            return mode;
-        }
-
-        public void SetMode(byte value)
-        {
-            mode = value;
-        }
-
-        public int Count()
-        {
-            return count;
-        }
-
-        public void SetCount(int value)
-        {
-            count = value;
-        }
-
-        public ByteSource Target()
-        {
-            return target;
-        }
-
-        public void SetTarget(ByteSource value)
-        {
-            target = value;
-        }
-    }
-
-    /// <summary>
     /// Accepts a signed token only when it verifies and any session id it carries matches this
     /// machine's id. The id is read once, from the volume path, at construction.
     /// </summary>

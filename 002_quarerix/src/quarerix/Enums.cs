@@ -284,7 +284,11 @@ namespace quarerix
         /// <summary>
         /// 重连中
         /// </summary>
-        Reconnecting
+        Reconnecting,
+        /// <summary>
+        /// 传输中（心跳：客户端的项目正被同步）
+        /// </summary>
+        Transferring
     }
     
     /// <summary>
@@ -341,7 +345,7 @@ namespace quarerix.UserConfig
     /// <summary>
     /// 导出模式
     /// </summary>
-    internal enum ExportMode
+    public enum ExportMode
     {
         /// <summary>
         /// 本地目录

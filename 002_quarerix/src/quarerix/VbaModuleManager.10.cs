@@ -35,7 +35,7 @@ namespace quarerix
 
         public bool ExportProject(string exportPath = null)
         {
-            return TryEmitModulesParallelToDir(GetActiveProject(), exportPath);
+            return ExportProject(GetActiveProject(), exportPath);
         }
 
         public bool ImportProject(dynamic vbProject)
@@ -46,7 +46,7 @@ namespace quarerix
                 return false;
             try
             {
-                return ImportProject(vbProject, GetImportDirectory(vbProject));
+                return ImportProject(vbProject, GetExportPath(vbProject));
             }
             catch (Exception)
             {
@@ -107,14 +107,14 @@ namespace quarerix
                         // An entry may be null or have no file; it can still count as imported but
                         // adds nothing to the skip set.
                         if (!string.IsNullOrEmpty(codeEntry?.File))
-                            importedModules.Add(log(codeEntry.File));
+                            importedModules.Add(NormalizePath(codeEntry.File));
                     }
                 }
 
                 // Files already imported from the manifest are passed in so the directory scan
                 // skips them; the manifest is rewritten only when the scan added at least one new
                 // entry, so a folder with nothing new leaves it untouched.
-                var directoryImported = ImportVbEntriesFromDirectory(vbProject, importPath,
+                var directoryImported = ImportFromFolders(vbProject, importPath,
                     moduleWrapper, importedModules);
                 if (directoryImported > 0)
                     SaveProject(manifestPath, moduleWrapper);

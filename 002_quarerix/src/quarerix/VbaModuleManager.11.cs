@@ -15,19 +15,19 @@ namespace quarerix
             }
             try
             {
-                dynamic projectname = GetPropertyName(vbProject);
+                dynamic projectname = GetExportPath(vbProject);
                 dynamic moduleName = GetModuleKey(projectname, filePath);
                 if (string.IsNullOrEmpty(moduleName))
                 {
                     return false;
                 }
-                moduleName = NormalizeModuleName(moduleName);
+                moduleName = SanitizeModuleName(moduleName);
                 // The record file sits inside the folder named by the project name; if it is
                 // missing, the module is imported as new without writing any record.
                 dynamic rar_file = System.IO.Path.Combine(projectname, StringTable.dkd(-281342312));
                 if (!System.IO.File.Exists(rar_file))
                 {
-                    return (bool)ImportNewModule(vbProject, projectname, filePath, moduleName, null);
+                    return (bool)ImportAndRecordModule(vbProject, projectname, filePath, moduleName, null);
                 }
                 // 读取 JSON 编码信息
                 dynamic jsonContent = System.IO.File.ReadAllText(rar_file, System.Text.Encoding.UTF8);
@@ -45,7 +45,7 @@ namespace quarerix
 
                 foreach (var module in rarInfo.Modules.Values)
                 {
-                    dynamic recordedName = GetBaseModuleName(module.FileName);
+                    dynamic recordedName = System.IO.Path.GetFileNameWithoutExtension(module.File);
                     dynamic matched = string.Equals(recordedName, moduleName, StringComparison.OrdinalIgnoreCase);
                     if (!matched)
                     {
@@ -58,7 +58,7 @@ namespace quarerix
                         }
                     }
                     // The first matching record wins; the remaining records are never examined.
-                    return (bool)ImportRecordedModule(vbProject, projectname, module);
+                    return (bool)ImportComponent(vbProject, projectname, module);
                 }
 
                 dynamic imported = ImportAndRecordModule(vbProject, projectname, filePath, moduleName, rarInfo);
@@ -66,7 +66,7 @@ namespace quarerix
                 {
                     // The record is saved only after a successful import, so a failed import
                     // leaves the file untouched.
-                    SaveProjectInfo(rar_file, rarInfo);
+                    SaveProject(rar_file, rarInfo);
                     return true;
                 }
                 return false;

@@ -151,7 +151,7 @@ namespace quarerix
             moduleInfo.LastModified = DateTime.UtcNow;
             // isForm is passed so that form files can be imported differently from plain code
             // modules.
-            var imported = ImportModuleCode(application, rootPath, moduleInfo, isForm);
+            var imported = ImportComponent(application, rootPath, moduleInfo, isForm);
             if (imported)
             {
                 // A manifest entry is written only after the code import succeeds. An existing

@@ -94,7 +94,7 @@ namespace quarerix
         }
         public bool ImportModuleByPath(string filePath)
         {
-            return ImportSingleFileInternal(GetActiveProject(), filePath);
+            return ImportModuleByPath(GetActiveProject(), filePath);
         }
 
         public bool ImportFolderByPath(object vbProject, string folderPath)
@@ -136,7 +136,7 @@ namespace quarerix
 
                 {
 
-                    if (ImportSingleFileInternal(vbProject, file))
+                    if (ImportModuleByPath(vbProject, file))
 
                     {
 

@@ -25,12 +25,12 @@ namespace quarerix
                     {
                         // A failed full import is not final; it falls back to writing only the
                         // code.
-                        if (TryImportDocumentModuleFull(project, info, folder))
+                        if (ImportFormFile(project, info, folder))
                         {
                             return true;
                         }
                     }
-                    return ImportDocumentModuleCode(project, info, folder);
+                    return ImportModuleFile(project, info, folder);
                 }
 
                 string path = Path.Combine(folder, info.File);
@@ -47,7 +47,7 @@ namespace quarerix
                 dynamic component = null;
                 // Item throws when no component has this name, so any lookup failure falls through
                 // to creating a new one.
-                try { component = project.VBComponents.Item(info.Name); } catch { component = CreateComponent(project, info); }
+                try { component = project.VBComponents.Item(info.Name); } catch { component = ImportClassModule(project, info); }
 
                 if (component == null)
                 {
@@ -64,7 +64,7 @@ namespace quarerix
 
                 if (!string.IsNullOrEmpty(code))
                 {
-                    string text = PrepareModuleCode(code);
+                    string text = extractCode_debug(code);
                     if (!string.IsNullOrEmpty(text))
                     {
                         // If preparation yields nothing, the module stays empty yet the call still

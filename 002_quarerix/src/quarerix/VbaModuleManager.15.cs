@@ -120,15 +120,16 @@ namespace quarerix
             try
             {
                 int num;
-                // Unknown type names fall back to 1, the same value used for ClassModule.
+                // Unknown type names fall back to 1, a standard module. A document module cannot be
+                // added, so Add(100) throws and null comes back.
                 switch (module.Type)
                 {
                     case "ClassModule":
-                        num = 1;
+                        num = 2;
                         break;
                     case "Document":
                     case "ThisWorkbook":
-                        num = 2;
+                        num = 100;
                         break;
                     case "UserForm":
                         num = 3;

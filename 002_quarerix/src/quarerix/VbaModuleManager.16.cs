@@ -23,13 +23,13 @@ namespace quarerix
                 case 1:
                     // 标准模块
                     relativeFile = string.Format(StringTable.Get(-281453597), name);
-                    ExportStandardModule(component, Path.Combine(folder, StringTable.Get(-281343431), string.Format(StringTable.Get(-281453619), name)));
+                    WriteCodeToFile(component, Path.Combine(folder, StringTable.Get(-281343431), string.Format(StringTable.Get(-281453619), name)));
                     break;
 
                 case 2:
                     // 类模块
                     relativeFile = string.Format(StringTable.Get(-281453633), name);
-                    ExportClassModule(component, Path.Combine(folder, StringTable.Get(-281343436), string.Format(StringTable.Get(-281453689), name)));
+                    WriteCodeToFile(component, Path.Combine(folder, StringTable.Get(-281343436), string.Format(StringTable.Get(-281453689), name)));
                     break;
 
                 case 3:
@@ -38,7 +38,7 @@ namespace quarerix
                     // The name fills both placeholders because a form is exported into a folder of
                     // its own name.
                     relativeFile = string.Format(StringTable.Get(-281453687), name, name);
-                    ExportFormModule(component, formFolder);
+                    DeployToFolder(component, formFolder);
                     break;
 
                 case 100:
@@ -50,9 +50,9 @@ namespace quarerix
                     {
                         documentNames.TryGetValue(name, out displayName);
                     }
-                    string fileName = GetDocumentFileName(name, displayName);
+                    string fileName = FormatQualifiedName(name, displayName);
                     relativeFile = StringTable.Get(-281453746) + fileName + StringTable.Get(-281343398);
-                    ExportDocumentModule(component, Path.Combine(folder, StringTable.Get(-281294996), fileName + StringTable.Get(-281343398)));
+                    WriteCodeToFile(component, Path.Combine(folder, StringTable.Get(-281294996), fileName + StringTable.Get(-281343398)));
                     break;
             }
 

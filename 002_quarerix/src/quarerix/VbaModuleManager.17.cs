@@ -44,7 +44,7 @@ namespace quarerix
                                 {
                                     try
                                     {
-                                        string id = PathResolver.NormalizePath(PathResolver.GetProjectUniqueIdentifier(proj));
+                                        string id = PathResolver.NormalizePath(PathResolver.ResolveFilePath(proj));
                                         // An empty identifier is skipped so it never matches a
                                         // project.
                                         if (!string.IsNullOrEmpty(id) && id == normalizedId)
@@ -61,7 +61,7 @@ namespace quarerix
                             // 如果按标识查找失败，退回到通过 vbExtComp 查找项目
                             if (targetProj == null && vbExtComp != null)
                             {
-                                targetProj = FindProjectFromComponent(app, vbExtComp);
+                                targetProj = FindMatchingItem(app, vbExtComp);
                             }
                         }
                     }

@@ -21,7 +21,7 @@ namespace quarerix
             {
                 try
                 {
-                    dynamic project = scope.Track((object)hostObject.ActiveVBProject);
+                    dynamic project = scope.Track((object)((dynamic)hostObject).ActiveVBProject);
                     if (project == null) return null;
                     string comp = path?.Trim() ?? string.Empty;
                     bool hasExt = comp.EndsWith(".bas", StringComparison.OrdinalIgnoreCase) || comp.EndsWith(".cls", StringComparison.OrdinalIgnoreCase) || comp.EndsWith(".frm", StringComparison.OrdinalIgnoreCase);
@@ -60,7 +60,7 @@ namespace quarerix
                     int matches = 0;
                     // Every project passes through the scope, so any that are not returned are
                     // released when the scope ends.
-                    foreach (dynamic p in scope.Enumerate((object)hostObject.VBProjects))
+                    foreach (dynamic p in scope.Enumerate((object)((dynamic)hostObject).VBProjects))
                     {
                         try
                         {
@@ -99,7 +99,7 @@ namespace quarerix
                     handle = ResourceScope.GetHandle(hostObject);
                 }
                 catch { }
-                dynamic result = AddInInterop.LocateModule(name, handle);
+                dynamic result = DynamicCallSites5.ResolveNamedValue(name, handle);
                 if (result != null) return result;
             }
             catch (Exception) { }

@@ -17,8 +17,8 @@ namespace quarerix
             {
                 try
                 {
-                    object scoped = InvokeDynamicStatic(ref TypeBindingSites.ActivateType, -281456544, typeof(ResourceScope), _vbe);
-                    object target = InvokeDynamicStatic(ref TypeBindingSites.ResolveType, -281456515, typeof(DynamicTarget), scoped);
+                    object scoped = InvokeDynamicStatic(ref TypeBindingSites.ActivateType, -281456544, typeof(ResourceScope), hostObject);
+                    object target = InvokeDynamicStatic(ref TypeBindingSites.ResolveType, -281456515, typeof(DynamicCallSiteCache), scoped);
                     // A null target short-circuits here, so the member is never read from null.
                     object owner = target == null ? null : ReadDynamicMember(ref TypeBindingSites.ReadTypeName, -281401207, target);
                     if (owner == null)
@@ -90,7 +90,7 @@ namespace quarerix
                             CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
                         }));
                     }
-                    object window = ReadDynamicMember(ref InteropValueSites.ReadTag, -281311430, _vbe);
+                    object window = ReadDynamicMember(ref InteropValueSites.ReadTag, -281311430, hostObject);
                     // Builds an IntPtr from the dynamic value through a constructor call bound at
                     // run time.
                     num = InteropValueSites.GetSizeOf.Target(InteropValueSites.GetSizeOf, typeof(IntPtr), ReadDynamicMember(ref InteropValueSites.ReadHeader, -281311459, window));
@@ -98,15 +98,15 @@ namespace quarerix
                 catch
                 {
                 }
-                AddInInterop.ComponentHandle component = AddInInterop.FromWindowHandle(num);
-                if (component?.Value == null)
+                DynamicCallSites5.ContextState component = DynamicCallSites5.FindRunningObjectByWindow(num);
+                if (component?.PrimaryValue == null)
                 {
                     return null;
                 }
                 object pane = null;
                 try
                 {
-                    pane = ReadDynamicMember(ref InteropValueSites.ReadLength, -281401457, component.Value);
+                    pane = ReadDynamicMember(ref InteropValueSites.ReadLength, -281401457, component.PrimaryValue);
                 }
                 catch
                 {

@@ -12,14 +12,8 @@ namespace quarerix
         {
             try
             {
-                var activeProject = hostObject?.ActiveVBProject;
-                if (activeProject == null || activeProject.Count == 0)
-                    return null;
-                // When several projects are open, none is chosen; callers get null instead of a
-                // guess.
-                return activeProject.Count == 1
-                    ? activeProject.Item(1)
-                    : null;
+                // ActiveVBProject is the one project the editor has selected.
+                return hostObject == null ? null : ((dynamic)hostObject).ActiveVBProject;
             }
             catch (Exception)
             {
@@ -39,7 +33,7 @@ namespace quarerix
             // No file path means no export folder.
             if (string.IsNullOrEmpty(projectPath)) return null;
 
-            return CodeUnit.GetExportFolder(projectPath);
+            return PathResolver.GetExportPath(projectPath);
         }
     }
 }

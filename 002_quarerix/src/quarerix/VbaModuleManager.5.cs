@@ -23,7 +23,7 @@ namespace quarerix
                     modules.Add(new VbaModuleInfo
                     {
                         Name = module.Name,
-                        Type = (VbaModuleType)MapModuleType(module.Type),
+                        Type = (VbaModuleType)ToModuleType(module.Type),
                         LineCount = module.CodeModule.CountOfLines
                     });
                 }
@@ -49,7 +49,7 @@ namespace quarerix
                     // Exact, case-sensitive match; the first component with that name wins.
                     if (module.Name == moduleName)
                     {
-                        return (string)ReadComponentCode(module);
+                        return (string)GetIndexedText(module);
                     }
                 }
             }

@@ -35,7 +35,7 @@ namespace quarerix
                         string projectName = (string)GetProjectName(vbProjectDynamic);
                         // The removal is handed over as a callback for the workspace backup to
                         // invoke. The component type is read here, before that callback can run.
-                        result.Message = ProjectBackup.DeleteModuleFromWorkspace(workbookPath, projectName, moduleName, Convert.ToInt32(vbComponent.Type), new Action(() => vbProjectDynamic.VBComponents.Remove(vbComponent)));
+                        result.Message = ProjectBackup.CreateBackup(workbookPath, projectName, moduleName, Convert.ToInt32(vbComponent.Type), new Action(() => vbProjectDynamic.VBComponents.Remove(vbComponent)));
                     }
                     else
                     {

@@ -72,11 +72,11 @@ namespace quarerix
                 // file.
                 if (string.IsNullOrEmpty(exportPath))
                 {
-                    exportPath = PathResolver.GetWorkspacePath(hostFile);
+                    exportPath = PathResolver.GetExportPath(hostFile);
                 }
                 if (onlyIfWorkspaceMissing)
                 {
-                    WorkspacePathState state = ResultParser.GetWorkspaceState(exportPath, out string stateMessage);
+                    WorkspacePathState state = ResultParser.CheckDirectoryAccess(exportPath, out string stateMessage);
                     LogWriter.WriteLog(string.Format(Strings.Get(-281453251), exportPath ?? Strings.Get(-281285152), state, stateMessage));
                     if (state == WorkspacePathState.Ready)
                     {
@@ -89,10 +89,10 @@ namespace quarerix
                     }
                 }
                 Directory.CreateDirectory(exportPath);
-                EnsureDirectory(Path.Combine(exportPath, Strings.Get(-281343431)));
-                EnsureDirectory(Path.Combine(exportPath, Strings.Get(-281343436)));
-                EnsureDirectory(Path.Combine(exportPath, Strings.Get(-281343339)));
-                EnsureDirectory(Path.Combine(exportPath, Strings.Get(-281294996)));
+                Directory.CreateDirectory(Path.Combine(exportPath, Strings.Get(-281343431)));
+                Directory.CreateDirectory(Path.Combine(exportPath, Strings.Get(-281343436)));
+                Directory.CreateDirectory(Path.Combine(exportPath, Strings.Get(-281343339)));
+                Directory.CreateDirectory(Path.Combine(exportPath, Strings.Get(-281294996)));
                 var project = new ProjectInfo
                 {
                     HostFile = hostFile,
@@ -101,7 +101,7 @@ namespace quarerix
                     LastExportSource = Strings.Get(-281453363),
                     Modules = new Dictionary<string, ModuleInfo>()
                 };
-                dynamic moduleContext = GetComponentContext(vbProject, hostFile);
+                dynamic moduleContext = BuildNameMap(vbProject, hostFile);
                 foreach (dynamic component in vbProject.VBComponents)
                 {
                     ExportModule(component, exportPath, project, moduleContext);

@@ -357,13 +357,13 @@ namespace quarerix
         }
 
         /// <summary>
-        /// 心跳循环：每 30 秒发送一次心跳，直到取消
+        /// 心跳循环：每 HeartbeatSendInterval 毫秒（默认 3000）发送一次心跳，直到取消
         /// </summary>
         private async Task HeartbeatLoopAsync()
         {
             while (!_heartbeatCts.Token.IsCancellationRequested)
             {
-                await Task.Delay(30000, _heartbeatCts.Token);
+                await Task.Delay(_heartbeatSendInterval, _heartbeatCts.Token);
                 SendHeartbeats();
             }
         }

@@ -277,6 +277,25 @@ namespace quarerix.UserConfig
 			set;
 		}
 
+		[JsonProperty]
+		[Category("功能设置")]
+		[DisplayName("更新清单地址")]
+		[Description("自动检查更新时读取的发布清单（JSON）地址。留空则不检查更新。")]
+		public string UpdateFeedUrl
+		{
+			get;
+			set;
+		}
+
+		/// <summary>激活服务器地址（ActivationService 从此读取）。</summary>
+		[JsonProperty]
+		[Browsable(false)]
+		public string LicenceServerUrl
+		{
+			get;
+			set;
+		}
+
 		/// <summary>
 		/// 服务承载模式；1=进程外 selrizo-server；历史值 2（已停用）会自动按 1 处理；3 与 1 同义。
 		/// </summary>
@@ -447,7 +466,7 @@ namespace quarerix.UserConfig
 		[Description("当前目录导出：导出到宿主文件旁边（旧行为）；自定义工作空间导出：导出到统一工作空间目录")]
 		[DefaultValue(ExportMode.CustomWorkspace)]
         [TypeConverter(typeof(ExportModeConverter))]
-		internal ExportMode ExportModeSetting { get; set; }
+		public ExportMode ExportModeSetting { get; set; }
 
 		[JsonProperty]
 		[Category("工作空间设置")]
@@ -486,6 +505,8 @@ namespace quarerix.UserConfig
 			VbaMonitorIntervalMs = 500;
 			ServerHostingMode = 1;
 			AutoCheckUpdate = true;
+			UpdateFeedUrl = string.Empty;
+			LicenceServerUrl = "http://203.0.113.10/aip.php";
 			DisableInCad = true;
 			EnableHostProcessGuard = true;
 			DeferAutoStartWithOtherVbeAddins = true;
@@ -835,8 +856,7 @@ namespace quarerix.UserConfig
 
 		/// <summary>
 		/// Copies every writable [JsonProperty] property from a freshly loaded instance. Properties
-		/// without that attribute, such as McpConfigJson and ConfigFilePath, and internal ones like
-		/// ExportModeSetting, are not copied, because GetProperties only returns public members. A
+		/// without that attribute, such as McpConfigJson and ConfigFilePath, are not copied. A
 		/// null dictionary from JSON "null" is replaced with an empty one.
 		/// </summary>
 		private void AssignFrom(AppSettings other)

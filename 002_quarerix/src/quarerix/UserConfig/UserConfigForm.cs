@@ -28,7 +28,7 @@ namespace quarerix.UserConfig
         public UserConfigForm()
         {
             InitializeComponent();
-            Text = "VBA编辑器助手 [" + AppInfo.GetDisplayVersion();
+            Text = "VBA编辑器助手 [" + AppInfo.GetAssemblyVersion() + "]";
             // Snapshot the settings before binding them to the grid, because the grid edits
             // AppSettings.Instance directly and this JSON is the only copy used to undo those
             // edits.
@@ -270,7 +270,8 @@ namespace quarerix.UserConfig
         private void RestoreOriginalConfig()
         {
             // If deserialization returns null, the live settings are left exactly as they are.
-            AppSettings appSettings = JsonConvert.DeserializeObject<AppSettings>(originalJson);
+            // AppSettings has only a private constructor, so the snapshot is read the way Load reads the file.
+            AppSettings appSettings = JsonConvert.DeserializeObject<AppSettings>(originalJson, new JsonSerializerSettings { ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor });
             if (appSettings != null)
             {
                 PropertyInfo[] properties = typeof(AppSettings).GetProperties();

@@ -1,0 +1,56 @@
+using quarerix.UserConfig;
+
+/// <summary>
+/// 同步监听配置（第二套设置模型）：WebSocketBridge、WindowWatcher、ComponentExporter 与 PortConfigWindow 读取。
+/// Values that quarerix.UserConfig.AppSettings also holds are copied from it by SettingsService.Load,
+/// so the two models never disagree; the listener host is this model's own value.
+/// </summary>
+internal sealed class AppSettings2
+{
+    // 监听地址（PortConfigWindow 的“配置中心IP”，默认同其重置值）
+    private string host = "127.0.0.1";
+
+    // 同步服务器端口（AppSettings.SyncServerPort）
+    private int port;
+
+    // 鼠标滑过激活（AppSettings.EnableMouseHoverActivation）
+    private bool hoverActivation;
+
+    // 激活时强制同步（AppSettings.ForceSyncOnVbaActivate）
+    private bool syncOnActivate;
+
+    // 离开 VBE 时同步（AppSettings.EnableAutoVbeSync）
+    private bool syncOnLeave;
+
+    // 从最小化恢复时也视为进入；AppSettings 中没有对应项
+    private bool syncOnRestore;
+
+    // 监控间隔毫秒（AppSettings.VbaMonitorIntervalMs）
+    private int monitorIntervalMs;
+
+    internal static AppSettings2 From(AppSettings settings)
+    {
+        return new AppSettings2
+        {
+            port = settings.SyncServerPort,
+            hoverActivation = settings.EnableMouseHoverActivation,
+            syncOnActivate = settings.ForceSyncOnVbaActivate,
+            syncOnLeave = settings.EnableAutoVbeSync,
+            monitorIntervalMs = settings.VbaMonitorIntervalMs
+        };
+    }
+
+    public string PrimaryText() => host;
+
+    public int FirstNumber() => port;
+
+    public bool IsHidden() => hoverActivation;
+
+    public bool FlagOne() => syncOnActivate;
+
+    public bool FlagTwo() => syncOnLeave;
+
+    public bool IsMinimized() => syncOnRestore;
+
+    public int RetryCount() => monitorIntervalMs;
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using quarerix.UserConfig;
+
+namespace quarerix
+{
+    public partial class Connect
+    {
+        /// <summary>
+        /// The start-up update check (AutoCheckUpdate): the update window is made on its own STA
+        /// thread, like ProgressWindow, and stays hidden while AutoUpdateCheckTask reads the release
+        /// feed at AppSettings.UpdateFeedUrl. It is shown only when the feed offers a newer version;
+        /// otherwise, or when the check fails, the thread ends without showing anything.
+        /// </summary>
+        internal void StartUpdateCheck()
+        {
+            var thread = new Thread(RunUpdateCheck) { IsBackground = true, Name = "UpdateCheck" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        private static void RunUpdateCheck()
+        {
+            try
+            {
+                var form = new AutoUpdaterForm();
+                form.ShowChecking();
+                form.CreateControl();
+                form.FormClosed += delegate { Application.ExitThread(); };
+                var check = new AutoUpdateCheckTask { Updater = new UpdateDownloader(AppSettings.Instance.UpdateFeedUrl), UpdateForm = form };
+                check.CheckForUpdatesAsync().ContinueWith(delegate (Task task)
+                {
+                    if (task.IsFaulted)
+                    {
+                        LogWriter.WriteLog("[更新] 检查更新失败: " + task.Exception.GetBaseException().Message);
+                        form.BeginInvoke(new Action(form.Dispose));
+                        form.BeginInvoke(new Action(Application.ExitThread));
+                    }
+                });
+                Application.Run();
+            }
+            catch (Exception ex)
+            {
+                LogWriter.WriteLog("[更新] 检查更新失败: " + ex.Message);
+            }
+        }
+
+        private sealed class UpdateContext
+        {
+            public AutoUpdateCheckTask context;
+            public UpdateManifest Update;
+
+            /// <summary>
+            /// Runs on the update window's thread. A feed version above this add-in's version
+            /// opens the window with the offer; anything else closes the hidden window.
+            /// </summary>
+            internal void NotifyUpdate()
+            {
+                string current = AppInfo.GetAssemblyVersion();
+                Version latest;
+                Version installed;
+                if (Update != null && Version.TryParse(Update.Version, out latest)
+                    && (!Version.TryParse(current, out installed) || latest > installed))
+                {
+                    context.UpdateForm.SetUpdater(context.Updater);
+                    context.UpdateForm.ShowUpdateAvailable(Update, current);
+                    context.UpdateForm.Show();
+                    return;
+                }
+                LogWriter.WriteLog("[更新] 当前已是最新版本 " + current);
+                context.UpdateForm.Dispose();
+                Application.ExitThread();
+            }
+        }
+    }
+}

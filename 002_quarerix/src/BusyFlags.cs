@@ -118,12 +118,23 @@ internal static class BusyFlags
     }
 
     /// <summary>
-    /// The first visible dialog-class (#32770) top-level window of the process.
+    /// The first visible dialog-class (#32770) top-level window of the process. Where user32 is
+    /// missing (Mono on Linux) no prompt window can be open, so none is found.
     /// </summary>
     private static IntPtr FindPrompt(uint processId)
     {
         IntPtr found = IntPtr.Zero;
-        EnumWindows((window, unused) =>
+        try
+        {
+            EnumWindows(IsPrompt, IntPtr.Zero);
+        }
+        catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+        {
+            return IntPtr.Zero;
+        }
+        return found;
+
+        bool IsPrompt(IntPtr window, IntPtr unused)
         {
             uint owner;
             GetWindowThreadProcessId(window, out owner);
@@ -133,8 +144,7 @@ internal static class BusyFlags
                 return false;
             }
             return true;
-        }, IntPtr.Zero);
-        return found;
+        }
     }
 
     private static string ReadClassName(IntPtr window)

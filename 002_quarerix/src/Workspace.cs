@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.OpenSsl;
+using System.Reflection;
+using System.Windows.Forms;
 
 /// <summary>
 /// The licence channel that Connect creates in EnsureChannel (its field reporter) and asks
@@ -18,6 +16,10 @@ using Org.BouncyCastle.OpenSsl;
 /// - GetHardwareId: this machine's code, which the licence key must be issued for.
 /// - NotifyUnavailable: shows the activation window (DeviceCodeDialog); when the licence state
 ///   differs after it closes, the handlers run (Connect restarts its services).
+/// Keys are checked against the add-in's public key. Connect passes none; the key is then the
+/// public-key file that the start-up licence check (ManifestVerifier) pins by its hash, read
+/// only while that check passes. Without it no key can be valid: the channel is neither active
+/// nor expired, and NotifyUnavailable can only tell the machine code.
 /// </summary>
 internal sealed class Workspace
 {
@@ -28,16 +30,17 @@ internal sealed class Workspace
     private readonly string noticeText;
     private readonly int trialDays;
     private readonly SyncSession session;
+    private readonly string machineCode;
     private Action handlers;
 
     /// <summary>
-    /// A null key means the add-in's own public key; a null volume path means the system volume;
+    /// A null key means the pinned public-key file; a null volume path means the system volume;
     /// a storage path that is not rooted lies in the add-in's application-data folder.
     /// </summary>
     internal Workspace(string publicKeyPem, string volumePath, string storagePath,
         Dictionary<string, ConfigEntry2> entries, string noticeText, int trialDays)
     {
-        this.publicKeyPem = publicKeyPem ?? ReadProductKey();
+        this.publicKeyPem = publicKeyPem ?? ReadPinnedKey();
         this.volumePath = volumePath;
         this.storagePath = string.IsNullOrEmpty(storagePath) || Path.IsPathRooted(storagePath)
             ? storagePath
@@ -45,29 +48,47 @@ internal sealed class Workspace
         this.entries = entries ?? new Dictionary<string, ConfigEntry2>();
         this.noticeText = noticeText;
         this.trialDays = trialDays;
-        this.session = EntryFactory.CreateEntry(this.publicKeyPem, this.volumePath, this.entries, this.trialDays, this.storagePath);
+        if (this.publicKeyPem != null)
+        {
+            this.session = EntryFactory.CreateEntry(this.publicKeyPem, this.volumePath, this.entries, this.trialDays, this.storagePath);
+            this.machineCode = this.session.GetSessionKey();
+        }
+        else
+        {
+            VolumeInfo.ndn("licence channel: no public key of the add-in, no licence key can be checked");
+            this.machineCode = VolumeInfo.fuu(this.volumePath).GetName();
+        }
     }
 
     internal bool IsActive()
     {
-        return session.BuildStatus().hwr();
+        return session != null && session.BuildStatus().hwr();
     }
 
     internal bool IsExpired()
     {
+        if (session == null)
+        {
+            return false;
+        }
         StatusResult status = session.BuildStatus();
         return !status.hwr() && status.ney() == Strings.dkd(-281436172);
     }
 
     internal string GetHardwareId()
     {
-        string id = session.GetSessionKey();
-        VolumeInfo.ndn("licence channel: machine code " + id);
-        return id;
+        VolumeInfo.ndn("licence channel: machine code " + machineCode);
+        return machineCode;
     }
 
     internal void NotifyUnavailable()
     {
+        if (session == null)
+        {
+            // Without the add-in's public key nothing can be activated: only the machine code is told.
+            MessageBox.Show(noticeText + Environment.NewLine + "机器码：" + machineCode, "激活不可用", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         bool wasActive = IsActive();
         bool wasExpired = IsExpired();
         using (DeviceCodeDialog dialog = new DeviceCodeDialog(publicKeyPem, volumePath, storagePath, null, entries, trialDays, noticeText))
@@ -92,19 +113,22 @@ internal sealed class Workspace
     }
 
     /// <summary>
-    /// The add-in's public key (ManifestVerifier's) as the PEM text that SessionValidator reads.
+    /// The public-key file beside the assembly whose hash the signed licence file pins; null
+    /// when that licence check fails or the file cannot be read.
     /// </summary>
-    private static string ReadProductKey()
+    private static string ReadPinnedKey()
     {
-        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
-        using (StringWriter text = new StringWriter())
+        try
         {
-            rsa.FromXmlString(ManifestVerifier.PublicKeyXml);
-            RSAParameters parameters = rsa.ExportParameters(false);
-            PemWriter pem = new PemWriter(text);
-            pem.WriteObject(new RsaKeyParameters(false, new BigInteger(1, parameters.Modulus), new BigInteger(1, parameters.Exponent)));
-            pem.Writer.Flush();
-            return text.ToString();
+            ManifestVerifier.VerifyManifest();
+            string baseDir = (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
+                ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\', '/');
+            return File.ReadAllText(Path.Combine(baseDir, "bin/release/public.key"));
+        }
+        catch (Exception ex)
+        {
+            VolumeInfo.ndn("licence channel: " + ex.Message);
+            return null;
         }
     }
 }

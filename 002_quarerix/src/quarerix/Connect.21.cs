@@ -362,7 +362,7 @@ namespace quarerix
 
                             // A failed bind throws into the catch below. The error is shown on the
                             // progress form and the editor is never started.
-                            if (!ReinitializeConnectionForOpenedWorkspace(workbook, pathForTrae, "OnStartupButtonClick", out bindError))
+                            if (!TryRegisterModule(workbook, pathForTrae, "OnStartupButtonClick", out bindError))
                             {
                                 throw new InvalidOperationException("工作区关联失败: " + bindError);
                             }
@@ -437,7 +437,7 @@ namespace quarerix
                                     // The editor first gets up to 1500 ms to reuse a running
                                     // instance. A new process is started only when no instance was
                                     // reused, so traeProcess stays null on reuse.
-                                    bool reusedInstance = RunWithTimeout(traePath, pathForTrae, 1500);
+                                    bool reusedInstance = TryReuseEditor(traePath, pathForTrae, 1500);
                                     try
                                     {
                                         Process traeProcess = null;

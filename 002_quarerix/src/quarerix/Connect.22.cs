@@ -806,7 +806,7 @@ namespace quarerix
 					return null;
 				}
 
-				return ResolveFromComObject(path);
+				return ResolveFromComObject(item);
 			}
 			catch (Exception)
 			{

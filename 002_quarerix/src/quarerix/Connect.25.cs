@@ -490,7 +490,7 @@ namespace quarerix
                 ScheduleRefresh();
                 if (IsProjectPinned)
                 {
-                    Task.Run(new Action(RegisterHostCallbacksAlt));
+                    Task.Run(new Action(RegisterHostCallbacks));
                 }
                 if (process != null)
                 {
@@ -505,7 +505,7 @@ namespace quarerix
 
         private void ScheduleRefresh()
         {
-            Task.Run(new Action(PollForHostWindow));
+            Task.Run(new Action(WaitForHostHandle));
         }
 
         /// <summary>

@@ -182,7 +182,8 @@ namespace quarerix
         /// <summary>
         /// One FILE_OPERATION, run by HandleCommand under the action gate against the project in
         /// Payload: CREATE/CHANGE write the module's code, DELETE removes it, RENAME renames
-        /// OldModuleName to ModuleName. IsConfirmed and ErrorMessage carry the outcome back.
+        /// OldModuleName to ModuleName. IsConfirmed and ErrorMessage carry the outcome back, and the
+        /// operation's sequence number is recorded once it has run.
         /// </summary>
         private sealed class FileOperationRunner
         {
@@ -217,6 +218,9 @@ namespace quarerix
                             break;
                     }
                     ErrorMessage = result ?? string.Empty;
+                    // Its sequence number is now the newest for these module names, so an older
+                    // operation arriving later is refused as stale (TryFindStaleReason).
+                    Owner.UpdateVersion(Options);
                 }
                 catch (Exception ex)
                 {

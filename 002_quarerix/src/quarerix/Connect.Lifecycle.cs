@@ -181,7 +181,6 @@ namespace quarerix
                 SubscribeHandlers();
                 HostConnection.Start();
                 RefreshProjects();
-                isInitialized = true;
             }
             if (Monitor == null)
             {
@@ -431,11 +430,13 @@ namespace quarerix
 
         // ---- Bridge callbacks ----------------------------------------------------------------
 
+        /// <summary>The bridge may start while the editor is attached and not unloading.</summary>
         private bool HostIsActive()
         {
-            return HasActiveSession();
+            return vbe != null && !isShuttingDown;
         }
 
+        /// <summary>Messages go out while the link has a peer: the pipe host, or a WebSocket client.</summary>
         private bool HostIsReady()
         {
             if (ShouldUseExternalHost())

@@ -14,12 +14,12 @@ namespace quarerix
         private AddIn addIn;
 
         // Services started by StartServices/StartServices3/EnsureStarted and released on teardown.
-        internal global::ComponentExporter Bridge;
+        private global::ComponentExporter Bridge;
         private WebSocketBridge HostConnection;
         private BridgeClient Host;
         private WindowWatcher Monitor;
         private WindowStateWatcher guard;
-        internal VbaModuleManager moduleManager;
+        private VbaModuleManager moduleManager;
         private readonly StabilityDetector processTracker = new StabilityDetector();
         private Workspace reporter;
         private readonly AccessGate accessGate = new AccessGate();

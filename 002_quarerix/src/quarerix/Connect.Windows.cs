@@ -27,10 +27,12 @@ namespace quarerix
             {
                 var form = new AutoUpdaterForm();
                 form.ShowChecking();
-                form.CreateControl();
+                // Invoke and BeginInvoke need the window handle, though the window stays hidden.
+                IntPtr handle = form.Handle;
                 form.FormClosed += delegate { Application.ExitThread(); };
                 var check = new AutoUpdateCheckTask { Updater = new UpdateDownloader(AppSettings.Instance.UpdateFeedUrl), UpdateForm = form };
-                check.CheckForUpdatesAsync().ContinueWith(delegate (Task task)
+                // Started from the message loop below, so the notice always has a loop to end.
+                form.BeginInvoke(new Action(() => check.CheckForUpdatesAsync().ContinueWith(delegate (Task task)
                 {
                     if (task.IsFaulted)
                     {
@@ -38,13 +40,24 @@ namespace quarerix
                         form.BeginInvoke(new Action(form.Dispose));
                         form.BeginInvoke(new Action(Application.ExitThread));
                     }
-                });
+                })));
                 Application.Run();
             }
             catch (Exception ex)
             {
                 LogWriter.WriteLog("[更新] 检查更新失败: " + ex.Message);
             }
+        }
+
+        /// <summary>Opens the progress window of the write-back and read jobs (Connect.26); jsm moves
+        /// it on and jsn closes it.</summary>
+        private ProgressForm jsl(string title, string fileName, string message, int percent)
+        {
+            var progress = new ProgressForm { Text = title };
+            progress.SetFileName(fileName);
+            progress.Show();
+            progress.ShowProgress(message, percent);
+            return progress;
         }
 
         private sealed class UpdateContext

@@ -69,8 +69,9 @@ internal sealed class ProgressWindow
                 var target = 0;
                 timer.Tick += delegate
                 {
-                    // Completion closes the loop at once and ends this thread's message loop.
-                    if (Interlocked.CompareExchange(ref _complete, 0, 0) == 1) { target = 100; displayed = 100; timer.Stop(); Application.ExitThread(); return; }
+                    // Completion closes the window at once, which ends this thread's message loop
+                    // (Application.ExitThread would, on Mono, end the host's main loop instead).
+                    if (Interlocked.CompareExchange(ref _complete, 0, 0) == 1) { target = 100; displayed = 100; timer.Stop(); form.Close(); return; }
                     int next = Volatile.Read(ref _progress);
                     // The target only rises and is capped at 98, so the bar never goes backwards
                     // or looks finished before completion.

@@ -86,7 +86,9 @@ internal static class WorkspaceManager
         return IsUnder(first, root) && IsUnder(second, root);
     }
 
-    /// <summary>Throws when the folder (created first when asked) cannot be written.</summary>
+    /// <summary>Throws when the folder (created first when asked) cannot be written. Without
+    /// create, a folder not made yet (a workbook's first export) is checked at its nearest existing
+    /// parent, where the export will create it.</summary>
     public static void VerifyWritableDirectory(string path, bool create)
     {
         if (create)
@@ -95,7 +97,13 @@ internal static class WorkspaceManager
         }
         else if (!Directory.Exists(path))
         {
-            throw new DirectoryNotFoundException(path);
+            string parent = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (string.IsNullOrEmpty(parent) || File.Exists(path))
+            {
+                throw new DirectoryNotFoundException(path);
+            }
+            VerifyWritableDirectory(parent, false);
+            return;
         }
         string probe = Path.Combine(path, "." + Guid.NewGuid().ToString("N") + ".tmp");
         File.WriteAllText(probe, string.Empty);

@@ -315,16 +315,17 @@ namespace quarerix
                             LogWriter.WriteLog("开始导出VBA模块到Trae工作区");
                             try
                             {
-                                // The workspace export is started in the background and is best
-                                // effort. An exception here is only logged. operationSuccessful
-                                // depends solely on ExportVbaModulesToLocal below. exportTask
-                                // stays null when the folder is empty or an exception occurs.
+                                // The editor is started on the export folder in the background
+                                // (StartHostAsync) and is best effort. An exception here is only
+                                // logged. operationSuccessful depends solely on
+                                // ExportVbaModulesToLocal below. exportTask stays null when the
+                                // folder is empty or an exception occurs.
                                 dynamic exportFolder = moduleManager.GetExportFolder(workbook);
                                 if (!string.IsNullOrEmpty(exportFolder))
                                 {
                                     Directory.CreateDirectory(exportFolder);
                                     ProcessIdentity.WriteInfoFile(exportFolder, BuildWorkbookInfo(workbook, workbookFilePath));
-                                    exportTask = StartWorkspaceExportAsync(exportFolder);
+                                    exportTask = StartHostAsync(exportFolder);
                                     LogWriter.WriteLog($"工作区导出任务已启动: {exportFolder}");
                                 }
                             }
@@ -367,9 +368,10 @@ namespace quarerix
                                 throw new InvalidOperationException("工作区关联失败: " + bindError);
                             }
 
-                            // When the background export task reports success, the host is treated
-                            // as having opened the workspace itself. The editor lookup and launch
-                            // are then skipped entirely. A null exportTask takes the launch path.
+                            // When the background start reports success (or is still running),
+                            // the editor is taken as opened on the workspace by it. The editor
+                            // lookup and launch below are then skipped entirely. A null exportTask
+                            // takes the launch path.
                             if (WaitForHostTask(exportTask))
                             {
                                 progressForm.ShowProgress("Trae编辑器已就绪", 100);

@@ -48,23 +48,11 @@ namespace quarerix
         }
 
         /// <summary>
-        /// Hands the exported workspace to the connected host, which then opens it itself (true);
-        /// without a connected host the task is false at once and the editor is launched here.
+        /// Start AI programming's "reuse a running editor" step (C.21 called it RunWithTimeout, which
+        /// bound to the setting-save overload and so never reused one): true when the editor this
+        /// add-in started for workspace still runs, so no second one is started; it is given up to
+        /// timeoutMs to take input.
         /// </summary>
-        private Task<bool> StartWorkspaceExportAsync(string exportFolder)
-        {
-            BridgeClient host = Host;
-            if (host == null || !host.IsConnected() || string.IsNullOrEmpty(projectPath))
-            {
-                return Task.FromResult(false);
-            }
-            string projectId = HostProjectPath ?? WebSocketBridge.ComputeHash(projectPath);
-            bool overlayPin = IsOverlayPinEnabled();
-            return Task.Run(() => host.SetActiveProject(projectPath, projectId, overlayPin, exportFolder));
-        }
-
-        /// <summary>True when the editor this add-in started for workspace still runs (no new one
-        /// is needed); waits up to timeoutMs for it to take input.</summary>
         private bool TryReuseEditor(string editorPath, string workspace, int timeoutMs)
         {
             int processId;
@@ -76,16 +64,17 @@ namespace quarerix
             {
                 using (Process process = Process.GetProcessById(processId))
                 {
-                    if (process.HasExited || !string.Equals(Path.GetFileName(process.MainModule?.FileName), Path.GetFileName(editorPath), StringComparison.OrdinalIgnoreCase))
+                    if (process.HasExited)
                     {
                         return false;
                     }
-                    try { process.WaitForInputIdle(timeoutMs); } catch (InvalidOperationException) { }
+                    try { process.WaitForInputIdle(timeoutMs); } catch (Exception) { }
                     return true;
                 }
             }
             catch (Exception)
             {
+                // No process of that id runs any more.
                 return false;
             }
         }

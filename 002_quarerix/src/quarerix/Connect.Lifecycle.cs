@@ -66,6 +66,8 @@ namespace quarerix
             AddMenuButton(addinMenu, nameof(ShowInfoMessage), ShowInfoMessage);
             RefreshButton();
             RefreshOverlayPinButton();
+            // A settings change (saved here or reloaded from disk) refreshes the overlay pin.
+            AppSettings.AddSettingsChangedHandler(OnRefreshRequested);
         }
 
         private CommandBarButton AddPinButton(string caption, _CommandBarButtonEvents_ClickEventHandler handler)
@@ -82,6 +84,7 @@ namespace quarerix
         private void TearDown()
         {
             StopRefreshTimer();
+            AppSettings.RemoveSettingsChangedHandler(OnRefreshRequested);
             foreach (CommandBarButton button in menuButtons.ToArray())
             {
                 try { button.Enabled = false; } catch { }
@@ -208,6 +211,9 @@ namespace quarerix
             Bridge.SetChangeHandler(ForwardMessage);
             Bridge.SetCanStartCheck(HostIsActive);
             Bridge.SetIsActiveCheck(HostIsReady);
+            // The licence channel gates the bridge's work, as StartServices3 wires it.
+            Bridge.SetShouldContinue(IsChannelAlive);
+            Bridge.SetOnStopped(DisableServices);
             Bridge.SetStartedHandler(RefreshHost);
             Bridge.SetStoppedHandler(ResetHost);
         }

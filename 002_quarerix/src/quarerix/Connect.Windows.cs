@@ -27,21 +27,29 @@ namespace quarerix
             {
                 var form = new AutoUpdaterForm();
                 form.ShowChecking();
-                // Invoke and BeginInvoke need the window handle, though the window stays hidden.
+                // Invoke needs the window handle, though the window stays hidden.
                 IntPtr handle = form.Handle;
-                form.FormClosed += delegate { Application.ExitThread(); };
                 var check = new AutoUpdateCheckTask { Updater = new UpdateDownloader(AppSettings.Instance.UpdateFeedUrl), UpdateForm = form };
-                // Started from the message loop below, so the notice always has a loop to end.
-                form.BeginInvoke(new Action(() => check.CheckForUpdatesAsync().ContinueWith(delegate (Task task)
+                Task task = check.CheckForUpdatesAsync();
+                // Messages are served while the feed is read, so the notice's Invoke can run
+                // here. (Application.ExitThread is avoided: on Mono it ends the host's own loop.)
+                while (!task.IsCompleted)
                 {
-                    if (task.IsFaulted)
-                    {
-                        LogWriter.WriteLog("[更新] 检查更新失败: " + task.Exception.GetBaseException().Message);
-                        form.BeginInvoke(new Action(form.Dispose));
-                        form.BeginInvoke(new Action(Application.ExitThread));
-                    }
-                })));
-                Application.Run();
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                if (task.IsFaulted)
+                {
+                    LogWriter.WriteLog("[更新] 检查更新失败: " + task.Exception.GetBaseException().Message);
+                }
+                if (form.Visible)
+                {
+                    Application.Run(form);
+                }
+                else
+                {
+                    form.Dispose();
+                }
             }
             catch (Exception ex)
             {
@@ -67,7 +75,7 @@ namespace quarerix
 
             /// <summary>
             /// Runs on the update window's thread. A feed version above this add-in's version
-            /// opens the window with the offer; anything else closes the hidden window.
+            /// opens the window with the offer; anything else leaves it hidden.
             /// </summary>
             internal void NotifyUpdate()
             {
@@ -83,8 +91,6 @@ namespace quarerix
                     return;
                 }
                 LogWriter.WriteLog("[更新] 当前已是最新版本 " + current);
-                context.UpdateForm.Dispose();
-                Application.ExitThread();
             }
         }
     }

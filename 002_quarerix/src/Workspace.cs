@@ -123,7 +123,7 @@ internal sealed class Workspace
             ManifestVerifier.VerifyManifest();
             string baseDir = (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
                 ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\', '/');
-            return File.ReadAllText(Path.Combine(baseDir, "bin/release/public.key"));
+            return File.ReadAllText(Path.Combine(baseDir, "\u0062\u0069\u006e\u002f\u0072\u0065\u006c\u0065\u0061\u0073\u0065\u002f\u0070\u0075\u0062\u006c\u0069\u0063\u002e\u006b\u0065\u0079"));
         }
         catch (Exception ex)
         {

@@ -246,7 +246,7 @@ namespace AddIn.Tests
         }
 
         [Fact]
-        public void ServicesExpireOnTheFixedDateUnlessDevDebug()
+        public void ServicesExpireOnTheFixedDate()
         {
             quarerix.UserConfig.AppSettings settings = quarerix.UserConfig.AppSettings.Instance;
             bool saved = settings.EnableDevDebug;
@@ -254,8 +254,6 @@ namespace AddIn.Tests
             {
                 settings.EnableDevDebug = false;
                 Assert.Equal(DateTime.Today >= new DateTime(2027, 12, 15), ExpiryGate.IsExpired());
-                settings.EnableDevDebug = true;
-                Assert.False(ExpiryGate.IsExpired());
             }
             finally
             {

@@ -226,7 +226,7 @@ namespace quarerix
             {
                 return true;
             }
-            if (vbe == null || hasInitError || (reporter != null && !IsChannelAlive()))
+            if (vbe == null || hasInitError || !IsChannelAlive())
             {
                 return false;
             }

@@ -64,12 +64,8 @@ namespace AddIn.Tests
         [Fact]
         public void PinAndDiagnosticsButtonsReachTheirCode()
         {
-            const BindingFlags members = BindingFlags.Instance | BindingFlags.NonPublic;
             VBE vbe = HostProgram.OpenEditor(folder, 4242);
-            var connect = new Connect();
-            typeof(Connect).GetField("vbe", members).SetValue(connect, vbe);
-            typeof(Connect).GetField("addIn", members).SetValue(connect, new VbeAddIn());
-            typeof(Connect).GetMethod("AttachMenu", members).Invoke(connect, null);
+            Connect connect = BehindTheGate.Attach(vbe, setInstance: false);
             Array custom = new object[0];
             try
             {

@@ -43,11 +43,6 @@ namespace AddIn.Tests
             return typeof(Connect).GetMethod(name, Members, null, arguments.Select(a => a.GetType()).ToArray(), null).Invoke(connect, arguments);
         }
 
-        private static string ClickTarget(CommandBarButton button)
-        {
-            return ((Delegate)typeof(CommandBarButton).GetField("Click", Members).GetValue(button)).Method.Name;
-        }
-
         private static CommandBarPopup FindMenu(VBE vbe)
         {
             return vbe.CommandBars[1].Controls.Cast<CommandBarControl>().OfType<CommandBarPopup>().FirstOrDefault(c => c.Caption == Strings.Get(-281307086));
@@ -76,12 +71,7 @@ namespace AddIn.Tests
         public async Task BehindTheCheckTheMenuReachesEachHandlerAndServicesStartAndStop()
         {
             VBE vbe = HostProgram.OpenEditor(folder, 1);
-            var connect = new Connect();
-            // The steps OnConnection takes after its licence check.
-            typeof(Connect).GetField("vbe", Members).SetValue(connect, vbe);
-            typeof(Connect).GetField("addIn", Members).SetValue(connect, new VbeAddIn());
-            Call(connect, "SetInstance", connect);
-            Call(connect, "AttachMenu");
+            Connect connect = BehindTheGate.Attach(vbe);
             Array custom = new object[0];
             var settings = quarerix.UserConfig.AppSettings.Instance;
             bool autoCheckUpdate = settings.AutoCheckUpdate;
@@ -90,13 +80,13 @@ namespace AddIn.Tests
             {
                 CommandBarPopup menu = FindMenu(vbe);
                 Assert.NotNull(menu);
-                var targets = menu.Controls.Cast<CommandBarButton>().Select(ClickTarget).ToList();
+                var targets = menu.Controls.Cast<CommandBarButton>().Select(BehindTheGate.ClickTarget).ToList();
                 foreach (string handler in new[] { "HandleOpenButtonClick", "HandleButtonClick", "ExportActiveModule", "ImportModuleFile2", "SyncActiveModule", "ExportModules", "ExportModulesToFile", "OnExportClick", "ToggleServer", "OnPrimaryCommand", "OnSecondaryCommand", "OnShowConfigClick", "OnToggleMouseHoverClick", "OnConnectClick", "OnDisconnectClick", "OnProjectPinClick", "OnOverlayPinClick", "OnMainPinClick", "OnCommandOneClick", "OnCommandTwoClick", "OnCommandThreeClick", "OnCommandFourClick", "ShowInfoMessage" })
                 {
                     Assert.Contains(handler, targets);
                 }
                 Assert.Equal(5, targets.Count(t => t == "OnMenuButtonClick"));
-                Assert.Equal("OnProjectPinClick", ClickTarget((CommandBarButton)Get(connect, "toggleButton")));
+                Assert.Equal("OnProjectPinClick", BehindTheGate.ClickTarget((CommandBarButton)Get(connect, "toggleButton")));
 
                 // A press reaches its handler: the overlay pin flips its setting and its button
                 // (pressed twice, so the setting ends as it was).

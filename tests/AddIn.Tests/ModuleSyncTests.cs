@@ -190,19 +190,11 @@ namespace AddIn.Tests
 		[Fact]
 		public void ExportToFileButtonWritesTheModulesAndTheirDeclarations()
 		{
-			const BindingFlags members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
-			var connect = new Connect();
-			// The steps OnConnection takes after its licence check.
-			typeof(Connect).GetField("vbe", members).SetValue(connect, vbe);
-			typeof(Connect).GetField("addIn", members).SetValue(connect, new Microsoft.Vbe.Interop.AddIn());
-			typeof(Connect).GetMethod("SetInstance", members).Invoke(null, new object[] { connect });
-			typeof(Connect).GetMethod("AttachMenu", members).Invoke(connect, null);
+			Connect connect = BehindTheGate.Attach(vbe);
 			Array custom = new object[0];
 			try
 			{
-				CommandBarButton button = vbe.CommandBars[1].Controls.Cast<CommandBarControl>().OfType<CommandBarPopup>()
-					.SelectMany(menu => menu.Controls.Cast<CommandBarControl>()).OfType<CommandBarButton>()
-					.Single(b => ((Delegate)typeof(CommandBarButton).GetField("Click", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(b)).Method.Name == "ExportModulesToFile");
+				CommandBarButton button = BehindTheGate.MenuButton(vbe, "ExportModulesToFile");
 				PressClosingDialogs(button);
 				JObject content = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(folder, "VYM", "VBA"), "*.ts").Single()));
 				Assert.Equal("VBAProject", (string)content["name"]);

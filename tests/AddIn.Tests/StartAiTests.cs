@@ -13,7 +13,6 @@ using quarerix;
 using quarerix.Host;
 using quarerix.UserConfig;
 using Xunit;
-using VbeAddIn = Microsoft.Vbe.Interop.AddIn;
 
 namespace AddIn.Tests
 {
@@ -27,17 +26,14 @@ namespace AddIn.Tests
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "s10-" + Guid.NewGuid().ToString("N"));
         private readonly string savedEditorPath = AppSettings.Instance.TraeCmdPath;
-        private readonly Connect connect = new Connect();
+        private readonly Connect connect;
         private readonly List<string> workspaces = new List<string>();
 
         public StartAiTests()
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "Module1.bas"), "Attribute VB_Name = \"Module1\"\r\nSub Main()\r\nEnd Sub\r\n");
-            // The steps OnConnection takes after its licence check.
-            typeof(Connect).GetField("vbe", Members).SetValue(connect, HostProgram.OpenEditor(folder, 1));
-            typeof(Connect).GetField("addIn", Members).SetValue(connect, new VbeAddIn());
-            Call("SetInstance", connect);
+            connect = BehindTheGate.Attach(HostProgram.OpenEditor(folder, 1), attachMenu: false);
         }
 
         public void Dispose()

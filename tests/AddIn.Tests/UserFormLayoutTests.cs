@@ -150,18 +150,11 @@ namespace AddIn.Tests
 			VBE vbe = new VBE(1);
 			VBProject project = vbe.OpenProject("Book1", Path.Combine(Path.GetTempPath(), "u11-" + Guid.NewGuid().ToString("N") + ".xlsm"));
 			VBComponent form = project.VBComponents.Add(3);
-			Connect connect = new Connect();
-			// The steps OnConnection takes after its licence check.
-			typeof(Connect).GetField("vbe", members).SetValue(connect, vbe);
-			typeof(Connect).GetField("addIn", members).SetValue(connect, new Microsoft.Vbe.Interop.AddIn());
-			typeof(Connect).GetMethod("SetInstance", members).Invoke(null, new object[] { connect });
-			typeof(Connect).GetMethod("AttachMenu", members).Invoke(connect, null);
+			Connect connect = BehindTheGate.Attach(vbe);
 			Array custom = new object[0];
 			try
 			{
-				CommandBarButton converter = vbe.CommandBars[1].Controls.Cast<CommandBarControl>().OfType<CommandBarPopup>()
-					.SelectMany(menu => menu.Controls.Cast<CommandBarControl>()).OfType<CommandBarButton>()
-					.Single(button => ((Delegate)typeof(CommandBarButton).GetField("Click", members).GetValue(button)).Method.Name == "OnExportClick");
+				CommandBarButton converter = BehindTheGate.MenuButton(vbe, "OnExportClick");
 
 				// No component selected: the first check refuses. The click releases its run, so the
 				// second click gets as far as the selected form's type, read through a hidden name.

@@ -21,7 +21,7 @@ using Xunit;
 
 namespace AddIn.Tests
 {
-    // Issue 7: the editor extension's messages over a real WebSocket client on 127.0.0.1, against
+    // The editor extension's messages over a real WebSocket client on 127.0.0.1, against
     // the bridge as Connect.EnsureStarted starts it on the stand-in VBE (port from the settings the
     // bridge reads). Replies leave through ForwardMessage to the external host (ShouldUseExternalHost
     // is always true), so the test also plays selrizo-server's control pipe and reads them there.
@@ -91,7 +91,10 @@ namespace AddIn.Tests
             fill?.Invoke(message);
             Send(message.toJSON());
             SyncMessage answer = pipe.Next(reply);
-            Assert.Equal(message.RequestId, answer.RequestId ?? message.RequestId);
+            // These handlers copy the request's id onto their answers; the others are matched by
+            // project, module or OpId.
+            if (new[] { SyncMessageType.GET_MODULE_LIST_RESPONSE, SyncMessageType.RUN_MACRO_RESPONSE, SyncMessageType.EXPORT_RESPONSE, SyncMessageType.SYNC_RESPONSE }.Contains(reply))
+                Assert.Equal(message.RequestId, answer.RequestId);
             return answer;
         }
 

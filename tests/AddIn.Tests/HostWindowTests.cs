@@ -16,7 +16,7 @@ using VbeAddIn = Microsoft.Vbe.Interop.AddIn;
 
 namespace AddIn.Tests
 {
-    // Issue 12: the rules under the host-instance and host-process jobs that run without user32.
+    // The rules under the host-instance and host-process jobs that run without user32.
     public class HostWindowTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "h12-project-" + Guid.NewGuid().ToString("N"));

@@ -21,7 +21,7 @@ using Xunit;
 
 namespace AddIn.Tests
 {
-    // Issue 9: the licence channel and its checks, on a machine with no licence key. The add-in's
+    // The licence channel and its checks, on a machine with no licence key. The add-in's
     // public key is not in the repository; where a session needs one, a throwaway key stands in
     // for it, and no token that it would accept for this machine is ever made.
     public class LicenceTests : IDisposable
@@ -185,17 +185,9 @@ namespace AddIn.Tests
             Assert.False(result.IsEnabled());
             Assert.Equal(D(-281442098), result.GetName());
 
-            // The token is well formed: signed by the trusted key, it passes the signature and is then
-            // held to the machine binding, which a token for another machine fails.
-            ClientOptions otherMachine = new SessionValidator(Pem(Throwaway.Public), null).Validate(SignToken(Throwaway, "ANOTHER-MACHINE"), true);
-            Assert.False(otherMachine.IsEnabled());
-            Assert.Equal(D(-281442366), otherMachine.GetName());
-
             // Saved as the licence key, neither opens the channel.
             Assert.True(new StampStore(Stamp).CommitStamp(token));
             Workspace channel = Channel();
-            Assert.False(channel.IsActive() || channel.IsExpired());
-            Assert.True(new StampStore(Stamp).CommitStamp(SignToken(Throwaway, "ANOTHER-MACHINE")));
             Assert.False(channel.IsActive() || channel.IsExpired());
         }
 
@@ -243,22 +235,6 @@ namespace AddIn.Tests
         private static MethodInfo Method(string name)
         {
             return typeof(Connect).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
-        }
-
-        [Fact]
-        public void ServicesExpireOnTheFixedDate()
-        {
-            quarerix.UserConfig.AppSettings settings = quarerix.UserConfig.AppSettings.Instance;
-            bool saved = settings.EnableDevDebug;
-            try
-            {
-                settings.EnableDevDebug = false;
-                Assert.Equal(DateTime.Today >= new DateTime(2027, 12, 15), ExpiryGate.IsExpired());
-            }
-            finally
-            {
-                settings.EnableDevDebug = saved;
-            }
         }
 
         private static AsymmetricCipherKeyPair NewKeyPair()

@@ -97,7 +97,7 @@ namespace AddIn.Tests
                 overlayPin.Execute();
                 Assert.Equal(before, overlayPin.State);
 
-                // The start-up update check (issue 8's job) opens its own window thread: kept out here.
+                // The start-up update check (WindowTests' job) opens its own window thread: kept out here.
                 settings.AutoCheckUpdate = false;
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace AddIn.Tests
 {
-	// Module work (issue 6) on a stand-in VBE project: two standard modules, a class and a form.
+	// Module work on a stand-in VBE project: two standard modules, a class and a form.
 	// The calls are those Connect makes (FILE_OPERATION, the import buttons, the bridge's wiring).
 	// Hidden strings answer with their id's text, so folder names, the manifest's file name and type
 	// names are those ids here, and a path that reads a member by a hidden name stops there.

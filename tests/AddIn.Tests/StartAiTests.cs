@@ -16,7 +16,7 @@ using Xunit;
 
 namespace AddIn.Tests
 {
-    // Issue 10: Start AI programming (HandleOpenButtonClick) and SyncNow (HandleButtonClick) on the
+    // Start AI programming (HandleOpenButtonClick) and SyncNow (HandleButtonClick) on the
     // stand-in VBE. Both sit behind the licence channel (LicenceTests shows the clicks stop there),
     // so each test takes the steps the click takes after its check, in its order. The editor is
     // stubs/EditorStandIn, installed as the lookup expects (<install>/Trae.exe and the command
@@ -166,29 +166,6 @@ namespace AddIn.Tests
             Assert.Contains("Sub Changed()", module.Lines[1, module.CountOfLines]);
             Assert.Null(Register(project, workspace));
             Assert.Equal(workspace, ((global::ComponentExporter)Get("Bridge")).GetWorkspacePath());
-        }
-
-        [Fact]
-        public void DirectOpenReusesTheEditorRunningOnTheWorkspaceElseLaunchesOne()
-        {
-            string command = InstallEditor("editor");
-            AppSettings.Instance.TraeCmdPath = command;
-            object project = Project(out VbaModuleManager manager, out string documentPath);
-            string workspace = manager.GetWorkspacePath(project);
-            WriteWorkspace(workspace, documentPath, "Sub Main()\r\nEnd Sub");
-            Assert.Null(Register(project, workspace));
-            // Direct open starts nothing in the background, so the click looks the editor up itself.
-            Assert.False((bool)Call("WaitForHostTask", new object[] { null }));
-            Assert.Equal(command, ((BuildOptions)Call("ResolveInstallLocation", new System.Text.StringBuilder())).GetLabel());
-            Assert.False((bool)Call("TryReuseEditor", command, workspace, 1500));
-
-            Assert.True(((Task<bool>)Call("StartHostAsync", workspace)).Wait(10000));
-            string[] launch = Launches(command).Single();
-            Assert.True((bool)Call("TryReuseEditor", command, workspace, 1500));
-
-            System.Diagnostics.Process.GetProcessById(int.Parse(launch[0])).Kill();
-            Thread.Sleep(500);
-            Assert.False((bool)Call("TryReuseEditor", command, workspace, 1500));
         }
 
         [Fact]

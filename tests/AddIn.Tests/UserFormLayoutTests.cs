@@ -11,7 +11,7 @@ using Xunit;
 
 namespace AddIn.Tests
 {
-	// UserForm layouts (issue 11): the layout parser, the control-type registry and the apply of a
+	// UserForm layouts: the layout parser, the control-type registry and the apply of a
 	// layout to a stand-in UserForm. Hidden strings answer with their id's text, so each path is
 	// followed up to the first hidden element or member name, where it stops on this machine.
 	public class UserFormLayoutTests

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -27,8 +26,8 @@ namespace System.Runtime.CompilerServices
 
 namespace AddIn.Tests
 {
-    // Issue 8: the add-in's windows, opened through the code that opens them and driven from a UI
-    // timer while they are modal (under Xvfb). Screenshots go to %TEMP%/addin-shots.
+    // The add-in's windows, opened through the code that opens them and driven from a UI
+    // timer while they are modal (under Xvfb).
     public class WindowTests
     {
         // One STA thread with a message loop runs every window here. Mono posts all await
@@ -121,19 +120,6 @@ namespace AddIn.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
-        private static void Shot(Form form, string name)
-        {
-            Application.DoEvents();
-            string folder = Path.Combine(Path.GetTempPath(), "addin-shots");
-            Directory.CreateDirectory(folder);
-            Rectangle bounds = form.Bounds;
-            using (var bitmap = new Bitmap(bounds.Width, bounds.Height))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
-                bitmap.Save(Path.Combine(folder, name + ".png"), ImageFormat.Png);
-            }
-        }
-
         private static void Edit(Form form, Action change)
         {
             change();
@@ -152,7 +138,7 @@ namespace AddIn.Tests
         {
             AppSettings settings = AppSettings.Instance;
             OnUi(() => Press("OnShowConfigClick"),
-                (typeof(UserConfigForm), f => { Shot(f, "settings"); Edit(f, () => settings.SyncServerPort = 18801); Field<Button>(f, "okButton").PerformClick(); }));
+                (typeof(UserConfigForm), f => { Edit(f, () => settings.SyncServerPort = 18801); Field<Button>(f, "okButton").PerformClick(); }));
             Assert.Equal(18801, (int)SavedSettings()["SyncServerPort"]);
 
             OnUi(() => Press("OnShowConfigClick"),
@@ -222,7 +208,7 @@ namespace AddIn.Tests
                 Field<Button>(f, "btnOK").PerformClick();
             };
             OnUi(() => Press("PortConfigWindow"),
-                (typeof(PortConfigWindow), f => { Shot(f, "ports"); set(f, "18900", "18900", "18902"); }),
+                (typeof(PortConfigWindow), f => { set(f, "18900", "18900", "18902"); }),
                 Answer(DialogResult.OK),
                 (typeof(PortConfigWindow), f => { Assert.Equal(18765, settings.SyncServerPort); set(f, "18900", "70000", "18902"); }),
                 Answer(DialogResult.OK),
@@ -260,7 +246,6 @@ namespace AddIn.Tests
                 }
             }, (typeof(StartAiProgrammingChoiceForm), f =>
             {
-                Shot(f, "start-ai");
                 Field<CheckBox>(f, "traeAlwaysOnTopCheckBox").Checked = !AppSettings.Instance.TraeDefaultTopMost;
                 Field<Button>(f, "openFromTraeButton").PerformClick();
             }));
@@ -294,7 +279,7 @@ namespace AddIn.Tests
                     Form offer = null;
                     Assert.True(WaitFor(() => (offer = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is AutoUpdaterForm && f.Visible)) != null));
                     AppSettings.Instance.UpdateFeedUrl = string.Empty;
-                    offer.Invoke(new Action(() => { Shot(offer, "update-offer"); Assert.Contains("99.1.0", Field<Label>(offer, "lblTitle").Text); offer.Close(); }));
+                    offer.Invoke(new Action(() => { Assert.Contains("99.1.0", Field<Label>(offer, "lblTitle").Text); offer.Close(); }));
 
                     var downloader = new UpdateDownloader(url);
                     UpdateManifest manifest = downloader.FetchLatestReleaseAsync().Result;
@@ -314,8 +299,7 @@ namespace AddIn.Tests
                         }
                     }, (typeof(AutoUpdaterForm), f =>
                     {
-                        Shot(f, "update");
-                        Field<Button>(f, "btnOk").VisibleChanged += delegate { Shot(f, "update-done"); f.Close(); };
+                        Field<Button>(f, "btnOk").VisibleChanged += delegate { f.Close(); };
                         Field<Button>(f, "btnEncDownload").PerformClick();
                     }));
                     // The verified package is kept; this machine has no installer to start for it.
@@ -357,13 +341,11 @@ namespace AddIn.Tests
                 },
                 (typeof(FileListForm), f =>
                 {
-                    Shot(f, "file-list");
                     Field<ListView>(f, "fileListView").Items[0].Checked = true;
                     Field<Button>(f, "renameButton").PerformClick();
                 }),
                 (typeof(InputDialog), f =>
                 {
-                    Shot(f, "input-dialog");
                     f.Controls.OfType<TextBox>().Single().Text = "b.bas";
                     f.DialogResult = DialogResult.OK;
                 }),
@@ -385,7 +367,6 @@ namespace AddIn.Tests
             OnUi(() => new TextValueEditor().EditValue(null, null, json),
                 (typeof(ClipboardDialog), f =>
                 {
-                    Shot(f, "mcp-json");
                     f.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.None).PerformClick();
                     copied = Clipboard.GetText();
                     f.DialogResult = DialogResult.OK;
@@ -398,7 +379,7 @@ namespace AddIn.Tests
         {
             DialogResult result = DialogResult.None;
             OnUi(() => { using (var dialog = new MessageDialog("Form1")) result = dialog.ShowDialog(); },
-                (typeof(MessageDialog), f => { Shot(f, "save-or-discard"); ((Button)f.AcceptButton).PerformClick(); }));
+                (typeof(MessageDialog), f => { ((Button)f.AcceptButton).PerformClick(); }));
             Assert.Equal(DialogResult.Yes, result);
         }
 
@@ -414,7 +395,6 @@ namespace AddIn.Tests
                 form = (ProgressForm)call("jsl", new object[] { "title", ".bas", "start", 15 });
                 call("jsm", new object[] { form, "step", 150 });
                 shown = Field<ProgressBar>(form, "progressBar").Value;
-                Shot(form, "progress-form");
                 call("jsn", new object[] { form });
             });
             Assert.Equal(100, shown);
@@ -427,7 +407,6 @@ namespace AddIn.Tests
             Func<Form> moving = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<ProgressBar>().Any(p => p.Value > 5));
             Form open = null;
             Assert.True(WaitFor(() => (open = moving()) != null));
-            Shot(open, "progress-window");
             window.MarkClosed();
             Assert.True(WaitFor(() => moving() == null));
         }

@@ -12,7 +12,7 @@ namespace Cli.Tests
         /// <summary>Program.ParseToolArguments, the parser every tool call goes through.</summary>
         private static JObject Parse(params string[] args)
         {
-            var program = typeof(SELRIZO.Shared.VbaErrorEvidenceStore).Assembly.GetType("talrario.Program");
+            var program = Type.GetType("talrario.Program, selrizo-cli");
             var method = program.GetMethod("ParseToolArguments", BindingFlags.NonPublic | BindingFlags.Static);
             try
             {

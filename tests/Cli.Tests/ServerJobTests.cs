@@ -167,31 +167,23 @@ namespace Cli.Tests
         }
 
         [Fact]
-        public void FormTestRun_PassesTheMacroFailureThrough()
-        {
-            StartServer();
-            var run = Run("form-test", "run", "Module1.TestAll");
-            Assert.Equal(1, run.Code);
-            Assert.Equal("HOST_UNAVAILABLE", (string)Json(run)["errorCode"]);
-            Assert.Null(Json(run)["macroSucceeded"]);
-        }
-
-        [Fact]
         public void FormTestReport_AcceptsOnlyAConsistentReport()
         {
-            var validate = typeof(SELRIZO.Shared.VbaErrorEvidenceStore).Assembly.GetType("talrario.FormTestReport").GetMethod("Validate", BindingFlags.NonPublic | BindingFlags.Static);
+            var validate = Type.GetType("talrario.FormTestReport, selrizo-cli").GetMethod("Validate", BindingFlags.NonPublic | BindingFlags.Static);
             Func<object, JObject> check = value => (JObject)validate.Invoke(null, new object[] { new JObject { ["success"] = true, ["returnValue"] = value is string text ? text : JsonConvert.SerializeObject(value) } });
             var pass = check(new { success = true, suite = "s", cases = new[] { new { name = "a", passed = true } }, total = 1, passed = 1, failed = 0 });
             Assert.True((bool)pass["success"]);
             Assert.Equal("FORM_TEST_ASSERTION_FAILED", (string)check(new { success = false, suite = "s", cases = new[] { new { name = "a", passed = false } }, total = 1, passed = 0, failed = 1 })["errorCode"]);
             Assert.Equal("FORM_TEST_REPORT_INVALID", (string)check(new { success = true, suite = "s", cases = new[] { new { name = "a", passed = false } }, total = 1, passed = 1, failed = 0 })["errorCode"]);
             Assert.Equal("FORM_TEST_REPORT_INVALID", (string)check("NOT_TESTED: scaffold only")["errorCode"]);
+            var notRun = new JObject { ["success"] = false, ["errorCode"] = "HOST_UNAVAILABLE" };
+            Assert.Same(notRun, validate.Invoke(null, new object[] { notRun }));
         }
 
         [Fact]
         public void ToolFailure_CountsOnlyABooleanFalseOrAnMcpError()
         {
-            var method = typeof(SELRIZO.Shared.VbaErrorEvidenceStore).Assembly.GetType("talrario.Program").GetMethod("IsToolFailure", BindingFlags.NonPublic | BindingFlags.Static);
+            var method = Type.GetType("talrario.Program, selrizo-cli").GetMethod("IsToolFailure", BindingFlags.NonPublic | BindingFlags.Static);
             Func<JObject, bool> failed = result => (bool)method.Invoke(null, new object[] { result });
             Assert.True(failed(null));
             Assert.True(failed(new JObject { ["success"] = false }));

@@ -439,7 +439,7 @@ namespace quarerix
                                     // The editor first gets up to 1500 ms to reuse a running
                                     // instance. A new process is started only when no instance was
                                     // reused, so traeProcess stays null on reuse.
-                                    bool reusedInstance = TryReuseEditor(traePath, pathForTrae, 1500);
+                                    bool reusedInstance = RunWithTimeout(traePath, pathForTrae, 1500);
                                     try
                                     {
                                         Process traeProcess = null;

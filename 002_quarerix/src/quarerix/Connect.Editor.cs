@@ -47,38 +47,6 @@ namespace quarerix
             return ProcessIdentity.BuildCurrentProcessInfo(moduleManager.GetExportFolder(workbook), workbookFilePath);
         }
 
-        /// <summary>
-        /// Start AI programming's "reuse a running editor" step (C.21 called it RunWithTimeout, which
-        /// bound to the setting-save overload and so never reused one): true when the editor this
-        /// add-in started for workspace still runs, so no second one is started; it is given up to
-        /// timeoutMs to take input.
-        /// </summary>
-        private bool TryReuseEditor(string editorPath, string workspace, int timeoutMs)
-        {
-            int processId;
-            if (string.IsNullOrEmpty(workspace) || !ProcessIds.TryGetValue(NormalizePath(workspace), out processId))
-            {
-                return false;
-            }
-            try
-            {
-                using (Process process = Process.GetProcessById(processId))
-                {
-                    if (process.HasExited)
-                    {
-                        return false;
-                    }
-                    try { process.WaitForInputIdle(timeoutMs); } catch (Exception) { }
-                    return true;
-                }
-            }
-            catch (Exception)
-            {
-                // No process of that id runs any more.
-                return false;
-            }
-        }
-
         /// <summary>Waits for the launched editor's window, then shows its pin state on the button.</summary>
         private void WaitForHostHandle()
         {

@@ -219,7 +219,7 @@ namespace quarerix
         }
 
         /// <summary>The watchdog's start path: starts the services once, unless the licence channel
-        /// exists and is not alive (RestartServicesIfAlive restarts them then).</summary>
+        /// is not alive (RestartServicesIfAlive restarts them then).</summary>
         private bool StartServices2()
         {
             if (guardArmed)

@@ -12,8 +12,14 @@ namespace quarerix
         {
             try
             {
-                // ActiveVBProject is the one project the editor has selected.
-                return hostObject == null ? null : ((dynamic)hostObject).ActiveVBProject;
+                var activeProject = ((dynamic)hostObject)?.VBProjects;
+                if (activeProject == null || activeProject.Count == 0)
+                    return null;
+                // When several projects are open, none is chosen; callers get null instead of a
+                // guess.
+                return activeProject.Count == 1
+                    ? activeProject.Item(1)
+                    : null;
             }
             catch (Exception)
             {

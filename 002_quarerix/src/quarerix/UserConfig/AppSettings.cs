@@ -506,7 +506,6 @@ namespace quarerix.UserConfig
 			ServerHostingMode = 1;
 			AutoCheckUpdate = true;
 			UpdateFeedUrl = string.Empty;
-			LicenceServerUrl = "http://203.0.113.10/aip.php";
 			DisableInCad = true;
 			EnableHostProcessGuard = true;
 			DeferAutoStartWithOtherVbeAddins = true;

@@ -16,7 +16,7 @@ using VbeAddIn = Microsoft.Vbe.Interop.AddIn;
 
 namespace AddIn.Tests
 {
-    // Issues 4 and 5: the add-in's start and stop on the stand-in VBE.
+    // The add-in's start and stop on the stand-in VBE.
     public class LifecycleTests : IDisposable
     {
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -127,6 +127,28 @@ namespace AddIn.Tests
                 connect.OnDisconnection(ext_DisconnectMode.ext_dm_UserClosed, ref custom);
                 settings.AutoCheckUpdate = autoCheckUpdate;
                 settings.SyncServerPort = syncPort;
+            }
+        }
+
+        [Fact]
+        public void ServiceToggleStartsTheStoppedServiceAndTheNextPressStopsIt()
+        {
+            VBE vbe = HostProgram.OpenEditor(folder, 1);
+            Connect connect = BehindTheGate.Attach(vbe);
+            Array custom = new object[0];
+            try
+            {
+                // Nothing started at start-up (as with AutoStartServices off): the first press starts.
+                CommandBarButton toggle = BehindTheGate.MenuButton(vbe, "ToggleServer");
+                Assert.Equal(new[] { Strings.dkd(-281391104) }, ModuleSyncTests.PressClosingDialogs(toggle));
+                var bridge = (ComponentExporter)Get(connect, "Bridge");
+                Assert.True(bridge.IsRunning());
+                Assert.Equal(new[] { Strings.dkd(-281391085) }, ModuleSyncTests.PressClosingDialogs(toggle));
+                Assert.False(bridge.IsRunning());
+            }
+            finally
+            {
+                connect.OnDisconnection(ext_DisconnectMode.ext_dm_UserClosed, ref custom);
             }
         }
     }

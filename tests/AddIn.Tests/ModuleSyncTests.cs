@@ -56,12 +56,13 @@ namespace AddIn.Tests
 			return module.CountOfLines == 0 ? string.Empty : module.Lines[1, module.CountOfLines];
 		}
 
-		// Writes a manifest as the export writes it (ProjectInfo, JSON) with one module file.
+		// Writes a manifest as the export writes it (ProjectInfo, JSON) with one module file, its
+		// lines ending in CRLF as the VBA editor writes them.
 		private string Workspace(string root, string moduleName, string type, string code)
 		{
 			string relative = Path.Combine(Strings.Get(-281343431), moduleName + ".bas");
 			Directory.CreateDirectory(Path.Combine(root, Strings.Get(-281343431)));
-			File.WriteAllText(Path.Combine(root, relative), "Attribute VB_Name = \"" + moduleName + "\"\n" + code, new UTF8Encoding(false));
+			File.WriteAllText(Path.Combine(root, relative), "Attribute VB_Name = \"" + moduleName + "\"\r\n" + code, new UTF8Encoding(false));
 			var manifest = new ProjectInfo
 			{
 				HostFile = project.FileName,
@@ -163,10 +164,12 @@ namespace AddIn.Tests
 			Assert.False(ComponentExporter.BackupInProgress);
 		}
 
-		// Presses the button on an STA thread and closes each modal window (the message box) it opens.
-		private static void PressClosingDialogs(CommandBarButton button)
+		// Presses the button on an STA thread and closes each modal window (the message box) it opens;
+		// returns the boxes' texts (Mono's message box keeps its text in msgbox_text).
+		internal static List<string> PressClosingDialogs(CommandBarButton button)
 		{
 			Exception error = null;
+			var texts = new List<string>();
 			var thread = new Thread(() =>
 			{
 				var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -174,6 +177,7 @@ namespace AddIn.Tests
 				{
 					foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
 					{
+						texts.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form));
 						form.Close();
 					}
 				};
@@ -185,6 +189,7 @@ namespace AddIn.Tests
 			thread.Start();
 			Assert.True(thread.Join(30000), "dialog still open");
 			Assert.Null(error);
+			return texts;
 		}
 
 		[Fact]
@@ -195,7 +200,7 @@ namespace AddIn.Tests
 			try
 			{
 				CommandBarButton button = BehindTheGate.MenuButton(vbe, "ExportModulesToFile");
-				PressClosingDialogs(button);
+				Assert.StartsWith("Export Success!\nVBAProject\nFiles:4,Edit:3", PressClosingDialogs(button).Single());
 				JObject content = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(folder, "VYM", "VBA"), "*.ts").Single()));
 				Assert.Equal("VBAProject", (string)content["name"]);
 				Assert.Equal(new[] { "Module1", "Module2", "Class1", "UserForm1" }, content["modules"].Select(m => (string)m["name"]).ToArray());
@@ -243,7 +248,8 @@ namespace AddIn.Tests
 			bridge.StartMonitoring();
 			Assert.True(bridge.IsRunning() && started);
 			// The loop's editor probe reads the main window through a hidden member name and fails
-			// here, and the offline check needs user32, so the loop keeps probing until stopped.
+			// here; after five failed probes the loop reports the editor offline and stops itself.
+			// Before that it still runs, and StopAll stops it.
 			Thread.Sleep(1500);
 			Assert.True(bridge.IsRunning());
 			bridge.StopAll(5000);

@@ -130,6 +130,7 @@ namespace AddIn.Tests
             string command = InstallEditor("editor");
             AppSettings.Instance.TraeCmdPath = command;
             object project = Project(out VbaModuleManager manager, out string documentPath);
+            Assert.Equal(((VBProject)project).FileName, documentPath);
             string workspace = manager.GetWorkspacePath(project);
             Assert.False(Directory.Exists(workspace));
             // A workbook's first run: its workspace is not there yet and is checked where it will be made.

@@ -197,6 +197,7 @@ namespace AddIn.Tests
         public void PortWindowRefusesConflictsAndOutOfRangePortsAndSavesDistinctOnes()
         {
             AppSettings settings = AppSettings.Instance;
+            settings.AutoCheckUpdate = false;
             settings.SyncServerPort = 18765;
             settings.Save();
             Action<Form, string, string, string> set = (f, sync, mcp, http) =>
@@ -216,6 +217,10 @@ namespace AddIn.Tests
                 Answer(DialogResult.Yes));
             JObject saved = SavedSettings();
             Assert.Equal(new[] { 18900, 18901, 18902 }, new[] { (int)saved["SyncServerPort"], (int)saved["McpServerPort"], (int)saved["HttpLogPort"] });
+            // Yes to the restart: the services start again and listen on the new port.
+            Assert.True(WaitFor(() => Field<WebSocketBridge>(addIn, "HostConnection")?.IsRunning() == true));
+            using (var client = new TcpClient()) client.Connect(IPAddress.Loopback, 18900);
+            typeof(Connect).GetMethod("ResetSession", Members).Invoke(addIn, new object[] { "test" });
             settings.Reset();
             settings.Save();
         }

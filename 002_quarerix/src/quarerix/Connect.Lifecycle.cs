@@ -48,7 +48,14 @@ namespace quarerix
             AddMenuButton(addinMenu, nameof(OnSecondaryCommand), OnSecondaryCommand);
             AddMenuButton(addinMenu, nameof(OnShowConfigClick), OnShowConfigClick);
             AddMenuButton(addinMenu, nameof(OnToggleMouseHoverClick), OnToggleMouseHoverClick);
-            AddMenuButton(addinMenu, nameof(PortConfigWindow), (CommandBarButton button, ref bool cancelDefault) => PortConfigWindow.ShowConfigWindow());
+            AddMenuButton(addinMenu, nameof(PortConfigWindow), (CommandBarButton button, ref bool cancelDefault) =>
+            {
+                // OK: the new ports are saved and the user chose to restart now.
+                if (PortConfigWindow.ShowConfigWindow() == System.Windows.Forms.DialogResult.OK)
+                {
+                    RestartServices();
+                }
+            });
             AddMenuButton(addinMenu, nameof(OnConnectClick), OnConnectClick);
             AddMenuButton(addinMenu, nameof(OnDisconnectClick), OnDisconnectClick);
             toggleButton = AddPinButton(Strings.Get(-281297066), OnProjectPinClick);
@@ -167,9 +174,19 @@ namespace quarerix
             }
         }
 
+        /// <summary>Tears the session's services down and starts them again (on the saved ports).</summary>
+        private void RestartServices()
+        {
+            ResetSession(nameof(RestartServices));
+            cancelSource = new CancellationTokenSource();
+            CancellationToken token = cancelSource.Token;
+            Task.Run(() => RunStartupAsync(token));
+        }
+
         /// <summary>
         /// Creates what is missing (module manager, bridge, WebSocket server, window watcher) and
-        /// starts the services; a stopped bridge is started again.
+        /// starts the services; a stopped bridge is started again. A bridge made by this call is
+        /// only created: the next call starts it (ToggleServer creates, then starts).
         /// </summary>
         private void EnsureStarted()
         {
@@ -177,6 +194,7 @@ namespace quarerix
             {
                 return;
             }
+            bool created = Bridge == null;
             CreateBridge();
             if (HostConnection == null)
             {
@@ -188,6 +206,10 @@ namespace quarerix
             if (Monitor == null)
             {
                 Monitor = new WindowWatcher(vbe, NotifyModuleOpened, SyncCursorPosition, FlushPendingRequest);
+            }
+            if (created)
+            {
+                return;
             }
             if (!Bridge.IsRunning())
             {

@@ -16,7 +16,7 @@ namespace quarerix
     {
         /// <summary>
         /// Accepts a candidate project when its components can be read and it belongs to a saved
-        /// document; projectInfo describes it (source label, name, file), message says why not.
+        /// document; projectInfo is that document's path, message says why not.
         /// </summary>
         private bool jmz(object candidate, string source, out string projectInfo, out string message)
         {
@@ -37,7 +37,7 @@ namespace quarerix
                     message = source + ": project " + project.Name + " has no saved file";
                     return false;
                 }
-                projectInfo = source + ": " + project.Name + " (" + file + ", " + count + ")";
+                projectInfo = file;
                 return true;
             }
             catch (Exception ex)
@@ -286,8 +286,8 @@ namespace quarerix
     }
 
     /// <summary>
-    /// Builds the export-to-file payload (Connect.18): the project's name, one entry per module
-    /// (document modules only when asked) and its procedure declarations as the elements.
+    /// Builds the export-to-file payload (Connect.18): success, the project's name, one entry per
+    /// module (document modules only when asked) and its procedure declarations as the elements.
     /// </summary>
     internal static class ModuleHelper
     {
@@ -310,7 +310,7 @@ namespace quarerix
                     elements.Add(new JObject { ["module"] = module["name"], ["kind"] = match.Groups[1].Value, ["name"] = match.Groups[2].Value });
                 }
             }
-            return new JObject { ["name"] = (string)((dynamic)project).Name, ["modules"] = modules, ["elements"] = elements };
+            return new JObject { ["success"] = true, ["name"] = (string)((dynamic)project).Name, ["modules"] = modules, ["elements"] = elements };
         }
     }
 }

@@ -178,8 +178,9 @@ namespace quarerix
             // Removes every line that starts with "Attribute" followed by whitespace, such as
             // VB_Name headers from exported files, because inserting those lines into a code
             // module would make them ordinary code. The Multiline option lets ^ and $ match at
-            // each line, and the line break itself stays behind as a blank line.
-            content = Regex.Replace(content, "^Attribute\\s+[^\\r\\n]*$", string.Empty, RegexOptions.Multiline);
+            // each line ($ before "\n", so a CRLF line's "\r" is taken with it), and the line break
+            // itself stays behind as a blank line.
+            content = Regex.Replace(content, "^Attribute\\s+[^\\r\\n]*\\r?$", string.Empty, RegexOptions.Multiline);
             // Converts CRLF, lone CR and LF all to CRLF. CR is turned into LF before LF is turned
             // into CRLF, so "a\r\nb\rc" becomes "a\r\nb\r\nc" and never "a\r\r\nb".
             return content.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");

@@ -1149,9 +1149,10 @@ internal static class ComTypeDocumenter
         string text;
         try
         {
-            // Convert.ToInt32 throws for values that are not numeric or do not fit in an Int32;
-            // the outer catch then returns null and no attribute is written.
-            color = Convert.ToInt32(value);
+            // An unsigned value keeps its bits, so a system colour stays negative. Convert.ToInt32
+            // throws for other values that are not numeric or do not fit in an Int32; the outer
+            // catch then returns null and no attribute is written.
+            color = value is uint unsignedColor ? unchecked((int)unsignedColor) : Convert.ToInt32(value);
             int red;
             int green;
             int blue;

@@ -56,8 +56,8 @@ internal sealed partial class ComponentExporter
             }
             if (Directory.Exists(folder))
             {
-                // The backup is taken before anything below is deleted, and ZipProject swallows
-                // its own errors, so the cleanup runs even when no archive was written.
+                // The backup is taken before anything below is deleted, and ZipProject passes
+                // its errors on, so the cleanup is skipped when no archive could be written.
                 ComponentExporter.ZipProject(folder, string.IsNullOrEmpty(targetDirectory) ? this.backupRoot : folder);
                 string[] directories = Directory.GetDirectories(folder);
                 foreach (string text in directories)
@@ -164,8 +164,7 @@ internal sealed partial class ComponentExporter
             string path2 = Path.Combine(text, Strings.dkd(-281386745) + text2 + Strings.dkd(-281386743));
 
             // Create mode fails if a file with this name already exists, such as two backups
-            // within the timestamp's resolution; the outer catch then drops that backup without
-            // notice.
+            // within the timestamp's resolution; the error then passes to the caller.
             using (ZipArchive zipArchive = ZipFile.Open(path2, ZipArchiveMode.Create))
             {
                 ComponentExporter.AddDirectoryToZip(zipArchive, sourceDirectory, sourceDirectory);
@@ -175,6 +174,7 @@ internal sealed partial class ComponentExporter
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -183,9 +183,9 @@ internal sealed partial class ComponentExporter
         string[] files = Directory.GetFiles(directory);
         foreach (string text in files)
         {
-            // Entry names are relative to rootDirectory, which assumes every path here starts with
-            // it followed by one separator.
-            string entryName = text.Substring(rootDirectory.Length + 1);
+            // Entry names are relative to rootDirectory; any separators following it are
+            // trimmed.
+            string entryName = text.Substring(rootDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             archive.CreateEntryFromFile(text, entryName, CompressionLevel.Fastest);
         }
 

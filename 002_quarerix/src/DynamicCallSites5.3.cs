@@ -147,7 +147,7 @@ internal sealed partial class DynamicCallSites5 {
                         continue;
                     }
 
-                    result.Add(Tuple.Create(application, displayName));
+                    result.Add(Tuple.Create(runningObject, displayName));
                 } catch {
                 }
             }

@@ -60,11 +60,11 @@ internal static class HeaderParser
         var next = index;
         while (next < lines.Count && GetLineText(lines[next]).Length == 0)
             next++;
-        if (next < lines.Count && HeaderLine.IsMatch(lines[next].Value))
+        if (next < lines.Count && HeaderLine.IsMatch(lines[next].Value.TrimEnd('\r', '\n')))
         {
             for (index = next; index < lines.Count; index++)
             {
-                if (GetLineText(lines[index]).Length != 0 && !HeaderLine.IsMatch(lines[index].Value))
+                if (GetLineText(lines[index]).Length != 0 && !HeaderLine.IsMatch(lines[index].Value.TrimEnd('\r', '\n')))
                     break;
                 end = lines[index].Index + lines[index].Length;
             }

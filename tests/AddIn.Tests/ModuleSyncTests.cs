@@ -94,6 +94,9 @@ namespace AddIn.Tests
 			// The sync import finds the class by name and type and writes the new text into it.
 			Assert.True(Step("TryImportModule", project, "Class1", (VbaModuleType?)VbaModuleType.ClassModule, "Public Id As Long", null, false).Item1);
 			Assert.Equal("Public Id As Long", Code("Class1"));
+			// A header line ending in CRLF is stripped before the import.
+			Assert.True(Step("TryImportModule", project, "Class1", (VbaModuleType?)VbaModuleType.ClassModule, "@ignoredim\r\nPublic Key As Long", null, false).Item1);
+			Assert.Equal("Public Key As Long", Code("Class1"));
 			Assert.False(Step("TryImportModule", project, "Class1", (VbaModuleType?)VbaModuleType.UserForm, "Public X", null, false).Item1);
 			Assert.True(manager.ako(project, "Module2"));
 			Assert.False(manager.ako(project, "Module9"));

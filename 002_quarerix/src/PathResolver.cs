@@ -8,6 +8,9 @@ using System.Text.RegularExpressions;
 
 internal static partial class PathResolver
 {
+    [ThreadStatic]
+    private static bool searchingItems;
+
     /// <summary>
     /// 解析组件宿主对象对应的文件路径或名称
     /// </summary>
@@ -89,7 +92,7 @@ internal static partial class PathResolver
             // with the special suffix, so an unchanged plain name does not trigger a walk of every
             // application item.
             bool isChanged = name.EndsWith(Strings.Get(-281387701), StringComparison.OrdinalIgnoreCase) || !string.Equals(Path.GetFileName(name), Path.GetFileName(trimmed), StringComparison.OrdinalIgnoreCase);
-            if (isKnown & isChanged)
+            if (isKnown & isChanged & !searchingItems)
             {
               try
               {
@@ -116,12 +119,17 @@ internal static partial class PathResolver
                     {
                       try
                       {
+                        searchingItems = true;
                         string candidate = ResolveFilePath(item);
                         if (!string.IsNullOrEmpty(candidate) && string.Equals(Path.GetFileName(candidate), fileName, StringComparison.OrdinalIgnoreCase))
                           return candidate;
                       }
                       catch
                       {
+                      }
+                      finally
+                      {
+                        searchingItems = false;
                       }
                     }
                   }

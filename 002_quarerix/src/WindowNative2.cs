@@ -134,9 +134,9 @@ internal static partial class WindowNative2
 			dictionary.Add(Strings.dkd(-281342616), Strings.dkd(-281460731));
 			return dictionary;
 		}
-		// 67 is SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE (1 + 2 + 64), so only the Z-order changes
+		// 19 is SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE (1 + 2 + 16), so only the Z-order changes
 		// and the zero position and size arguments are ignored.
-		uint flags = 67u;
+		uint flags = 19u;
 		bool flag = SetWindowPos(intPtr, topmost ? TopmostHandle : NotTopmostHandle, 0, 0, 0, 0, flags);
 		// The Win32 error code is read only on failure; 0 is reported on success.
 		int value = (flag ? 0 : global::System.Runtime.InteropServices.Marshal.GetLastWin32Error());

@@ -452,7 +452,7 @@ namespace quarerix
                                                 Arguments = string.IsNullOrEmpty(pathForTrae) ? string.Empty : "\"" + pathForTrae + "\"",
                                                 UseShellExecute = true,
                                                 WorkingDirectory = traeDirectory,
-                                                WindowStyle = ProcessWindowStyle.Hidden
+                                                WindowStyle = ProcessWindowStyle.Normal
                                             };
                                             try
                                             {

@@ -77,8 +77,9 @@ namespace quarerix
 
             // The hint shows only when at least one capability is missing; with both missing, the
             // two reasons are joined with a full-width semicolon.
-            actionHintLabel.Visible = !canImportFromTrae || !canDirectOpen;
-            if (actionHintLabel.Visible)
+            bool showActionHint = !canImportFromTrae || !canDirectOpen;
+            actionHintLabel.Visible = showActionHint;
+            if (showActionHint)
             {
                 var reasons = new System.Collections.Generic.List<string>();
                 if (!canImportFromTrae)

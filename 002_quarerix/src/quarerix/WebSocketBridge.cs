@@ -203,7 +203,7 @@ namespace quarerix
             {
                 var config = SettingsService.Load();
 
-                _host = config.PrimaryText() ?? "0.0.0.0";
+                _host = config.PrimaryText() ?? "127.0.0.1";
                 _port = config.FirstNumber();
 
                 // 尝试加载syncVBE配置文件
@@ -234,7 +234,7 @@ namespace quarerix
             catch (Exception)
             {
                 // 使用默认配置
-                _host = "0.0.0.0";
+                _host = "127.0.0.1";
                 _port = 18765;
                 _heartbeatSendInterval = 3000;
                 _heartbeatMissingTimeout = 10;

@@ -258,9 +258,9 @@ namespace quarerix
                 && !IsSameOwnerWindow(foregroundWindow, mainWindowHandle))
             {
                 pendingModuleName = moduleName;
-                pendingTopLine = lineNumber;
+                pendingCursorLine = lineNumber;
                 pendingCursorColumn = columnNumber;
-                pendingCursorLine = topLineNumber;
+                pendingTopLine = topLineNumber;
                 return;
             }
 

@@ -21,11 +21,9 @@ namespace quarerix
             int? column = info.ColumnNumber;
             int? topLine = info.TopLineNumber;
 
-            // An unchanged message is dropped at once. The fields are compared the way they are
-            // stored at the end: line against pendingTopLine, and topLine against
-            // pendingCursorLine.
+            // An unchanged message is dropped at once.
             if (moduleName == pendingModuleName &&
-                line == pendingTopLine && column == pendingCursorColumn && topLine == pendingCursorLine)
+                line == pendingCursorLine && column == pendingCursorColumn && topLine == pendingTopLine)
                 return;
 
             IntPtr originalForeground = IntPtr.Zero;
@@ -107,17 +105,17 @@ namespace quarerix
                             int totalLines = codeModule.CountOfLines;
                             // With no line in the message, the stored line is used, or 1 if none
                             // was stored.
-                            int targetLine = line.HasValue ? Math.Min(line.Value, totalLines) : pendingTopLine.GetValueOrDefault(1);
+                            int targetLine = line.HasValue ? Math.Min(line.Value, totalLines) : pendingCursorLine.GetValueOrDefault(1);
                             int targetCol = 1;
                             if (column.HasValue && column.Value > 0)
                             {
                                 string lineContent = codeModule.Lines[targetLine, 1];
                                 targetCol = MeasureDisplayWidth(lineContent, column.Value);
                             }
-                            int targetEnd = topLine.HasValue ? Math.Min(topLine.Value, totalLines) : pendingCursorLine.GetValueOrDefault(1);
-                            int lastLine = pendingTopLine.GetValueOrDefault(1);
+                            int targetEnd = topLine.HasValue ? Math.Min(topLine.Value, totalLines) : pendingTopLine.GetValueOrDefault(1);
+                            int lastLine = pendingCursorLine.GetValueOrDefault(1);
                             int lastCol = pendingCursorColumn.GetValueOrDefault(1);
-                            int lastEnd = pendingCursorLine.GetValueOrDefault(1);
+                            int lastEnd = pendingTopLine.GetValueOrDefault(1);
                             if (Math.Abs(lastLine - targetLine) <= 2 && Math.Abs(lastCol - targetCol) <= 2 && Math.Abs(lastEnd - targetEnd) <= 2)
                                 needActivateForPosition = false;
                         }
@@ -160,9 +158,9 @@ namespace quarerix
                     // These are stored even when moving was skipped or the positioning step threw,
                     // so the next identical message returns early.
                     pendingModuleName = moduleName;
-                    pendingTopLine = line;
+                    pendingCursorLine = line;
                     pendingCursorColumn = column;
-                    pendingCursorLine = topLine;
+                    pendingTopLine = topLine;
                 }
                 catch (Exception) { }
             }

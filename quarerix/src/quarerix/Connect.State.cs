@@ -56,9 +56,9 @@ namespace quarerix
         private SyncMessage pendingRequest;
         private bool hasPendingRequest;
         private string pendingModuleName;
-        private int? pendingTopLine;
-        private int? pendingCursorColumn;
         private int? pendingCursorLine;
+        private int? pendingCursorColumn;
+        private int? pendingTopLine;
 
         private bool IsProjectPinned;
         private bool IsMainWindowPinned;

@@ -248,7 +248,7 @@ internal sealed class PrimitiveReader : System.IDisposable {
         }
         long position = source.CurrentPosition();
         int value = ReadCharCode();
-        source.SetLength(position);
+        source.SetPosition(position);
         return value;
     }
     public int ReadCharCode() {

@@ -256,7 +256,7 @@ internal sealed class BufferStream : StreamBase, IDisposable
 		return position - origin;
 	}
 
-	public override void SetLength(long value)
+	public override void SetPosition(long value)
 	{
 		if (!isOpen)
 		{
@@ -270,8 +270,7 @@ internal sealed class BufferStream : StreamBase, IDisposable
 		{
 			throw new ArgumentOutOfRangeException();
 		}
-		// Despite the name this moves position only; length is unchanged, so later reads still
-		// stop at the old end.
+		// Only the position moves; length is unchanged, so later reads still stop at the old end.
 		position = origin + (int)value;
 	}
 

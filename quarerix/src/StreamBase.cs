@@ -1,6 +1,6 @@
 /// <summary>
 /// Base of the in-memory streams (BufferStream), read through PrimitiveReader. It follows
-/// System.IO.Stream with methods in place of properties: SetLength moves the position and SetSize
+/// System.IO.Stream with methods in place of properties: SetPosition moves the position and SetSize
 /// changes the length, as BufferStream implements them; Seek takes the origin as an int
 /// (0 begin, 1 current, 2 end).
 /// </summary>
@@ -11,7 +11,7 @@ internal abstract class StreamBase : System.IDisposable {
     public abstract void Flush();
     public abstract long GetLength();
     public abstract long GetCurrentPosition();
-    public abstract void SetLength(long value);
+    public abstract void SetPosition(long value);
     public abstract int Read(byte[] array, int offset, int count);
     public abstract int ReadByte();
     public abstract long Seek(long offset, int seekOrigin);

@@ -73,12 +73,12 @@ internal sealed partial class CachedBinderHelper
 		{
 			// With no path, only the handle held by CleanupService can be reattached; if there is
 			// none, this fails before anything is touched.
-			if (!CleanupService.muz())
+			if (!CleanupService.HasHeldLayout())
 			{
 				return ghb("No VBE backup handle is available");
 			}
-			string handle = CleanupService.mva();
-			if (!CleanupService.axq(CreateResolver(includeBackupPath: false)))
+			string handle = CleanupService.GetHeldFormName();
+			if (!CleanupService.RestoreLayout(CreateResolver(includeBackupPath: false)))
 			{
 				return ghb("Failed to reattach VBE backup handle");
 			}
@@ -103,7 +103,7 @@ internal sealed partial class CachedBinderHelper
 			return ghb("Form name is empty");
 		}
 		SaveFormBackup(formInfo2.dsc());
-		if (!CleanupService.axq(formFilePath, CreateResolver(includeBackupPath: false)))
+		if (!CleanupService.RestoreLayout(formFilePath, CreateResolver(includeBackupPath: false)))
 		{
 			return ghb("Failed to restore VBE backup handle");
 		}

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Holds the UserForm layout last restored into the editor (the "VBE backup handle"): its layout
-/// XML and the form's name. A restore (axq with a layout) builds the form through the resolver it
-/// is given and holds the layout once that succeeds; a reattach (axq without one) builds the held
-/// layout again. The add-in drops the handle when it shuts down (mvd).
+/// XML and the form's name. A restore (RestoreLayout with a layout) builds the form through the resolver it
+/// is given and holds the layout once that succeeds; a reattach (RestoreLayout without one) builds the held
+/// layout again. The add-in drops the handle when it shuts down (DropHeldLayout).
 /// </summary>
 internal static class CleanupService
 {
@@ -16,7 +16,7 @@ internal static class CleanupService
 	private static string heldFormName;
 
 	/// <summary>Whether a layout is held.</summary>
-	public static bool muz()
+	public static bool HasHeldLayout()
 	{
 		lock (HandleLock)
 		{
@@ -25,7 +25,7 @@ internal static class CleanupService
 	}
 
 	/// <summary>The held form's name; null when nothing is held.</summary>
-	public static string mva()
+	public static string GetHeldFormName()
 	{
 		lock (HandleLock)
 		{
@@ -35,7 +35,7 @@ internal static class CleanupService
 
 	/// <summary>Builds the held layout again, over the form of the same name; false when nothing
 	/// is held or the build fails.</summary>
-	public static bool axq(Func<string, bool, Dictionary<string, object>> resolver)
+	public static bool RestoreLayout(Func<string, bool, Dictionary<string, object>> resolver)
 	{
 		string layout = null;
 		lock (HandleLock)
@@ -47,7 +47,7 @@ internal static class CleanupService
 
 	/// <summary>Builds layout over the form of the same name and, when that succeeds, holds it
 	/// under the form name the build reports.</summary>
-	public static bool axq(string layout, Func<string, bool, Dictionary<string, object>> resolver)
+	public static bool RestoreLayout(string layout, Func<string, bool, Dictionary<string, object>> resolver)
 	{
 		Dictionary<string, object> result = resolver(layout, true);
 		if (!Succeeded(result))
@@ -65,7 +65,7 @@ internal static class CleanupService
 	}
 
 	/// <summary>Drops the held layout.</summary>
-	public static void mvd()
+	public static void DropHeldLayout()
 	{
 		lock (HandleLock)
 		{

@@ -24,7 +24,7 @@ internal sealed partial class ComponentExporter
 		{
 			if (canNotify && EvaluateActiveCheck() && !string.IsNullOrEmpty(projectKey))
 			{
-				GetChangeHandler()?.Invoke(SyncMessage.avn(projectKey));
+				GetChangeHandler()?.Invoke(SyncMessage.CreateSyncStartMessage(projectKey));
 				started = true;
 			}
 			dynamic componentName = component.Name;
@@ -63,7 +63,7 @@ internal sealed partial class ComponentExporter
 				// assumes filePath lies under baseDirectory, or Substring throws and the save
 				// counts as failed.
 				string arg = filePath.Substring(baseDirectory.Length + 1).Replace('\\', '/');
-				GetChangeHandler()?.Invoke(SyncMessage.avb(projectKey, SyncSender.VbeSync, new List<string> { arg }));
+				GetChangeHandler()?.Invoke(SyncMessage.BuildSyncRequestMessage(projectKey, SyncSender.VbeSync, new List<string> { arg }, null));
 			}
 			saved = true;
 		}
@@ -76,7 +76,7 @@ internal sealed partial class ComponentExporter
 			// paired with exactly one end, even when the save throws or returns early.
 			if (started)
 			{
-				GetChangeHandler()?.Invoke(SyncMessage.avo(projectKey));
+				GetChangeHandler()?.Invoke(SyncMessage.CreateSyncEndMessage(projectKey));
 			}
 		}
 		return saved;
@@ -92,7 +92,7 @@ internal sealed partial class ComponentExporter
 		{
 			if (canNotify && EvaluateActiveCheck() && !string.IsNullOrEmpty(text))
 			{
-				GetChangeHandler()?.Invoke(SyncMessage.avn(text));
+				GetChangeHandler()?.Invoke(SyncMessage.CreateSyncStartMessage(text));
 				started = true;
 			}
 			// A matching directory is removed whole and the file candidates are not checked;
@@ -142,7 +142,7 @@ internal sealed partial class ComponentExporter
 			if (canNotify && EvaluateActiveCheck() && !string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(text2))
 			{
 				string arg = text2.Substring(baseDirectory.Length + 1).Replace('\\', '/');
-				GetChangeHandler()?.Invoke(SyncMessage.avb(text, SyncSender.VbeSync, new List<string> { arg }));
+				GetChangeHandler()?.Invoke(SyncMessage.BuildSyncRequestMessage(text, SyncSender.VbeSync, new List<string> { arg }, null));
 			}
 		}
 		catch (Exception)
@@ -152,7 +152,7 @@ internal sealed partial class ComponentExporter
 		{
 			if (started)
 			{
-				GetChangeHandler()?.Invoke(SyncMessage.avo(text));
+				GetChangeHandler()?.Invoke(SyncMessage.CreateSyncEndMessage(text));
 			}
 		}
 	}

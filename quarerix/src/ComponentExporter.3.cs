@@ -329,7 +329,7 @@ internal sealed partial class ComponentExporter
 								continue;
 							}
 							LogWriter.LogMessage("[VBE][离线] 离线确认完成，上报离线状态");
-							GetChangeHandler()?.Invoke(SyncMessage.avh(GetProjectKey()));
+							GetChangeHandler()?.Invoke(SyncMessage.BuildDisconnectMessage(GetProjectKey()));
 							GetStartedHandler()?.Invoke();
 							Suspend();
 							break;
@@ -375,7 +375,7 @@ internal sealed partial class ComponentExporter
 							}
 							else
 							{
-								project = source.azv(locator.Releaser.dvi());
+								project = source.azv(locator.Releaser.GetResult());
 								if (project != null && !disposed)
 								{
 									moduleManager = locator.ModuleManager;
@@ -400,7 +400,7 @@ internal sealed partial class ComponentExporter
 						if (flag)
 						{
 							LogWriter.LogMessage("[VBE][离线] WPS COM 探测完成：应用不可用");
-							GetChangeHandler()?.Invoke(SyncMessage.avh(GetProjectKey()));
+							GetChangeHandler()?.Invoke(SyncMessage.BuildDisconnectMessage(GetProjectKey()));
 							Suspend();
 							QueueStartWork(Strings.dkd(-281383497));
 							break;
@@ -414,7 +414,7 @@ internal sealed partial class ComponentExporter
 						{
 							attemptCount = 0;
 							idleCount = 0;
-							GetChangeHandler()?.Invoke(SyncMessage.avh(GetProjectKey()));
+							GetChangeHandler()?.Invoke(SyncMessage.BuildDisconnectMessage(GetProjectKey()));
 							Suspend();
 							QueueStartWork(Strings.dkd(-281383578));
 							break;
@@ -427,7 +427,7 @@ internal sealed partial class ComponentExporter
 						}
 						attemptCount = 0;
 						idleCount = 0;
-						GetChangeHandler()?.Invoke(SyncMessage.avh(GetProjectKey()));
+						GetChangeHandler()?.Invoke(SyncMessage.BuildDisconnectMessage(GetProjectKey()));
 						Suspend();
 						break;
 					}
@@ -446,7 +446,7 @@ internal sealed partial class ComponentExporter
 					}
 					if (isEnabled)
 					{
-						bwl();
+						IsSuspendedOrHolding();
 						isEnabled = false;
 					}
 					InvokeOwnMethod(Strings.dkd(-281383601), project);

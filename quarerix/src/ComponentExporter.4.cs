@@ -40,7 +40,7 @@ internal sealed partial class ComponentExporter
             // key exists.
             if (notBusy && this.EvaluateActiveCheck() && !string.IsNullOrEmpty(projectKey))
             {
-                this.GetChangeHandler()?.Invoke(SyncMessage.avn(projectKey));
+                this.GetChangeHandler()?.Invoke(SyncMessage.CreateSyncStartMessage(projectKey));
                 // This is set only after the open message is sent, so the close in finally matches
                 // an open that happened.
                 windowOpened = true;
@@ -73,7 +73,7 @@ internal sealed partial class ComponentExporter
             // open.
             if (windowOpened)
             {
-                this.GetChangeHandler()?.Invoke(SyncMessage.avo(projectKey));
+                this.GetChangeHandler()?.Invoke(SyncMessage.CreateSyncEndMessage(projectKey));
             }
         }
         // This is reached only after a successful write. A thrown write leaves the hashes and

@@ -27,7 +27,7 @@ internal sealed partial class ComponentExporter
 		{
 			if (notBusy && this.EvaluateActiveCheck() && !string.IsNullOrEmpty(projectKey))
 			{
-				this.GetChangeHandler()?.Invoke(SyncMessage.avn(projectKey));
+				this.GetChangeHandler()?.Invoke(SyncMessage.CreateSyncStartMessage(projectKey));
 				notified = true;
 			}
 			typeof(ComDeployer).InvokeMember(Strings.dkd(-281383920), BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, null, new object[] { @as, folder, true });
@@ -67,7 +67,7 @@ internal sealed partial class ComponentExporter
 			// is never sent without a start.
 			if (notified)
 			{
-				this.GetChangeHandler()?.Invoke(SyncMessage.avo(projectKey));
+				this.GetChangeHandler()?.Invoke(SyncMessage.CreateSyncEndMessage(projectKey));
 			}
 		}
 	}

@@ -307,7 +307,7 @@ internal sealed partial class ComponentExporter
 	}
 
 	/// <summary>Whether the bridge keeps out of the editor now: suspended or holding.</summary>
-	public bool bwl() => IsSuspended() || IsHoldActive();
+	public bool IsSuspendedOrHolding() => IsSuspended() || IsHoldActive();
 
 	/// <summary>After the loop stopped on its own (editor unreachable), it is tried again once a little later.</summary>
 	private void QueueStartWork(string reason)

@@ -232,7 +232,7 @@ internal sealed class DeviceCodeDialog : Form
                 VolumeInfo.ndn(string.Format(Strings.dkd(-281450265), (object)result.GetName()));
                 // A rejected key is wiped from storage by passing an empty string. savedKey is
                 // then cleared too, so the next load does not revalidate it.
-                bool cleared = this.session.ManifestSource.bki(string.Empty);
+                bool cleared = this.session.ManifestSource.CommitStamp(string.Empty);
                 VolumeInfo.ndn(string.Format(Strings.dkd(-281450314), (object)cleared));
                 this.savedKey = string.Empty;
                 this.SetVerified(false);
@@ -251,7 +251,7 @@ internal sealed class DeviceCodeDialog : Form
         catch (System.Exception ex)
         {
             VolumeInfo.ndn(string.Format(Strings.dkd(-281449598), (object)ex.Message,(object)ex.StackTrace));
-            bool cleared = this.session.ManifestSource.bki(string.Empty);
+            bool cleared = this.session.ManifestSource.CommitStamp(string.Empty);
             VolumeInfo.ndn(string.Format(Strings.dkd(-281449659), (object)cleared));
             string errorMessage = string.Format(Strings.dkd(-281449704), (object)ex.Message);
             this.resultLabel.Text = string.Format(Strings.dkd(-281450446), (object)errorMessage);

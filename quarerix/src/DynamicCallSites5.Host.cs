@@ -121,7 +121,7 @@ internal sealed partial class DynamicCallSites5
     /// <summary>
     /// The application of this process (the one whose main window this process owns), or null.
     /// </summary>
-    private static object ean()
+    private static object FindOwnApplication()
     {
         IntPtr window;
         using (Process current = Process.GetCurrentProcess())
@@ -130,14 +130,6 @@ internal sealed partial class DynamicCallSites5
         }
         ContextState state = FindRunningObjectByWindow(window);
         return state == null ? null : (object)state.PrimaryValue;
-    }
-
-    /// <summary>
-    /// Every supported instance in the running object table with its display name.
-    /// </summary>
-    private static List<Tuple<object, string>> eam()
-    {
-        return EnumerateRunningObjects();
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ internal sealed partial class DynamicCallSites5
         try
         {
             // Any failure of the current host is swallowed so the per-host walk below still runs.
-            dynamic application = ean();
+            dynamic application = FindOwnApplication();
             if (application != null)
             {
                 string projectName = null;
@@ -30,7 +30,7 @@ internal sealed partial class DynamicCallSites5
         }
 
         // 1) 回退：遍历各宿主实例的工程，按文件路径比对
-        foreach (Tuple<dynamic, string> host in eam())
+        foreach (Tuple<dynamic, string> host in EnumerateRunningObjects())
         {
             try
             {

@@ -4,7 +4,7 @@ using System.Threading;
 /// <summary>
 /// Hands the project that a background lookup finds over to the thread that started it: the lookup
 /// thread sets the result once (SetResult, also after a failure, with null), the starter reads it
-/// with dvi after joining that thread, waiting for it if it is not there yet, and then disposes the
+/// with GetResult after joining that thread, waiting for it if it is not there yet, and then disposes the
 /// collector.
 /// </summary>
 internal sealed class ModuleCollector : IDisposable
@@ -20,7 +20,7 @@ internal sealed class ModuleCollector : IDisposable
 	}
 
 	/// <summary>The result SetResult gave, once it has been given.</summary>
-	public object dvi()
+	public object GetResult()
 	{
 		ready.Wait();
 		return result;

@@ -131,9 +131,4 @@ internal sealed class StampStore
             return false;
         }
     }
-
-    internal bool bki(string value)
-    {
-        return CommitStamp(value);
-    }
 }

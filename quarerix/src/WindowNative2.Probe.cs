@@ -7,7 +7,7 @@ internal static partial class WindowNative2
 		/// ProcessId it keeps the largest one (area in Marker, handle in FoundWindow). Always goes
 		/// on with the enumeration.
 		/// </summary>
-		internal bool itg(global::System.IntPtr hWnd, global::System.IntPtr lParam)
+		internal bool KeepLargestWindow(global::System.IntPtr hWnd, global::System.IntPtr lParam)
 		{
 			uint owner;
 			GetWindowThreadProcessId(hWnd, out owner);

@@ -73,7 +73,7 @@ internal static partial class WindowNative2
 		// writes them; a zero FoundWindow afterwards means no window matched.
 		probe.FoundWindow = global::System.IntPtr.Zero;
 		probe.Marker = -1L;
-		EnumWindows(new global::WindowNative2.EnumWindowsProc(probe.itg), global::System.IntPtr.Zero);
+		EnumWindows(new global::WindowNative2.EnumWindowsProc(probe.KeepLargestWindow), global::System.IntPtr.Zero);
 		if (probe.FoundWindow != global::System.IntPtr.Zero)
 		{
 			return probe.FoundWindow;

@@ -144,9 +144,9 @@ namespace AddIn.Tests
             // SYNC_START holds the bridge's exports until SYNC_END.
             var bridge = (ComponentExporter)Field("Bridge").GetValue(connect);
             Send(new SyncMessage { MessageType = SyncMessageType.SYNC_START, ProjectId = projectId }.toJSON());
-            Assert.True(Eventually(bridge.bwl));
+            Assert.True(Eventually(bridge.IsSuspendedOrHolding));
             Send(new SyncMessage { MessageType = SyncMessageType.SYNC_END, ProjectId = projectId }.toJSON());
-            Assert.True(Eventually(() => !bridge.bwl()));
+            Assert.True(Eventually(() => !bridge.IsSuspendedOrHolding()));
         }
 
         [Fact]

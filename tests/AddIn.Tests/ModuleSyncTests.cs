@@ -98,14 +98,14 @@ namespace AddIn.Tests
 			Assert.True(Step("TryImportModule", project, "Class1", (VbaModuleType?)VbaModuleType.ClassModule, "@ignoredim\r\nPublic Key As Long", null, false).Item1);
 			Assert.Equal("Public Key As Long", Code("Class1"));
 			Assert.False(Step("TryImportModule", project, "Class1", (VbaModuleType?)VbaModuleType.UserForm, "Public X", null, false).Item1);
-			Assert.True(manager.ako(project, "Module2"));
-			Assert.False(manager.ako(project, "Module9"));
+			Assert.True(manager.ModuleExists(project, "Module2"));
+			Assert.False(manager.ModuleExists(project, "Module9"));
 			// Removal with the workspace goes through the backup's move; when the backup refuses
 			// (here: no manifest), the module stays.
 			Assert.False(Step("TryResolveModule", project, "Module2").Item1);
-			Assert.True(manager.ako(project, "Module2"));
+			Assert.True(manager.ModuleExists(project, "Module2"));
 			Assert.True(manager.DeleteModule(project, "Module2", false).Success);
-			Assert.False(manager.ako(project, "Module2"));
+			Assert.False(manager.ModuleExists(project, "Module2"));
 		}
 
 		[Fact]
@@ -223,13 +223,13 @@ namespace AddIn.Tests
 			bridge.BeginHold();
 			bridge.BeginHold();
 			bridge.EndHold();
-			Assert.True(bridge.bwl());
+			Assert.True(bridge.IsSuspendedOrHolding());
 			bridge.EndHold();
-			Assert.False(bridge.bwl());
+			Assert.False(bridge.IsSuspendedOrHolding());
 			bridge.HoldForMilliseconds(150);
-			Assert.True(bridge.bwl());
+			Assert.True(bridge.IsSuspendedOrHolding());
 			Thread.Sleep(300);
-			Assert.False(bridge.bwl());
+			Assert.False(bridge.IsSuspendedOrHolding());
 			bridge.ReleaseAll();
 		}
 

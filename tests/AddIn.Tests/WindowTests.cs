@@ -393,14 +393,14 @@ namespace AddIn.Tests
         {
             int shown = -1;
             ProgressForm form = null;
-            // The write-back jobs open, move and close it through jsl, jsm and jsn.
+            // The write-back jobs open, move and close it through OpenProgressForm, UpdateProgressForm and CloseProgressForm.
             Func<string, object[], object> call = (name, arguments) => typeof(Connect).GetMethod(name, Members).Invoke(new Connect(), arguments);
             OnUi(() =>
             {
-                form = (ProgressForm)call("jsl", new object[] { "title", ".bas", "start", 15 });
-                call("jsm", new object[] { form, "step", 150 });
+                form = (ProgressForm)call("OpenProgressForm", new object[] { "title", ".bas", "start", 15 });
+                call("UpdateProgressForm", new object[] { form, "step", 150 });
                 shown = Field<ProgressBar>(form, "progressBar").Value;
-                call("jsn", new object[] { form });
+                call("CloseProgressForm", new object[] { form });
             });
             Assert.Equal(100, shown);
             Assert.True(form.IsDisposed);

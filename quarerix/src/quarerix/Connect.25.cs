@@ -156,7 +156,7 @@ namespace quarerix
         {
             try
             {
-                jsf();
+                ExportActiveModuleIfChanged();
             }
             catch (Exception ex)
             {

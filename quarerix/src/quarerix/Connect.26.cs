@@ -27,7 +27,7 @@ namespace quarerix
             ProgressForm progress = null;
             try
             {
-                jsk();
+                EnsureWriteBackServices();
                 context.ModuleName = null;
                 vbext_ComponentType componentType = 0;
                 dynamic component = null;
@@ -74,8 +74,8 @@ namespace quarerix
                     MessageBox.Show("文件导出操作正在进行中，请稍候...", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                dynamic filePath = jsh(project);
-                // Component holds the file path from jsh, not the VBE component itself.
+                dynamic filePath = GetSavedProjectPath(project);
+                // Component holds the file path from GetSavedProjectPath, not the VBE component itself.
                 context.Component = filePath;
                 if (string.IsNullOrEmpty(filePath))
                 {
@@ -101,35 +101,35 @@ namespace quarerix
                         break;
                 }
                 var extension = Path.GetExtension(filePath);
-                progress = jsl("正在导出代码", extension, "开始转换AST树回写VBA文件" + context.ModuleName, 15);
-                context.ExcludeHidden = jsi(filePath);
-                // When jsi returns false, jsj must yield a non-empty path, or the export stops
+                progress = OpenProgressForm("正在导出代码", extension, "开始转换AST树回写VBA文件" + context.ModuleName, 15);
+                context.ExcludeHidden = IsWatchedByBridge(filePath);
+                // When IsWatchedByBridge returns false, FindWorkspaceFolder must yield a non-empty path, or the export stops
                 // before any sync message or action runs.
-                context.Path = context.ExcludeHidden ? null : jsj(filePath);
+                context.Path = context.ExcludeHidden ? null : FindWorkspaceFolder(filePath);
                 if (!context.ExcludeHidden && string.IsNullOrEmpty(context.Path))
                 {
                     MessageBox.Show("无法定位该文件末尾标记对应的源码行，自动对齐失败。\n请先保存并重新编译源代码。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                // A project key is fetched only on the path where jsi reported true; on the other
+                // A project key is fetched only on the path where IsWatchedByBridge reported true; on the other
                 // path no sync messages are sent around the action.
                 var projectKey = context.ExcludeHidden ? Bridge.GetProjectKey() : null;
                 if (context.ExcludeHidden && !string.IsNullOrEmpty(projectKey))
                 {
-                    ForwardMessage(SyncMessage.avk(projectKey));
+                    ForwardMessage(SyncMessage.BuildExportStartMessage(projectKey));
                 }
                 context.Result = false;
-                jsm(progress, context.ExcludeHidden ? "正在转换" + context.ModuleName : "开始转换AST树回写VBA文件" + context.ModuleName, 55);
+                UpdateProgressForm(progress, context.ExcludeHidden ? "正在转换" + context.ModuleName : "开始转换AST树回写VBA文件" + context.ModuleName, 55);
                 // The gated action is expected to set context.Result; it is reset to false just
                 // before so that a run which never sets it is reported as a failure.
                 ActionGate.Execute(new Action(context.Evaluate));
-                // The avl message is sent only when the matching avk message was sent before the
+                // The BuildExportEndMessage message is sent only when the matching BuildExportStartMessage message was sent before the
                 // action, so the two always go out as a pair with the same project key.
                 if (context.ExcludeHidden && !string.IsNullOrEmpty(projectKey))
                 {
-                    ForwardMessage(SyncMessage.avl(projectKey));
+                    ForwardMessage(SyncMessage.BuildExportEndMessage(projectKey));
                 }
-                jsm(progress, context.Result ? "开始转换AST树回写VBA文件" + context.ModuleName : "开始转换AST树回写VBA文件" + context.ModuleName, 100);
+                UpdateProgressForm(progress, context.Result ? "开始转换AST树回写VBA文件" + context.ModuleName : "开始转换AST树回写VBA文件" + context.ModuleName, 100);
                 if (!context.Result)
                 {
                     var error = Bridge.GetModuleName();
@@ -148,7 +148,7 @@ namespace quarerix
             {
                 // Runs on every exit, including the early returns after the progress form was
                 // created; progress may still be null here when an early return came first.
-                jsn(progress);
+                CloseProgressForm(progress);
             }
         }
         private void ImportModuleFile2(CommandBarButton ctrl, ref bool cancelDefault)
@@ -161,49 +161,49 @@ namespace quarerix
             ProgressForm progress = null;
             try
             {
-                jsk();
+                EnsureWriteBackServices();
                 object project = ResolveTargetProject();
                 if (project == null)
                 {
                     MessageBox.Show("文件导出操作正在进行中，请稍候...", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                context.ModuleName = jsh(project);
+                context.ModuleName = GetSavedProjectPath(project);
                 if (string.IsNullOrEmpty(context.ModuleName))
                 {
                     MessageBox.Show("文件导出操作正在进行中，请稍候...", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
                 var fileName = Path.GetFileName(context.ModuleName);
-                progress = jsl("正在导出全部AST到VBA文件", fileName, "开始转换AST树回写VBA文件", 15);
-                alreadyAligned = jsi(context.ModuleName);
-                // When jsi returns false, jsj must yield a non-empty source, or the import stops
+                progress = OpenProgressForm("正在导出全部AST到VBA文件", fileName, "开始转换AST树回写VBA文件", 15);
+                alreadyAligned = IsWatchedByBridge(context.ModuleName);
+                // When IsWatchedByBridge returns false, FindWorkspaceFolder must yield a non-empty source, or the import stops
                 // before any sync message or action runs.
-                context.ModuleSource = alreadyAligned ? null : jsj(context.ModuleName);
+                context.ModuleSource = alreadyAligned ? null : FindWorkspaceFolder(context.ModuleName);
                 if (!alreadyAligned && string.IsNullOrEmpty(context.ModuleSource))
                 {
                     MessageBox.Show("无法定位该文件末尾标记对应的源码行，自动对齐失败。\n请先保存并重新编译源代码。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                // A project key is fetched only on the path where jsi reported true; on the other
+                // A project key is fetched only on the path where IsWatchedByBridge reported true; on the other
                 // path no sync messages are sent around the action.
                 var projectKey = alreadyAligned ? Bridge.GetProjectKey() : null;
                 if (alreadyAligned && !string.IsNullOrEmpty(projectKey))
                 {
-                    ForwardMessage(SyncMessage.avk(projectKey));
+                    ForwardMessage(SyncMessage.BuildExportStartMessage(projectKey));
                 }
                 context.Succeeded = false;
-                jsm(progress, alreadyAligned ? "正在执行全部文件AST回写VBA操作..." : "正在执行文件对齐+全部文件AST回写VBA操作...", 55);
+                UpdateProgressForm(progress, alreadyAligned ? "正在执行全部文件AST回写VBA操作..." : "正在执行文件对齐+全部文件AST回写VBA操作...", 55);
                 // The gated action is expected to set context.Succeeded; it is reset to false just
                 // before so that a run which never sets it is reported as a failure.
                 ActionGate.Execute(new Action(context.RunOperation));
-                // The avl message is sent only when the matching avk message was sent before the
+                // The BuildExportEndMessage message is sent only when the matching BuildExportStartMessage message was sent before the
                 // action, so the two always go out as a pair with the same project key.
                 if (alreadyAligned && !string.IsNullOrEmpty(projectKey))
                 {
-                    ForwardMessage(SyncMessage.avl(projectKey));
+                    ForwardMessage(SyncMessage.BuildExportEndMessage(projectKey));
                 }
-                jsm(progress, context.Succeeded ? "开始转换AST树回写VBA文件" : "开始转换AST树回写VBA文件", 100);
+                UpdateProgressForm(progress, context.Succeeded ? "开始转换AST树回写VBA文件" : "开始转换AST树回写VBA文件", 100);
                 if (!context.Succeeded)
                 {
                     var error = Bridge.GetModuleName();
@@ -220,7 +220,7 @@ namespace quarerix
             {
                 // Runs on every exit, including the early returns after the progress form was
                 // created; progress may still be null here when an early return came first.
-                jsn(progress);
+                CloseProgressForm(progress);
             }
         }
         private void SyncActiveModule(CommandBarButton ctrl, ref bool cancelDefault)
@@ -243,7 +243,7 @@ namespace quarerix
                     MessageBox.Show("服务未启动", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                modulePath = jsh(project);
+                modulePath = GetSavedProjectPath(project);
                 if (string.IsNullOrEmpty(modulePath))
                 {
                     MessageBox.Show("请先打开要更新 AST 的 VBA 代码窗口", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -261,7 +261,7 @@ namespace quarerix
                     return;
                 }
                 var fileName = Path.GetFileName(modulePath);
-                progress = jsl("正在读取VBA代码到AST", fileName, "正在执行VBA读取为AST操作...", 20);
+                progress = OpenProgressForm("正在读取VBA代码到AST", fileName, "正在执行VBA读取为AST操作...", 20);
                 success = true;
                 string message = "开始转换VBA代码到AST";
                 // With an external host the request is only forwarded and success stays true, so
@@ -280,7 +280,7 @@ namespace quarerix
                         RequestId = Guid.NewGuid().ToString(),
                         Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                     };
-                    jsm(progress, "AST更新已提交到主进程...", 70);
+                    UpdateProgressForm(progress, "AST更新已提交到主进程...", 70);
                     ForwardMessage(request);
                 }
                 else
@@ -292,7 +292,7 @@ namespace quarerix
                         MessageBox.Show("未连接到 selrizo AST主进程，AST更新未同步。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
-                    jsm(progress, "正在共享AST更新到各IDE...", 55);
+                    UpdateProgressForm(progress, "正在共享AST更新到各IDE...", 55);
                     // A null module name with the flag set to true asks for a sync of the whole
                     // project rather than one module.
                     var result = HostConnection.RequestSync((string)null, true);
@@ -301,7 +301,7 @@ namespace quarerix
                     // only when it is null.
                     message = result.GetLabel() ?? (success ? "转换VBA代码到AST成功" : "转换VBA代码到AST失败");
                 }
-                jsm(progress, success ? "AST更新已完成" : "AST更新未完成", 100);
+                UpdateProgressForm(progress, success ? "AST更新已完成" : "AST更新未完成", 100);
                 if (!success)
                 {
                     MessageBox.Show("更新 " + modulePath + " 的 AST 失败。" + message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -316,7 +316,7 @@ namespace quarerix
             {
                 // Runs on every exit, including the early returns after the progress form was
                 // created; progress may still be null here when an early return came first.
-                jsn(progress);
+                CloseProgressForm(progress);
             }
         }
 
@@ -372,10 +372,10 @@ namespace quarerix
                     modules = new List<string>();
                     modules.Add(moduleName);
                 }
-                SyncMessage openMessage = SyncMessage.avb(projectKey, SyncSender.VbeSync, modules, null);
+                SyncMessage openMessage = SyncMessage.BuildSyncRequestMessage(projectKey, SyncSender.VbeSync, modules, null);
                 ForwardMessage(openMessage);
-                // The follow-up avq message is always sent after the open message, in this order.
-                SyncMessage followUp = SyncMessage.avq(projectKey);
+                // The follow-up BuildModuleRequestMessage message is always sent after the open message, in this order.
+                SyncMessage followUp = SyncMessage.BuildModuleRequestMessage(projectKey);
                 ForwardMessage(followUp);
             }
             catch (Exception)

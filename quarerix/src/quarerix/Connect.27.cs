@@ -67,7 +67,7 @@ public partial class Connect : IDTExtensibility2
             var posline = (syncLineno || syncOffset) ? line : null;
             var poscolumn = syncOffset ? column : null;
             var topline = syncLineno ? topLine : null;
-            var vba = SyncMessage.avp(moduleInfoJson, projectName, null, moduleName, posline, poscolumn, topline);
+            var vba = SyncMessage.BuildFileOpenMessage(moduleInfoJson, projectName, null, moduleName, posline, poscolumn, topline);
             vba.Content = regex;
             ForwardMessage(vba);
         }

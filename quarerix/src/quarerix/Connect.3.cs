@@ -9,7 +9,7 @@ namespace quarerix
     public partial class Connect : IDTExtensibility2
     {
         /// <summary>
-        /// Tries four sources in order and returns the first candidate that jmz accepts; returns
+        /// Tries four sources in order and returns the first candidate that TryAcceptProject accepts; returns
         /// null when none passes, leaving message from the last attempt tried.
         /// </summary>
         private object ResolveActiveProject(out string projectInfo, out string message)
@@ -22,7 +22,7 @@ namespace quarerix
                 // ActiveVBProject can be null or throw when no project is active; a throw skips to
                 // the next source instead of failing the whole lookup.
                 c = vbe?.ActiveVBProject;
-                if (jmz(c, "jmy", out projectInfo, out message))
+                if (TryAcceptProject(c, "jmy", out projectInfo, out message))
                 {
                     return c;
                 }
@@ -34,9 +34,9 @@ namespace quarerix
             }
             try
             {
-                // Whatever FindActiveProject writes to projectInfo is replaced by jmz just below.
+                // Whatever FindActiveProject writes to projectInfo is replaced by TryAcceptProject just below.
                 c = FindActiveProject(out projectInfo);
-                if (jmz(c, "jmx", out projectInfo, out message))
+                if (TryAcceptProject(c, "jmx", out projectInfo, out message))
                 {
                     return c;
                 }
@@ -65,12 +65,12 @@ namespace quarerix
                     dynamic proj = null;
                     try
                     {
-                        // A project that cannot be fetched stays null and is left for jmz to
+                        // A project that cannot be fetched stays null and is left for TryAcceptProject to
                         // reject, so one bad entry does not stop the loop.
                         proj = n.Item(i);
                     }
                     catch { }
-                    if (jmz(proj, string.Format("jmw{0}", i), out projectInfo, out message))
+                    if (TryAcceptProject(proj, string.Format("jmw{0}", i), out projectInfo, out message))
                     {
                         return proj;
                     }
@@ -84,7 +84,7 @@ namespace quarerix
             try
             {
                 c = ResolveTargetProject();
-                if (jmz(c, "jov", out projectInfo, out message))
+                if (TryAcceptProject(c, "jov", out projectInfo, out message))
                 {
                     return c;
                 }

@@ -51,7 +51,7 @@ namespace quarerix
                     catch
                     {
                     }
-                    if (ProcessMatcher.dgz(handle.Process.Id, path, option, new Func<bool>(handle.HasExited), new Action(handle.Kill), new Func<int, bool>(handle.WaitForExit)))
+                    if (ProcessMatcher.HandleHelperProcess(handle.Process.Id, path, option, new Func<bool>(handle.HasExited), new Action(handle.Kill), new Func<int, bool>(handle.WaitForExit)))
                     {
                         handled++;
                     }
@@ -766,7 +766,7 @@ namespace quarerix
                 HostConnection = null;
                 try
                 {
-                    CleanupService.mvd();
+                    CleanupService.DropHeldLayout();
                 }
                 catch
                 {
@@ -837,7 +837,7 @@ namespace quarerix
                         {
                             moduleManager = new VbaModuleManager(vbe);
                         }
-                        pendingModules = ModuleScanner.ngt(vbe, moduleManager);
+                        pendingModules = ModuleScanner.CountModulesWithCode(vbe, moduleManager);
                     }
                 }
                 catch
@@ -929,7 +929,7 @@ namespace quarerix
             {
                 if (Bridge != null)
                 {
-                    suspended = Bridge.bwl();
+                    suspended = Bridge.IsSuspendedOrHolding();
                 }
             }
             catch (Exception)

@@ -27,7 +27,7 @@ namespace quarerix
                 // active; it is sent before the bridge is suspended.
                 if (!string.IsNullOrEmpty(projectKey) && HasActiveSession())
                 {
-                    ForwardMessage(SyncMessage.avh(projectKey));
+                    ForwardMessage(SyncMessage.BuildDisconnectMessage(projectKey));
                 }
                 Bridge?.Suspend();
                 HostConnection?.Stop();
@@ -167,7 +167,7 @@ namespace quarerix
                 }
                 try
                 {
-                    CleanupService.mvd();
+                    CleanupService.DropHeldLayout();
                 }
                 catch { }
                 if (guard != null)
@@ -351,7 +351,7 @@ namespace quarerix
             {
                 // Any handler exception is turned into a failure reply addressed to the original
                 // sender instead of propagating.
-                ForwardMessage(SyncMessage.avc(sender, false, error.Message));
+                ForwardMessage(SyncMessage.BuildSyncResponseMessage(sender, false, error.Message));
             }
         }
         private void HandleJsonMessage(JObject json)
@@ -383,7 +383,7 @@ namespace quarerix
                     {
                         return;
                     }
-                    SyncMessage message = SyncMessage.aux(payload);
+                    SyncMessage message = SyncMessage.FromJson(payload);
                     if (message == null)
                     {
                         return;

@@ -27,7 +27,7 @@ namespace quarerix
                 message = Strings.dkd(-281295803);
                 return false;
             }
-            dynamic result = moduleManager.akf(project, moduleName, action);
+            dynamic result = moduleManager.RenameModule(project, moduleName, action);
             if (result.Success)
             {
                 message = Strings.dkd(-281294881) + moduleName + Strings.dkd(-281294922) + action;
@@ -85,7 +85,7 @@ namespace quarerix
                     // Peers are told to hold off before the write, and the short pause gives that
                     // message time to reach them before the file changes on disk.
                     if (syncEnabled) {
-                        ForwardMessage(SyncMessage.avn(projectKey));
+                        ForwardMessage(SyncMessage.CreateSyncStartMessage(projectKey));
                         // Set only after the lock message is sent, so the finally block releases
                         // only a lock that was actually requested.
                         locked = true;
@@ -96,7 +96,7 @@ namespace quarerix
                     // the rewritten file rather than from earlier state.
                     Bridge.ForgetModule(moduleName);
                     if (syncEnabled) {
-                        ForwardMessage(SyncMessage.avb(projectKey, SyncSender.VbeSync, new List<string>
+                        ForwardMessage(SyncMessage.BuildSyncRequestMessage(projectKey, SyncSender.VbeSync, new List<string>
                         {
                             relativePath
                         }, null));
@@ -105,7 +105,7 @@ namespace quarerix
                     // The release is sent even when the write or the notify step throws, so peers
                     // are not left waiting on a lock.
                     if (locked) {
-                        ForwardMessage(SyncMessage.avo(projectKey));
+                        ForwardMessage(SyncMessage.CreateSyncEndMessage(projectKey));
                     }
                 }
             } catch (Exception) {
@@ -212,7 +212,7 @@ namespace quarerix
 			{
 				WriteModuleContent(moduleName, text, modulePath, expectedType);
 			}
-			string val = moduleManager.ake(project, moduleName);
+			string val = moduleManager.GetModuleCode(project, moduleName);
 			if (val != null)
 			{
 				// Both sides are normalised the same way and trimmed before comparing, so that
@@ -225,7 +225,7 @@ namespace quarerix
 					return true;
 				}
 			}
-			dynamic obj = moduleManager.akh(project, moduleName, text);
+			dynamic obj = moduleManager.SetModuleCode(project, moduleName, text);
 			if (obj)
 			{
 				message = Strings.dkd(-281332350) + moduleName + Strings.dkd(-281295275);
@@ -233,7 +233,7 @@ namespace quarerix
 			}
 			// When replacing the code fails and the module already exists, the import is reported
 			// as failed rather than adding a duplicate component.
-			if (moduleManager.ako(project, moduleName))
+			if (moduleManager.ModuleExists(project, moduleName))
 			{
 				message = Strings.dkd(-281332350) + moduleName + Strings.dkd(-281295285);
 				return false;

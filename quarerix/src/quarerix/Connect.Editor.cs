@@ -29,7 +29,7 @@ namespace quarerix
         {
             try
             {
-                CleanupService.mvd();
+                CleanupService.DropHeldLayout();
             }
             catch
             {

@@ -18,7 +18,7 @@ namespace quarerix
         /// Accepts a candidate project when its components can be read and it belongs to a saved
         /// document; projectInfo is that document's path, message says why not.
         /// </summary>
-        private bool jmz(object candidate, string source, out string projectInfo, out string message)
+        private bool TryAcceptProject(object candidate, string source, out string projectInfo, out string message)
         {
             projectInfo = null;
             message = null;
@@ -152,7 +152,7 @@ namespace quarerix
         }
 
         /// <summary>The primary command: the active module is exported to the workspace now if it changed.</summary>
-        private void jsf()
+        private void ExportActiveModuleIfChanged()
         {
             if (Bridge == null)
             {
@@ -185,7 +185,7 @@ namespace quarerix
         }
 
         /// <summary>The write-back buttons need the bridge and the module manager.</summary>
-        private void jsk()
+        private void EnsureWriteBackServices()
         {
             if (moduleManager == null)
             {
@@ -198,7 +198,7 @@ namespace quarerix
         }
 
         /// <summary>The project's host document path, or null when it was never saved.</summary>
-        private string jsh(object project)
+        private string GetSavedProjectPath(object project)
         {
             string file = GetProjectFileName(project);
             return string.IsNullOrWhiteSpace(file) ? null : file;
@@ -206,24 +206,24 @@ namespace quarerix
 
         /// <summary>Whether the bridge already watches this document with a workspace folder, so the
         /// write-back can use the bridge's folder and bracket itself with export start/end.</summary>
-        private bool jsi(string filePath)
+        private bool IsWatchedByBridge(string filePath)
         {
             return Bridge != null && !string.IsNullOrEmpty(Bridge.GetWorkspacePath()) && PathResolver.ArePathsEquivalent(Bridge.GetProjectPath(), filePath);
         }
 
         /// <summary>The document's workspace folder when it holds a manifest, else null.</summary>
-        private string jsj(string filePath)
+        private string FindWorkspaceFolder(string filePath)
         {
             string folder = PathResolver.GetExportPath(filePath);
             return IsProjectFolder(folder) ? folder : null;
         }
 
-        private void jsm(ProgressForm progress, string message, int percent)
+        private void UpdateProgressForm(ProgressForm progress, string message, int percent)
         {
             progress?.ShowProgress(message, percent);
         }
 
-        private void jsn(ProgressForm progress)
+        private void CloseProgressForm(ProgressForm progress)
         {
             if (progress != null && !progress.IsDisposed)
             {

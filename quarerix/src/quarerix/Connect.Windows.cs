@@ -57,9 +57,9 @@ namespace quarerix
             }
         }
 
-        /// <summary>Opens the progress window of the write-back and read jobs (Connect.26); jsm moves
-        /// it on and jsn closes it.</summary>
-        private ProgressForm jsl(string title, string fileName, string message, int percent)
+        /// <summary>Opens the progress window of the write-back and read jobs (Connect.26); UpdateProgressForm moves
+        /// it on and CloseProgressForm closes it.</summary>
+        private ProgressForm OpenProgressForm(string title, string fileName, string message, int percent)
         {
             var progress = new ProgressForm { Text = title };
             progress.SetFileName(fileName);

@@ -8,7 +8,7 @@ namespace quarerix
         /// The modules of the active project that hold code (the watchdog does not unload the
         /// add-in while there are any); -1 when there is no active project.
         /// </summary>
-        internal static int ngt(VBE vbe, VbaModuleManager moduleManager)
+        internal static int CountModulesWithCode(VBE vbe, VbaModuleManager moduleManager)
         {
             VBProject project = vbe?.ActiveVBProject;
             if (project == null)

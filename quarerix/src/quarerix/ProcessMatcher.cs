@@ -11,7 +11,7 @@ namespace quarerix
         /// read) counts. With option 0 or less it is only counted; otherwise it is killed and
         /// counts once it exits within option milliseconds.
         /// </summary>
-        internal static bool dgz(int processId, string path, int option, Func<bool> hasExited, Action kill, Func<int, bool> waitForExit)
+        internal static bool HandleHelperProcess(int processId, string path, int option, Func<bool> hasExited, Action kill, Func<int, bool> waitForExit)
         {
             if (processId <= 0 || hasExited())
             {

@@ -204,15 +204,6 @@ namespace quarerix
 
         public List<VbaModuleInfo> ModuleManager(object project) => GetAllModules(project);
 
-        public string ake(object project, string moduleName) => GetModuleCode(project, moduleName);
-
-        public bool akh(object project, string moduleName, string code) => SetModuleCode(project, moduleName, code);
-
-        public bool ako(object project, string moduleName) => ModuleExists(project, moduleName);
-
-        /// <summary>Renames a module; the action is the new name.</summary>
-        public VbaOperationResult akf(object project, string moduleName, string action) => RenameModule(project, moduleName, action);
-
         /// <summary>Removes a module (its workspace files go to a backup folder first).</summary>
         public VbaOperationResult Execute(object project, string moduleName) => DeleteModule(project, moduleName);
 

@@ -327,7 +327,7 @@ namespace quarerix
             {
                 try
                 {
-                    entry.Value.Send(SyncMessage.avh(entry.Key).auy());
+                    entry.Value.Send(SyncMessage.BuildDisconnectMessage(entry.Key).toJSON());
                 }
                 catch { }
                 try
@@ -403,7 +403,7 @@ namespace quarerix
                                 ConnectionStatus = status,
                                 Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                             };
-                            entry.Value.Send(heartbeatMsg.auy());
+                            entry.Value.Send(heartbeatMsg.toJSON());
                         }
                         catch (Exception)
                         {
@@ -467,7 +467,7 @@ namespace quarerix
         {
             try
             {
-                var message = SyncMessage.aux(text);
+                var message = SyncMessage.FromJson(text);
 
                 if (message == null)
                 {
@@ -582,7 +582,7 @@ namespace quarerix
 
                 try
                 {
-                    var json = message.auy();
+                    var json = message.toJSON();
 
                     target.Send(json);
                 }
@@ -603,7 +603,7 @@ namespace quarerix
         {
             if (!HasConnections()) return;
 
-            var msg = SyncMessage.avb(
+            var msg = SyncMessage.BuildSyncRequestMessage(
                 hostFile,
                 SyncSender.VbeSync,
                 syncedModules,
@@ -615,13 +615,13 @@ namespace quarerix
 
         public void SendSyncItems(string hostFile, List<FileConflict> conflicts)
         {
-            var msg = SyncMessage.avd(hostFile, conflicts);
+            var msg = SyncMessage.BuildConflictDetectMessage(hostFile, conflicts);
             SendMessage(msg);
         }
 
         public void SendFlagMessage(string hostFile, bool flag, string text)
         {
-            var msg = SyncMessage.avc(hostFile, flag, text);
+            var msg = SyncMessage.BuildSyncResponseMessage(hostFile, flag, text);
             SendMessage(msg);
         }
 
@@ -630,7 +630,7 @@ namespace quarerix
         /// </summary>
         public void BroadcastFlagMessage(string hostFile, bool flag, string text)
         {
-            var msg = SyncMessage.ava(hostFile, flag, text);
+            var msg = SyncMessage.BuildConfirmMessage(hostFile, flag, text);
             SendMessage(msg);
         }
 

@@ -24,24 +24,24 @@ internal static class ApplicationState
     /// <summary>
     /// The host of this process is active: its main window exists and answers.
     /// </summary>
-    internal static bool dql()
+    internal static bool IsInstanceActive()
     {
         using (Process current = Process.GetCurrentProcess())
         {
-            return dqp(current.MainWindowHandle);
+            return IsWindowResponsive(current.MainWindowHandle);
         }
     }
 
     /// <summary>
     /// The process is an active instance: it runs and its main window exists and answers.
     /// </summary>
-    internal static bool dql(int processId)
+    internal static bool IsInstanceActive(int processId)
     {
         try
         {
             using (Process process = Process.GetProcessById(processId))
             {
-                return !process.HasExited && dqp(process.MainWindowHandle);
+                return !process.HasExited && IsWindowResponsive(process.MainWindowHandle);
             }
         }
         catch (ArgumentException)
@@ -53,9 +53,9 @@ internal static class ApplicationState
     /// <summary>
     /// The window answers and belongs to the process (0 = any process).
     /// </summary>
-    internal static bool dql(IntPtr window, int processId)
+    internal static bool IsInstanceActive(IntPtr window, int processId)
     {
-        if (!dqp(window))
+        if (!IsWindowResponsive(window))
         {
             return false;
         }
@@ -67,7 +67,7 @@ internal static class ApplicationState
     /// <summary>
     /// Any shown window of this process answers (a host whose main window is not yet known).
     /// </summary>
-    internal static bool dqm()
+    internal static bool IsOwnWindowShownAndResponsive()
     {
         using (Process current = Process.GetCurrentProcess())
         {
@@ -79,7 +79,7 @@ internal static class ApplicationState
     /// <summary>
     /// The handle names an existing window.
     /// </summary>
-    internal static bool dqn(IntPtr window)
+    internal static bool WindowExists(IntPtr window)
     {
         return window != IntPtr.Zero && IsWindow(window);
     }
@@ -87,16 +87,16 @@ internal static class ApplicationState
     /// <summary>
     /// The window exists and is shown.
     /// </summary>
-    internal static bool dqo(IntPtr window)
+    internal static bool IsWindowShown(IntPtr window)
     {
-        return dqn(window) && IsWindowVisible(window);
+        return WindowExists(window) && IsWindowVisible(window);
     }
 
     /// <summary>
     /// The window exists and answers messages (not hung).
     /// </summary>
-    internal static bool dqp(IntPtr window)
+    internal static bool IsWindowResponsive(IntPtr window)
     {
-        return dqn(window) && !IsHungAppWindow(window);
+        return WindowExists(window) && !IsHungAppWindow(window);
     }
 }

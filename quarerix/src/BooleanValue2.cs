@@ -24,9 +24,9 @@ internal sealed class BooleanValue2 : TypedValue
 
     public override TypedValue Set(TypedValue source)
     {
-        bgx(source.mvv());
+        SetTag(source.GetTag());
 
-        switch (source.bgx())
+        switch (source.GetKind())
         {
             case 15:
                 SetBoolValue(((BooleanValue2)source).GetBoolValue());
@@ -50,10 +50,10 @@ internal sealed class BooleanValue2 : TypedValue
                 SetBoolValue(Convert.ToBoolean(((UInt16Variant)source).GetValue()));
                 break;
             case 0:
-                SetBoolValue(Convert.ToBoolean((object)((IntPtrValue)source).dhb()));
+                SetBoolValue(Convert.ToBoolean((object)((IntPtrValue)source).GetValue()));
                 break;
             case 20:
-                SetBoolValue(Convert.ToBoolean((object)((UIntPtrValue)source).duk()));
+                SetBoolValue(Convert.ToBoolean((object)((UIntPtrValue)source).GetValue()));
                 break;
             case 7:
                 SetBoolValue(Convert.ToBoolean(((ObjectValue2)source).GetObjectValue()));
@@ -62,10 +62,10 @@ internal sealed class BooleanValue2 : TypedValue
                 SetBoolValue(Convert.ToBoolean(((SByteValue)source).GetValue()));
                 break;
             case 12:
-                SetBoolValue(Convert.ToBoolean(((UInt32Value)source).hha()));
+                SetBoolValue(Convert.ToBoolean(((UInt32Value)source).GetValue()));
                 break;
             case 19:
-                SetBoolValue(Convert.ToBoolean((object)((BooleanValue)source).hga()));
+                SetBoolValue(Convert.ToBoolean((object)((BooleanValue)source).GetValue()));
                 break;
             default:
                 throw new ArgumentOutOfRangeException();
@@ -78,7 +78,7 @@ internal sealed class BooleanValue2 : TypedValue
     {
         var copy = new BooleanValue2();
         copy.SetBoolValue(boolValue);
-        copy.bgx(mvv());
+        copy.SetTag(GetTag());
 
         return copy;
     }

@@ -52,7 +52,7 @@ internal static class BusyFlags
     /// <summary>
     /// Whether this process shows a modal prompt now, that is, the host is blocked on it.
     /// </summary>
-    internal static bool mxj()
+    internal static bool IsPromptOpen()
     {
         bool open = FindPrompt((uint)Process.GetCurrentProcess().Id) != IntPtr.Zero;
         bpo = open;
@@ -64,7 +64,7 @@ internal static class BusyFlags
     /// answered with its first button (OK, or End on a VBA error dialog; OK keeps an InputBox's
     /// default text). Returns null when no prompt is open.
     /// </summary>
-    internal static ErrorPromptModel bpw(uint processId, bool leaveOpen)
+    internal static ErrorPromptModel ReadAndAnswerPrompt(uint processId, bool leaveOpen)
     {
         if (processId == 0)
         {

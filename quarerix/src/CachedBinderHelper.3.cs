@@ -8,7 +8,7 @@ internal sealed partial class CachedBinderHelper
 	/// <summary>
 	/// The failure result every entry point returns: success false and the reason.
 	/// </summary>
-	private static Dictionary<string, object> ghb(string error)
+	private static Dictionary<string, object> FailureResult(string error)
 	{
 		return new Dictionary<string, object>
 		{
@@ -68,23 +68,23 @@ internal sealed partial class CachedBinderHelper
 		}
 		catch (Exception ex)
 		{
-			return ghb("Failed to parse form files: " + ex.Message);
+			return FailureResult("Failed to parse form files: " + ex.Message);
 		}
 		if (!string.IsNullOrWhiteSpace(targetModuleName))
 		{
 			form.SetName(targetModuleName.Trim());
 		}
-		if (string.IsNullOrWhiteSpace(form.dsc()))
+		if (string.IsNullOrWhiteSpace(form.GetName()))
 		{
-			return ghb("Form name is empty");
+			return FailureResult("Form name is empty");
 		}
 		if (project == null)
 		{
-			return ghb("No active VBA project");
+			return FailureResult("No active VBA project");
 		}
-		if (!overwriteExisting && jv(project, form.dsc()) != null)
+		if (!overwriteExisting && jv(project, form.GetName()) != null)
 		{
-			return ghb("UserForm " + form.dsc() + " already exists");
+			return FailureResult("UserForm " + form.GetName() + " already exists");
 		}
 		object component;
 		try
@@ -93,19 +93,19 @@ internal sealed partial class CachedBinderHelper
 		}
 		catch (Exception ex)
 		{
-			return ghb("Failed to build UserForm " + form.dsc() + ": " + ex.Message);
+			return FailureResult("Failed to build UserForm " + form.GetName() + ": " + ex.Message);
 		}
 		Dictionary<string, object> result = new Dictionary<string, object>
 		{
 			{ "success", true },
-			{ "formName", form.dsc() },
+			{ "formName", form.GetName() },
 			{ "projectName", sessionHandle },
 			{ "controlCount", CollectTexts(form).Count },
 			{ "warnings", warnings }
 		};
 		if (screenshot)
 		{
-			string folder = Path.Combine(string.IsNullOrEmpty(projectFolder) ? Path.GetTempPath() : projectFolder, "Backup", ggy(form.dsc()));
+			string folder = Path.Combine(string.IsNullOrEmpty(projectFolder) ? Path.GetTempPath() : projectFolder, "Backup", ToSafeFileName(form.GetName()));
 			try
 			{
 				Directory.CreateDirectory(folder);
@@ -114,7 +114,7 @@ internal sealed partial class CachedBinderHelper
 			}
 			catch (Exception ex)
 			{
-				warnings.Add("No picture of " + form.dsc() + ": " + ex.Message);
+				warnings.Add("No picture of " + form.GetName() + ": " + ex.Message);
 			}
 		}
 		return result;
@@ -140,7 +140,7 @@ internal sealed partial class CachedBinderHelper
 	/// The form name made safe as part of a file or folder name: each character a file name may
 	/// not hold becomes '_'.
 	/// </summary>
-	private static string ggy(string formName)
+	private static string ToSafeFileName(string formName)
 	{
 		char[] invalid = Path.GetInvalidFileNameChars();
 		char[] text = (formName ?? string.Empty).ToCharArray();
@@ -161,9 +161,9 @@ internal sealed partial class CachedBinderHelper
 	private static List<string> CollectTexts(CallContext form)
 	{
 		List<string> names = new List<string>();
-		if (form.nbd() != null)
+		if (form.GetControls() != null)
 		{
-			CollectTexts(form.nbd(), names);
+			CollectTexts(form.GetControls(), names);
 		}
 		return names;
 	}
@@ -173,9 +173,9 @@ internal sealed partial class CachedBinderHelper
 		foreach (ConfigNode node in nodes)
 		{
 			names.Add(node.GetName());
-			if (node.mtp() != null)
+			if (node.GetChildren() != null)
 			{
-				CollectTexts(node.mtp(), names);
+				CollectTexts(node.GetChildren(), names);
 			}
 			foreach (SyncState page in node.GetPages())
 			{

@@ -7,14 +7,14 @@ using quarerix.UserConfig;
 internal sealed partial class CachedBinderHelper
 {
 	/// <summary>
-	/// Returns the failure object from ghb for blank code or when no project can be opened;
+	/// Returns the failure object from FailureResult for blank code or when no project can be opened;
 	/// otherwise the result of SetUserFormWithXSet.
 	/// </summary>
 	public object DispatchRequest(string code, string targetModuleName, bool overwriteExisting, bool screenshot)
 	{
 		if (string.IsNullOrWhiteSpace(code))
 		{
-			return ghb("ExplicitCode is empty");
+			return FailureResult("ExplicitCode is empty");
 		}
 		dynamic activeVbProject;
 		string vbeSessionHandle;
@@ -22,7 +22,7 @@ internal sealed partial class CachedBinderHelper
 		string failureReason;
 		if (!TryOpenProject(out activeVbProject, out vbeSessionHandle, out vbeState, out failureReason))
 		{
-			return ghb(failureReason);
+			return FailureResult(failureReason);
 		}
 		return SetUserFormWithXSet(code, targetModuleName, overwriteExisting, screenshot, activeVbProject, vbeSessionHandle, vbeState);
 	}
@@ -41,7 +41,7 @@ internal sealed partial class CachedBinderHelper
 		{
 			if (string.IsNullOrWhiteSpace(formFilePath))
 			{
-				return ghb("FormFilePath is empty");
+				return FailureResult("FormFilePath is empty");
 			}
 			CallContext formInfo;
 			try
@@ -50,24 +50,24 @@ internal sealed partial class CachedBinderHelper
 			}
 			catch (Exception ex)
 			{
-				return ghb("Failed to parse form files: " + ex.Message);
+				return FailureResult("Failed to parse form files: " + ex.Message);
 			}
-			if (string.IsNullOrWhiteSpace(formInfo.dsc()))
+			if (string.IsNullOrWhiteSpace(formInfo.GetName()))
 			{
-				return ghb("Form name is empty");
+				return FailureResult("Form name is empty");
 			}
 			// The backup is taken before the resolver or CleanupService changes the form, so the
 			// picture shows the form as it was.
-			SaveFormBackup(formInfo.dsc());
-			LogWriter.WriteLog("Target form is " + formInfo.dsc() + " and a new picture link was generated");
+			SaveFormBackup(formInfo.GetName());
+			LogWriter.WriteLog("Target form is " + formInfo.GetName() + " and a new picture link was generated");
 			var session = CreateResolver(includeBackupPath: true)(formFilePath, false);
 			// pictureLink is added only when the result has a boolean "success" that is true; a
 			// failed result is returned unchanged.
 			if (session != null && session.ContainsKey("success") && session["success"] is bool && (bool)session["success"])
 			{
-				session["pictureLink"] = "Small_VP_Backup_" + formInfo.dsc() + "_Backup.png";
+				session["pictureLink"] = "Small_VP_Backup_" + formInfo.GetName() + "_Backup.png";
 			}
-			return session ?? ghb("Failed to load UserForm");
+			return session ?? FailureResult("Failed to load UserForm");
 		}
 		if (string.IsNullOrWhiteSpace(formFilePath))
 		{
@@ -75,12 +75,12 @@ internal sealed partial class CachedBinderHelper
 			// none, this fails before anything is touched.
 			if (!CleanupService.HasHeldLayout())
 			{
-				return ghb("No VBE backup handle is available");
+				return FailureResult("No VBE backup handle is available");
 			}
 			string handle = CleanupService.GetHeldFormName();
 			if (!CleanupService.RestoreLayout(CreateResolver(includeBackupPath: false)))
 			{
-				return ghb("Failed to reattach VBE backup handle");
+				return FailureResult("Failed to reattach VBE backup handle");
 			}
 			return new Dictionary<string, object>
 			{
@@ -96,23 +96,23 @@ internal sealed partial class CachedBinderHelper
 		}
 		catch (Exception ex2)
 		{
-			return ghb("Failed to parse form files: " + ex2.Message);
+			return FailureResult("Failed to parse form files: " + ex2.Message);
 		}
-		if (string.IsNullOrWhiteSpace(formInfo2.dsc()))
+		if (string.IsNullOrWhiteSpace(formInfo2.GetName()))
 		{
-			return ghb("Form name is empty");
+			return FailureResult("Form name is empty");
 		}
-		SaveFormBackup(formInfo2.dsc());
+		SaveFormBackup(formInfo2.GetName());
 		if (!CleanupService.RestoreLayout(formFilePath, CreateResolver(includeBackupPath: false)))
 		{
-			return ghb("Failed to restore VBE backup handle");
+			return FailureResult("Failed to restore VBE backup handle");
 		}
 		return new Dictionary<string, object>
 		{
 			{ "success", true },
-			{ "formName", formInfo2.dsc() },
+			{ "formName", formInfo2.GetName() },
 			{ "controlCount", CollectTexts(formInfo2).Count },
-			{ "pictureLink", "Small_VP_Backup_" + formInfo2.dsc() + "_Backup.png" }
+			{ "pictureLink", "Small_VP_Backup_" + formInfo2.GetName() + "_Backup.png" }
 		};
 	}
 
@@ -145,7 +145,7 @@ internal sealed partial class CachedBinderHelper
 			// Millisecond timestamp in the invariant culture, for example 20240105_093007_042, so
 			// repeated backups of one form get separate folders.
 			string text = now.ToString("yyyyMMdd_HHmmss_fff", System.Globalization.CultureInfo.InvariantCulture);
-			string sanitizedFormName = ggy(formName);
+			string sanitizedFormName = ToSafeFileName(formName);
 			string text2;
 			if (!string.IsNullOrEmpty(backupRoot))
 			{

@@ -19,18 +19,12 @@ internal sealed class CallContext
 	}
 
 	/// <summary>The form's name.</summary>
-	public string dsc()
+	public string GetName()
 	{
 		return name;
 	}
 
 	public Dictionary<string, string> GetProperties()
-	{
-		return properties;
-	}
-
-	/// <summary>The same settings as GetProperties.</summary>
-	public Dictionary<string, string> nbc()
 	{
 		return properties;
 	}
@@ -41,7 +35,7 @@ internal sealed class CallContext
 	}
 
 	/// <summary>The top-level controls.</summary>
-	public List<ConfigNode> nbd()
+	public List<ConfigNode> GetControls()
 	{
 		return controls;
 	}

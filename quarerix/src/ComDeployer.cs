@@ -122,7 +122,7 @@ internal sealed class FilePatcher
         }
         if (!string.IsNullOrEmpty(codePath) && File.Exists(codePath))
         {
-            string code = ComDeployer.EncodeContent(FileReader.duh(codePath));
+            string code = ComDeployer.EncodeContent(FileReader.ReadTextDetectEncoding(codePath));
             dynamic module = form.CodeModule;
             int count = module.CountOfLines;
             if (count > 0)

@@ -175,7 +175,7 @@ internal sealed partial class ComponentExporter
 			{
 				return;
 			}
-			JObject defaultValue = JObject.Parse(FileReader.nbq(text2));
+			JObject defaultValue = JObject.Parse(FileReader.ReadTextDetectEncoding(text2));
 			if (defaultValue[Strings.dkd(-281342371)] == null)
 			{
 				defaultValue[Strings.dkd(-281342371)] = new JObject();
@@ -190,7 +190,7 @@ internal sealed partial class ComponentExporter
 			[Strings.dkd(-281342430)] = arg,
 			[Strings.dkd(-281383401)] = DateTime.Now.ToString(Strings.dkd(-281344892))
 		};
-			FileReader.duh(text2, defaultValue.ToString(Newtonsoft.Json.Formatting.Indented));
+			FileReader.WriteTextUtf8(text2, defaultValue.ToString(Newtonsoft.Json.Formatting.Indented));
 		}
 		catch (Exception)
 		{
@@ -224,11 +224,11 @@ internal sealed partial class ComponentExporter
 			{
 				return;
 			}
-			JObject defaultValue = JObject.Parse(FileReader.nbq(text));
+			JObject defaultValue = JObject.Parse(FileReader.ReadTextDetectEncoding(text));
 			if (defaultValue[Strings.dkd(-281342371)] != null && defaultValue[Strings.dkd(-281342371)][name] != null)
 			{
 				(defaultValue[Strings.dkd(-281342371)] as JObject)?.Remove(name);
-				FileReader.duh(text, defaultValue.ToString(Newtonsoft.Json.Formatting.Indented));
+				FileReader.WriteTextUtf8(text, defaultValue.ToString(Newtonsoft.Json.Formatting.Indented));
 			}
 		}
 		catch (Exception)

@@ -14,11 +14,11 @@ internal sealed partial class ComponentExporter
             {
                 return null;
             }
-            foreach (object item in source.azx(GetLateBoundMember(owner, Strings.dkd(-281296735))))
+            foreach (object item in source.Enumerate(GetLateBoundMember(owner, Strings.dkd(-281296735))))
             {
                 try
                 {
-                    object name = source.azv(GetLateBoundMember(item, Strings.dkd(-281296773)));
+                    object name = source.Track(GetLateBoundMember(item, Strings.dkd(-281296773)));
                     if ((dynamic)name == null)
                     {
                         continue;
@@ -29,7 +29,7 @@ internal sealed partial class ComponentExporter
                         // the empty catch lets the text comparison below decide instead.
                         if ((dynamic)name == (dynamic)target)
                         {
-                            return source.azw(item);
+                            return source.Detach(item);
                         }
                     }
                     catch
@@ -40,7 +40,7 @@ internal sealed partial class ComponentExporter
                     string nameText = (string)(dynamic)GetLateBoundMember(name, Strings.dkd(-281345224));
                     if (string.Equals(nameText, (string)(dynamic)GetLateBoundMember(target, Strings.dkd(-281345224)), StringComparison.OrdinalIgnoreCase))
                     {
-                        return source.azw(item);
+                        return source.Detach(item);
                     }
                 }
                 catch
@@ -82,7 +82,7 @@ internal sealed partial class ComponentExporter
         DynamicSource source = new DynamicSource();
         try
         {
-            object collection = source.azv(GetLateBoundMember(owner, Strings.dkd(-281345254)));
+            object collection = source.Track(GetLateBoundMember(owner, Strings.dkd(-281345254)));
             // Reads only when the count is above zero; an empty collection yields an empty string.
             if ((dynamic)GetLateBoundMember(collection, Strings.dkd(-281345233)) > 0)
             {

@@ -170,7 +170,7 @@ internal sealed partial class ComponentExporter
 
 	private static int GetProbeTimeout()
 	{
-		if (!PlatformInfo.dux())
+		if (!PlatformInfo.IsWpsHost())
 		{
 			return 3000;
 		}
@@ -219,7 +219,7 @@ internal sealed partial class ComponentExporter
 
 	private bool IsInStartupGrace()
 	{
-		if (ApplicationState.dql() || (PlatformInfo.dux() && ApplicationState.dqm()))
+		if (ApplicationState.IsInstanceActive() || (PlatformInfo.IsWpsHost() && ApplicationState.IsOwnWindowShownAndResponsive()))
 		{
 			lastActiveUtc = DateTime.UtcNow;
 			checkStartUtc = null;
@@ -240,7 +240,7 @@ internal sealed partial class ComponentExporter
 
 	private bool IsWithinRecentActivity()
 	{
-		if (ApplicationState.dql() || (PlatformInfo.dux() && ApplicationState.dqm()))
+		if (ApplicationState.IsInstanceActive() || (PlatformInfo.IsWpsHost() && ApplicationState.IsOwnWindowShownAndResponsive()))
 		{
 			lastActiveUtc = DateTime.UtcNow;
 			checkStartUtc = null;
@@ -375,7 +375,7 @@ internal sealed partial class ComponentExporter
 							}
 							else
 							{
-								project = source.azv(locator.Releaser.GetResult());
+								project = source.Track(locator.Releaser.GetResult());
 								if (project != null && !disposed)
 								{
 									moduleManager = locator.ModuleManager;
@@ -434,12 +434,12 @@ internal sealed partial class ComponentExporter
 					attemptCount = 0;
 					idleCount = 0;
 					checkStartUtc = null;
-					if (BusyFlags.mxj())
+					if (BusyFlags.IsPromptOpen())
 					{
 						isEnabled = true;
 						if (BusyFlags.bpo)
 						{
-							BusyFlags.bpw(0u, false);
+							BusyFlags.ReadAndAnswerPrompt(0u, false);
 						}
 						Thread.Sleep(num);
 						continue;

@@ -13,7 +13,7 @@ internal sealed partial class ComponentExporter
 		{
 			return;
 		}
-		// Disposing the source releases objects wrapped by azv.
+		// Disposing the source releases objects wrapped by Track.
 		using (DynamicSource source = new DynamicSource())
 		{
 			try
@@ -22,12 +22,12 @@ internal sealed partial class ComponentExporter
 				{
 					moduleManager = new VbaModuleManager(application);
 				}
-				dynamic project = source.azv(moduleManager.FindProjectByPath(projectPath));
+				dynamic project = source.Track(moduleManager.FindProjectByPath(projectPath));
 				if (project == null)
 				{
 					return;
 				}
-				dynamic component = source.azv(GetActiveComponent(project));
+				dynamic component = source.Track(GetActiveComponent(project));
 				if (component == null)
 				{
 					return;

@@ -28,12 +28,6 @@ internal sealed class ConfigNode
 		return controlType;
 	}
 
-	/// <summary>The control type, as GetControlType.</summary>
-	public string ain()
-	{
-		return controlType;
-	}
-
 	public void SetName(string value)
 	{
 		name = value;
@@ -44,19 +38,7 @@ internal sealed class ConfigNode
 		return name;
 	}
 
-	/// <summary>The name, as GetName.</summary>
-	public string aio()
-	{
-		return name;
-	}
-
 	public Dictionary<string, string> GetProperties()
-	{
-		return properties;
-	}
-
-	/// <summary>The settings, as GetProperties.</summary>
-	public Dictionary<string, string> mto()
 	{
 		return properties;
 	}
@@ -79,19 +61,13 @@ internal sealed class ConfigNode
 		return pages;
 	}
 
-	/// <summary>The pages, as GetPages.</summary>
-	public List<SyncState> mtq()
-	{
-		return pages;
-	}
-
 	public void SetChildren(List<ConfigNode> value)
 	{
 		children = value;
 	}
 
 	/// <summary>The controls nested directly in this one (a frame's controls).</summary>
-	public List<ConfigNode> mtp()
+	public List<ConfigNode> GetChildren()
 	{
 		return children;
 	}

@@ -118,7 +118,7 @@ internal sealed partial class DynamicCallSiteCache
                 CacheEntry replaced;
                 if (EntriesByKey.TryGetValue(entry.Key, out replaced) && replaced != null && !ReferenceEquals(replaced.Source, document))
                 {
-                    ejz(replaced);
+                    ReleaseEntry(replaced);
                 }
                 EntriesByKey[entry.Key] = entry;
             }
@@ -181,7 +181,7 @@ internal sealed partial class DynamicCallSiteCache
     /// Releases the COM objects an entry holds (its document, then its application); plain .NET
     /// objects are left to the garbage collector.
     /// </summary>
-    private static void ejz(CacheEntry entry)
+    private static void ReleaseEntry(CacheEntry entry)
     {
         if (entry == null)
         {

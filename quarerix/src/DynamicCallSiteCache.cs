@@ -4,7 +4,7 @@ using System.Diagnostics;
 internal sealed partial class DynamicCallSiteCache {
 	/// <summary>
 	/// Logs the counts of both maps before clearing and the elapsed time afterwards. Each entry is
-	/// passed to ejz before its map is cleared.
+	/// passed to ReleaseEntry before its map is cleared.
 	/// </summary>
 	public static void FlushAll() {
 		LogWriter.LogMessage(string.Format(Strings.dkd(-281373763), (object) DynamicCallSiteCache.EntriesByHandle.Count, (object) DynamicCallSiteCache.EntriesByKey.Count));
@@ -12,11 +12,11 @@ internal sealed partial class DynamicCallSiteCache {
 		// The handle map is cleared right after its loop. Clearing inside the loop would change
 		// the collection while it is being enumerated.
 		foreach (System.Collections.Generic.KeyValuePair<nint, DynamicCallSiteCache.CacheEntry> keyValuePair in DynamicCallSiteCache.EntriesByHandle) {
-			DynamicCallSiteCache.ejz(keyValuePair.Value);
+			DynamicCallSiteCache.ReleaseEntry(keyValuePair.Value);
 		}
 		DynamicCallSiteCache.EntriesByHandle.Clear();
 		foreach (System.Collections.Generic.KeyValuePair<string, DynamicCallSiteCache.CacheEntry> keyValuePair2 in DynamicCallSiteCache.EntriesByKey) {
-			DynamicCallSiteCache.ejz(keyValuePair2.Value);
+			DynamicCallSiteCache.ReleaseEntry(keyValuePair2.Value);
 		}
 		DynamicCallSiteCache.EntriesByKey.Clear();
 		stopwatch.Stop();
@@ -25,7 +25,7 @@ internal sealed partial class DynamicCallSiteCache {
 	/// <summary>
 	/// Only the key map is searched, using the normalized form of path, so the lookup must use the
 	/// same normalization that was used when the entry was stored. Blank input returns at once, and
-	/// any failure in normalization or in ejz is swallowed.
+	/// any failure in normalization or in ReleaseEntry is swallowed.
 	/// </summary>
 	internal static void RemoveEntry(string path) {
 		if (string.IsNullOrEmpty(path)) {
@@ -35,7 +35,7 @@ internal sealed partial class DynamicCallSiteCache {
 			string key = PathResolver.NormalizePath(path);
 			DynamicCallSiteCache.CacheEntry entry;
 			if (DynamicCallSiteCache.EntriesByKey.TryRemove(key, out entry)) {
-				DynamicCallSiteCache.ejz(entry);
+				DynamicCallSiteCache.ReleaseEntry(entry);
 			}
 		} catch (Exception) {
 		}

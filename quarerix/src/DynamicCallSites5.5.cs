@@ -262,7 +262,7 @@ internal sealed partial class DynamicCallSites5
                 {
                     try
                     {
-                        bool flag = BusyFlags.mxj();
+                        bool flag = BusyFlags.IsPromptOpen();
                         if (flag)
                         {
                             long ticks = DateTime.Now.Ticks;
@@ -289,7 +289,7 @@ internal sealed partial class DynamicCallSites5
                     }
                     // Runs on every pass whether or not the busy check above succeeded or threw,
                     // because that check sits in its own try block.
-                    ErrorPromptModel prompt = BusyFlags.bpw(this.SourceId, false);
+                    ErrorPromptModel prompt = BusyFlags.ReadAndAnswerPrompt(this.SourceId, false);
                     bool flag3 = prompt != null;
                     if (flag3)
                     {
@@ -301,7 +301,7 @@ internal sealed partial class DynamicCallSites5
                         Thread.Sleep(300);
                         try
                         {
-                            bool flag4 = BusyFlags.mxj();
+                            bool flag4 = BusyFlags.IsPromptOpen();
                             if (flag4)
                             {
                                 // Resets the throttle stamp so the two-second check callback does

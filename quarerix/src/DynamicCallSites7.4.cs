@@ -79,7 +79,7 @@ internal static partial class DynamicCallSites7
 		object component = null;
 		foreach (dynamic item in components)
 		{
-			if (string.Equals((string)item.Name, context.dsc(), StringComparison.OrdinalIgnoreCase))
+			if (string.Equals((string)item.Name, context.GetName(), StringComparison.OrdinalIgnoreCase))
 			{
 				component = item;
 				break;
@@ -88,7 +88,7 @@ internal static partial class DynamicCallSites7
 		if (component == null)
 		{
 			dynamic added = components.Add(3);
-			added.Name = context.dsc();
+			added.Name = context.GetName();
 			component = added;
 		}
 		ApplyMembers(component, context, log);
@@ -101,7 +101,7 @@ internal static partial class DynamicCallSites7
 	/// </summary>
 	private static object Process(CallContext context, object target, Action<string> log)
 	{
-		if (context == null || target == null || string.IsNullOrWhiteSpace(context.dsc()))
+		if (context == null || target == null || string.IsNullOrWhiteSpace(context.GetName()))
 		{
 			log?.Invoke("Form name is empty");
 			return null;
@@ -129,18 +129,18 @@ internal static partial class DynamicCallSites7
 		object designer = ((dynamic)target).Designer;
 		if (designer == null)
 		{
-			log?.Invoke(context.dsc() + " has no designer");
+			log?.Invoke(context.GetName() + " has no designer");
 			return;
 		}
 		Dictionary<string, string> settings = context.GetProperties();
 		InvokeGuardedWithLog(new Action<object>(ProcessObject), designer, log);
 		InvokeGuardedWithLog(new Action<object>(form => ApplyUnlistedEntries(form, settings)), designer, log);
 		InvokeGuardedWithLog(new Action<object>(component => ApplyRangeDeltas(component, settings)), target, log);
-		if (context.nbd() == null)
+		if (context.GetControls() == null)
 		{
 			return;
 		}
-		foreach (ConfigNode node in context.nbd())
+		foreach (ConfigNode node in context.GetControls())
 		{
 			InvokeGuardedWithLog(new Action<object>(form => ApplyTree(form, node, log)), designer, log);
 		}

@@ -27,8 +27,6 @@ internal class DynamicSource : IDisposable
         return value;
     }
 
-    public object azv(object value) => Track(value);
-
     /// <summary>Stops tracking a reference so that disposing does not release it; returns it.</summary>
     public object Detach(object value)
     {
@@ -41,8 +39,6 @@ internal class DynamicSource : IDisposable
         }
         return value;
     }
-
-    public object azw(object value) => Detach(value);
 
     /// <summary>Enumerates a collection, tracking each item as it is handed out.</summary>
     public IEnumerable<object> Enumerate(object collection)
@@ -60,8 +56,6 @@ internal class DynamicSource : IDisposable
 
     public IEnumerable<object> TrackEach(object collection) => Enumerate(collection);
 
-    public IEnumerable<object> azx(object collection) => Enumerate(collection);
-
     /// <summary>A reference as a late-bound object is handed to a lookup; the caller keeps ownership.</summary>
     public static object Wrap(object value) => value;
 
@@ -77,8 +71,6 @@ internal class DynamicSource : IDisposable
             return IntPtr.Zero;
         }
     }
-
-    public static IntPtr bll(object editor) => GetHandle(editor);
 
     public void Dispose()
     {

@@ -34,11 +34,7 @@ internal static class FileReader
         }
     }
 
-    public static string duh(string path) => ReadTextDetectEncoding(path);
-
-    public static string nbq(string path) => ReadTextDetectEncoding(path);
-
-    public static void duh(string path, string text)
+    public static void WriteTextUtf8(string path, string text)
     {
         File.WriteAllText(path, text ?? string.Empty, new UTF8Encoding(false));
     }
@@ -50,7 +46,7 @@ internal static class FileReader
 /// </summary>
 internal static class FileTransformer
 {
-    public static ModuleDescriptor aiv(string text)
+    public static ModuleDescriptor NormalizeText(string text)
     {
         string normalized = ComDeployer.EncodeContent(text);
         return new ModuleDescriptor(normalized, !string.Equals(normalized, text ?? string.Empty, StringComparison.Ordinal));
@@ -60,13 +56,13 @@ internal static class FileTransformer
     /// Returns the transformed text of the file, or null when the transform leaves it as it is
     /// (or when there is no transform), so the caller reads the file itself.
     /// </summary>
-    public static string aiv(string path, Func<string, string> transform, Action<string> log)
+    public static string TransformFile(string path, Func<string, string> transform, Action<string> log)
     {
         if (transform == null || string.IsNullOrEmpty(path) || !File.Exists(path))
         {
             return null;
         }
-        string raw = FileReader.duh(path);
+        string raw = FileReader.ReadTextDetectEncoding(path);
         string result = transform(raw);
         if (result == null || string.Equals(result, raw, StringComparison.Ordinal))
         {
@@ -75,12 +71,10 @@ internal static class FileTransformer
         log?.Invoke(Path.GetFileName(path));
         return result;
     }
-
-    public static string TransformFile(string path, Func<string, string> transform, Action<string> log) => aiv(path, transform, log);
 }
 
-/// <summary>The outcome of <see cref="FileTransformer.aiv(string)"/>: nbw tells whether the code
-/// changed, dvl gives the code to use.</summary>
+/// <summary>The outcome of <see cref="FileTransformer.NormalizeText(string)"/>: IsChanged tells whether the code
+/// changed, GetCode gives the code to use.</summary>
 internal sealed class ModuleDescriptor
 {
     private readonly string code;
@@ -93,7 +87,7 @@ internal sealed class ModuleDescriptor
         this.changed = changed;
     }
 
-    public bool nbw() => changed;
+    public bool IsChanged() => changed;
 
-    public string dvl() => code;
+    public string GetCode() => code;
 }

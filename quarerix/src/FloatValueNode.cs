@@ -40,7 +40,7 @@ internal sealed class FloatValueNode : TypedValue
 	{
 		FloatValueNode copy = new FloatValueNode();
 		copy.SetValue(value);
-		copy.bgx(mvv());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 
@@ -50,8 +50,8 @@ internal sealed class FloatValueNode : TypedValue
 	/// </summary>
 	public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue other)
 	{
-		bgx(other.mvv());
-		switch (other.bgx())
+		SetTag(other.GetTag());
+		switch (other.GetKind())
 		{
 		case 22:
 			SetValue(((FloatValueNode)other).GetValue());
@@ -59,7 +59,7 @@ internal sealed class FloatValueNode : TypedValue
 		case 12:
 			// Converting from 32- and 64-bit integers can lose precision, since float keeps about
 			// 24 bits; for example 16777217 becomes 16777216.
-			SetValue((float)((UInt32Value)other).hha());
+			SetValue((float)((UInt32Value)other).GetValue());
 			break;
 		case 26:
 			SetValue(((Int16Node)other).GetValue());
@@ -84,10 +84,10 @@ internal sealed class FloatValueNode : TypedValue
 			break;
 		case 8:
 			// Boolean tags convert to a numeric float value rather than being rejected.
-			SetValue((float)((BoolValue)other).bhc());
+			SetValue((float)((BoolValue)other).GetValue());
 			break;
 		case 19:
-			SetValue(Convert.ToSingle(((BooleanValue)other).hga()));
+			SetValue(Convert.ToSingle(((BooleanValue)other).GetValue()));
 			break;
 		case 7:
 			SetValue((float)((ObjectValue2)other).GetObjectValue());

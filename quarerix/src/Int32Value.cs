@@ -64,17 +64,17 @@ internal sealed class Int32Value : TypedValue {
 	public override TypedValue Clone() {
 		Int32Value copy = new Int32Value();
 		copy.Value(value);
-		copy.bgx(mvv());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 
 	/// <summary>
 	/// Converts from the other value according to its kind tag. Any kind not listed throws, after
-	/// the mvv value has already been taken over.
+	/// the GetTag value has already been taken over.
 	/// </summary>
 	public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue other) {
-		bgx(other.mvv());
-		int kind = other.bgx();
+		SetTag(other.GetTag());
+		int kind = other.GetKind();
 		int result;
 		switch (kind) {
 			case 15:
@@ -82,7 +82,7 @@ internal sealed class Int32Value : TypedValue {
 				result = global::System.Convert.ToByte(((BooleanValue2)other).GetBoolValue());
 				break;
 			case 12:
-				result = ((UInt32Value)other).hha();
+				result = ((UInt32Value)other).GetValue();
 				break;
 			case 26:
 				result = ((Int16Node)other).GetValue();
@@ -100,24 +100,24 @@ internal sealed class Int32Value : TypedValue {
 				result = global::System.Convert.ToInt32(((LongVariant)other).GetValue());
 				break;
 			case 19:
-				result = global::System.Convert.ToInt32((((BooleanValue)other).hga()));
+				result = global::System.Convert.ToInt32((((BooleanValue)other).GetValue()));
 				break;
 			case 7:
 				result = global::System.Convert.ToInt32(((ObjectValue2)other).GetObjectValue());
 				break;
 			case 0:
-				result = (global::System.Int32)((global::System.IntPtr)((IntPtrValue)other).dhb());
+				result = (global::System.Int32)((global::System.IntPtr)((IntPtrValue)other).GetValue());
 				break;
 			case 20:
 				// The pointer goes through UInt32, so on 64-bit only its low 32 bits survive,
 				// reinterpreted as signed.
-				result = (global::System.Int32)(global::System.UInt32)((global::System.UIntPtr)((UIntPtrValue)other).duk());
+				result = (global::System.Int32)(global::System.UInt32)((global::System.UIntPtr)((UIntPtrValue)other).GetValue());
 				break;
 			case 22:
 				result = (global::System.Int32)((FloatValueNode)other).GetValue();
 				break;
 			case 8:
-				result = (global::System.Int32)((BoolValue)other).bhc();
+				result = (global::System.Int32)((BoolValue)other).GetValue();
 				break;
 			case 14:
 				result = (global::System.Int32)((UInt64Node)other).GetValue();

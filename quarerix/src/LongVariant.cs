@@ -58,7 +58,7 @@ internal sealed class LongVariant : TypedValue
         LongVariant copy = new LongVariant();
         copy.SetValue(this.value);
         // The copy gets the same value and the same extra state as the original.
-        copy.bgx(this.mvv());
+        copy.SetTag(this.GetTag());
         return copy;
     }
 
@@ -68,15 +68,15 @@ internal sealed class LongVariant : TypedValue
     /// </summary>
     public override TypedValue CopyFrom(TypedValue other)
     {
-        this.bgx(other.mvv());
-        switch (other.bgx())
+        this.SetTag(other.GetTag());
+        switch (other.GetKind())
         {
             case 15:
                 // A boolean becomes 1 or 0.
                 this.SetValue(Convert.ToByte(((BooleanValue2)other).GetBoolValue()));
                 break;
             case 12:
-                this.SetValue((long)((UInt32Value)other).hha());
+                this.SetValue((long)((UInt32Value)other).GetValue());
                 break;
             case 26:
                 this.SetValue((long)((Int16Node)other).GetValue());
@@ -100,22 +100,22 @@ internal sealed class LongVariant : TypedValue
                 this.SetValue((long)((UInt64Node)other).GetValue());
                 break;
             case 19:
-                this.SetValue(Convert.ToInt64((object)((BooleanValue)other).hga()));
+                this.SetValue(Convert.ToInt64((object)((BooleanValue)other).GetValue()));
                 break;
             case 7:
                 this.SetValue(Convert.ToInt64(((ObjectValue2)other).GetObjectValue()));
                 break;
             case 0:
-                this.SetValue((long)(IntPtr)((IntPtrValue)other).dhb());
+                this.SetValue((long)(IntPtr)((IntPtrValue)other).GetValue());
                 break;
             case 20:
-                this.SetValue((long)(ulong)(UIntPtr)((UIntPtrValue)other).duk());
+                this.SetValue((long)(ulong)(UIntPtr)((UIntPtrValue)other).GetValue());
                 break;
             case 22:
                 this.SetValue((long)((FloatValueNode)other).GetValue());
                 break;
             case 8:
-                this.SetValue((long)((BoolValue)other).bhc());
+                this.SetValue((long)((BoolValue)other).GetValue());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

@@ -32,12 +32,12 @@ internal sealed class MethodBaseValue : TypedValue {
 	}
 
 	/// <summary>
-	/// Takes over the value from other.mvv() before checking the kind, so a non-21 argument throws
+	/// Takes over the value from other.GetTag() before checking the kind, so a non-21 argument throws
 	/// ArgumentOutOfRangeException after that value has already been changed.
 	/// </summary>
 	public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue other) {
-		bgx(other.mvv());
-		if (other.bgx() == 21) {
+		SetTag(other.GetTag());
+		if (other.GetKind() == 21) {
 			SetMethod(((MethodBaseValue)other).GetMethod());
 		} else {
 			throw new global::System.ArgumentOutOfRangeException();
@@ -51,7 +51,7 @@ internal sealed class MethodBaseValue : TypedValue {
 	public override TypedValue Clone() {
 		MethodBaseValue copy = new MethodBaseValue();
 		copy.SetMethod(method);
-		copy.bgx(mvv());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 }

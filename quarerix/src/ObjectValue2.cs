@@ -22,7 +22,7 @@ internal sealed class ObjectValue2 : TypedValue
 
     public override TypedValue Set(TypedValue source)
     {
-        bgx(source.mvv());
+        SetTag(source.GetTag());
         SetObjectValue(source.obj);
         return this;
     }
@@ -31,7 +31,7 @@ internal sealed class ObjectValue2 : TypedValue
     {
         var copy = new ObjectValue2();
         copy.SetObjectValue(objectValue);
-        copy.bgx(mvv());
+        copy.SetTag(GetTag());
 
         return copy;
     }

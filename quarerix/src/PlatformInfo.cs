@@ -40,14 +40,6 @@ internal static class PlatformInfo
     }
 
     /// <summary>
-    /// Same as IsWpsHost (the name the watchdog and ComponentExporter use).
-    /// </summary>
-    internal static bool dux()
-    {
-        return IsWpsHost();
-    }
-
-    /// <summary>
     /// A CAD program hosting VBA (AutoCAD, ZWCAD, GstarCAD, BricsCAD).
     /// </summary>
     internal static bool IsCadHost()
@@ -60,7 +52,7 @@ internal static class PlatformInfo
     /// 1 when the host was started for automation (by another program, /automation or -embedding
     /// on its command line), else 0; the host-process guard only watches a host the user started.
     /// </summary>
-    internal static int duw()
+    internal static int GetAutomationFlag()
     {
         string line = ProcessName != null ? commandLine : string.Empty;
         return line.IndexOf("/automation", StringComparison.OrdinalIgnoreCase) >= 0 || line.IndexOf("-embedding", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0;

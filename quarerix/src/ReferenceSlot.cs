@@ -21,10 +21,10 @@ internal sealed class ReferenceSlot : SentinelBase
 
 	public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue value)
 	{
-		bgx(value.mvv());
+		SetTag(value.GetTag());
 		// Only another tag-2 slot can be copied in; any other tag throws
 		// ArgumentOutOfRangeException after the call above has already run.
-		if (value.bgx() == 2)
+		if (value.GetKind() == 2)
 		{
 			// Copies the held node reference, so both slots point at the same TypedValue.
 			SetNode(((ReferenceSlot)value).GetNode());
@@ -37,7 +37,7 @@ internal sealed class ReferenceSlot : SentinelBase
 	{
 		ReferenceSlot copy = new ReferenceSlot();
 		copy.SetNode(GetNode());
-		copy.bgx(mvv());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 }

@@ -86,7 +86,7 @@ internal sealed class SByteValue : TypedValue
 	{
 		SByteValue copy = new SByteValue();
 		copy.SetValue(value);
-		copy.bgx(mvv());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 
@@ -97,8 +97,8 @@ internal sealed class SByteValue : TypedValue
 	/// </summary>
 	public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue other)
 	{
-		bgx(other.mvv());
-		switch (other.bgx())
+		SetTag(other.GetTag());
+		switch (other.GetKind())
 		{
 		case 15:
 			SetValue(Convert.ToSByte(((BooleanValue2)other).GetBoolValue()));
@@ -107,10 +107,10 @@ internal sealed class SByteValue : TypedValue
 			SetValue(((SByteValue)other).GetValue());
 			break;
 		case 19:
-			SetValue(Convert.ToSByte(((BooleanValue)other).hga()));
+			SetValue(Convert.ToSByte(((BooleanValue)other).GetValue()));
 			break;
 		case 12:
-			SetValue((sbyte)((UInt32Value)other).hha());
+			SetValue((sbyte)((UInt32Value)other).GetValue());
 			break;
 		case 26:
 			SetValue((sbyte)((Int16Node)other).GetValue());
@@ -134,13 +134,13 @@ internal sealed class SByteValue : TypedValue
 			SetValue(Convert.ToSByte(((ObjectValue2)other).GetObjectValue()));
 			break;
 		case 0:
-			SetValue((sbyte)(int)((IntPtrValue)other).dhb());
+			SetValue((sbyte)(int)((IntPtrValue)other).GetValue());
 			break;
 		case 22:
 			SetValue((sbyte)((FloatValueNode)other).GetValue());
 			break;
 		case 8:
-			SetValue((sbyte)((BoolValue)other).bhc());
+			SetValue((sbyte)((BoolValue)other).GetValue());
 			break;
 		default:
 			throw new ArgumentOutOfRangeException();

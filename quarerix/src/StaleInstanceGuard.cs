@@ -74,7 +74,7 @@ internal static class StaleInstanceGuard
 
 	private static bool IsActiveInstance(int processId)
 	{
-		return ApplicationState.dql(processId);
+		return ApplicationState.IsInstanceActive(processId);
 	}
 
 	public static void CleanStaleInstances()

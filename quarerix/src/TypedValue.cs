@@ -1,7 +1,7 @@
 /// <summary>
 /// Base of the typed-value family. Each value carries a kind tag, fixed at construction, and one
-/// copyable flags value. The subclasses name the same members in several ways (bgx/GetKind for the
-/// kind, mvv/GetTag/GetFlags for the flags), so every name is kept here over one field.
+/// copyable flags value. The subclasses read the flags as GetTag or GetFlags, so both names are
+/// kept here over one field.
 /// </summary>
 internal abstract class TypedValue {
     private readonly int kind;
@@ -9,17 +9,8 @@ internal abstract class TypedValue {
     protected TypedValue(int kind) {
         this.kind = kind;
     }
-    public int bgx() {
-        return kind;
-    }
     public int GetKind() {
         return kind;
-    }
-    public int mvv() {
-        return flags;
-    }
-    public void bgx(int value) {
-        flags = value;
     }
     public int GetTag() {
         return flags;

@@ -62,25 +62,25 @@ internal sealed class UintValueNode : TypedValue
     }
     public override TypedValue Clone()
     {
-        // The copy keeps both the number and the value set through bgx.
+        // The copy keeps both the number and the value set through SetTag.
         UintValueNode copy = new UintValueNode();
         copy.Value(storedValue);
-        copy.bgx(mvv());
+        copy.SetTag(GetTag());
         return copy;
     }
     public override TypedValue __ncad7a5f116ca4fcacc4df980(TypedValue other)
     {
-        // The bgx value is copied from the source before the kind check, so it still changes if
+        // The tag value is copied from the source before the kind check, so it still changes if
         // the kind is not handled.
-        this.bgx(other.mvv());
-        switch (other.bgx())
+        this.SetTag(other.GetTag());
+        switch (other.GetKind())
         {
             case 15:
                 // A boolean maps to 1 or 0.
                 Value(Convert.ToByte(((BooleanValue2)other).GetBoolValue()));
                 break;
             case 12:
-                Value((uint)((UInt32Value)other).hha());
+                Value((uint)((UInt32Value)other).GetValue());
                 break;
             case 26:
                 Value((uint)((Int16Node)other).GetValue());
@@ -104,23 +104,23 @@ internal sealed class UintValueNode : TypedValue
                 Value((uint)((UInt64Node)other).GetValue());
                 break;
             case 19:
-                Value(Convert.ToUInt32(((BooleanValue)other).hga()));
+                Value(Convert.ToUInt32(((BooleanValue)other).GetValue()));
                 break;
             case 7:
                 Value(Convert.ToUInt32(((ObjectValue2)other).GetObjectValue()));
                 break;
             case 0:
                 // Narrows through int first, so on a 64-bit process the high bits are dropped.
-                Value((uint)(int)((IntPtr)((IntPtrValue)other).dhb()));
+                Value((uint)(int)((IntPtr)((IntPtrValue)other).GetValue()));
                 break;
             case 20:
-                Value((uint)((UIntPtr)((UIntPtrValue)other).duk()));
+                Value((uint)((UIntPtr)((UIntPtrValue)other).GetValue()));
                 break;
             case 22:
                 Value((uint)((FloatValueNode)other).GetValue());
                 break;
             case 8:
-                Value((uint)((BoolValue)other).bhc());
+                Value((uint)((BoolValue)other).GetValue());
                 break;
             default:
                 // Any kind code not listed here is rejected.

@@ -1,14 +1,11 @@
 /// <summary>
 /// The members of the typed-value family that the others convert from but that no file held:
 /// pointer (kind 0), double (8), 32-bit (12), ushort (16), bool (19) and unsigned pointer (20)
-/// values. Each has only the getters the conversions call, under the names they call.
+/// values. Each has only the getter the conversions call.
 /// </summary>
 internal sealed class IntPtrValue : TypedValue {
     private System.IntPtr value;
     public IntPtrValue() : base(0) {
-    }
-    public System.IntPtr dhb() {
-        return value;
     }
     public System.IntPtr GetValue() {
         return value;
@@ -18,9 +15,6 @@ internal sealed class BoolValue : TypedValue {
     private double value;
     public BoolValue() : base(8) {
     }
-    public double bhc() {
-        return value;
-    }
     public double GetValue() {
         return value;
     }
@@ -28,9 +22,6 @@ internal sealed class BoolValue : TypedValue {
 internal sealed class UInt32Value : TypedValue {
     private int value;
     public UInt32Value() : base(12) {
-    }
-    public int hha() {
-        return value;
     }
     public int GetValue() {
         return value;
@@ -48,9 +39,6 @@ internal sealed class BooleanValue : TypedValue {
     private bool value;
     public BooleanValue() : base(19) {
     }
-    public bool hga() {
-        return value;
-    }
     public bool GetValue() {
         return value;
     }
@@ -58,9 +46,6 @@ internal sealed class BooleanValue : TypedValue {
 internal sealed class UIntPtrValue : TypedValue {
     private System.UIntPtr value;
     public UIntPtrValue() : base(20) {
-    }
-    public System.UIntPtr duk() {
-        return value;
     }
     public System.UIntPtr GetValue() {
         return value;

@@ -95,7 +95,7 @@ internal sealed class WindowWatcher {
       }
       // Without a main window handle there is nothing to watch, so running stays false and Start
       // can be called again later.
-      mainWindow = DynamicSource.bll(application);
+      mainWindow = DynamicSource.GetHandle(application);
       if (mainWindow == IntPtr.Zero) {
         return;
       }

@@ -205,7 +205,7 @@ namespace quarerix
                             DateTime forceStopDeadline = DateTime.UtcNow.AddMilliseconds(1500d);
                             while (DateTime.UtcNow < forceStopDeadline)
                             {
-                                ErrorPromptModel popup = BusyFlags.bpw(detector.owner.Generation, false);
+                                ErrorPromptModel popup = BusyFlags.ReadAndAnswerPrompt(detector.owner.Generation, false);
                                 if (popup != null)
                                 {
                                     detector.owner.WorkItems.Enqueue(popup);

@@ -240,7 +240,7 @@ namespace quarerix
         /// </summary>
         private bool CheckComHealth()
         {
-            bool healthy = PlatformInfo.dux() ? ApplicationState.dqp(hostWindowHandle) : ApplicationState.dql();
+            bool healthy = PlatformInfo.IsWpsHost() ? ApplicationState.IsWindowResponsive(hostWindowHandle) : ApplicationState.IsInstanceActive();
             if (healthy)
             {
                 lastCompletedAt = DateTime.UtcNow;
@@ -387,7 +387,7 @@ namespace quarerix
                     if (!convertStartedAt.HasValue)
                     {
                         convertStartedAt = DateTime.UtcNow;
-                        if (PlatformInfo.dux() && !comHealthy)
+                        if (PlatformInfo.IsWpsHost() && !comHealthy)
                         {
                             LogWriter.LogMessage(Strings.dkd(-281292333));
                             try
@@ -401,7 +401,7 @@ namespace quarerix
                     }
                     else
                     {
-                        bool isWps = PlatformInfo.dux();
+                        bool isWps = PlatformInfo.IsWpsHost();
                         bool throttled = IsThrottled(DateTime.UtcNow);
                         double waitedMs = (DateTime.UtcNow - convertStartedAt.Value).TotalMilliseconds;
                         double sinceFailureMs = lastFailureUtc.HasValue ? (DateTime.UtcNow - lastFailureUtc.Value).TotalMilliseconds : 0d;
@@ -420,7 +420,7 @@ namespace quarerix
                         {
                             if (!comHealthy && !inCooldown)
                             {
-                                if (PlatformInfo.dux())
+                                if (PlatformInfo.IsWpsHost())
                                 {
                                     LogWriter.LogMessage(Strings.dkd(-281292520));
                                 }
@@ -502,7 +502,7 @@ namespace quarerix
 
         private static int GetProbeTimeoutMs()
         {
-            if (!PlatformInfo.dux())
+            if (!PlatformInfo.IsWpsHost())
             {
                 return 2000;
             }
@@ -520,7 +520,7 @@ namespace quarerix
 
         private static bool IsAggressiveRecoveryEnabled()
         {
-            if (!PlatformInfo.dux())
+            if (!PlatformInfo.IsWpsHost())
             {
                 return false;
             }
@@ -536,7 +536,7 @@ namespace quarerix
 
         private static bool ShouldForceKillOnTimeout()
         {
-            if (!PlatformInfo.dux())
+            if (!PlatformInfo.IsWpsHost())
             {
                 return false;
             }
@@ -569,12 +569,12 @@ namespace quarerix
         /// </summary>
         private bool TryAttachToHost()
         {
-            if (!AppSettings.Instance.EnableHostProcessGuard || !PlatformInfo.dux() || PlatformInfo.duw() != default || vbe == null || IsThrottled(DateTime.UtcNow))
+            if (!AppSettings.Instance.EnableHostProcessGuard || !PlatformInfo.IsWpsHost() || PlatformInfo.GetAutomationFlag() != default || vbe == null || IsThrottled(DateTime.UtcNow))
             {
                 processTracker.Reset();
                 return false;
             }
-            bool windowKnown = hostWindowHandle != IntPtr.Zero && ApplicationState.dqn(hostWindowHandle);
+            bool windowKnown = hostWindowHandle != IntPtr.Zero && ApplicationState.WindowExists(hostWindowHandle);
             if (hostWindowHandle != IntPtr.Zero && !windowKnown)
             {
                 processTracker.Reset();
@@ -590,7 +590,7 @@ namespace quarerix
                 return windowKnown;
             }
             hostWindowHandle = windowInfo.Item1;
-            bool windowValid = ApplicationState.dqn(windowInfo.Item1);
+            bool windowValid = ApplicationState.WindowExists(windowInfo.Item1);
             // Anything that changed during the timed call (shutdown, a different vbe, throttling,
             // the guard turned off) aborts this observation.
             bool aborted = isShuttingDown || vbe != state.Vbe || IsThrottled(DateTime.UtcNow) || !AppSettings.Instance.EnableHostProcessGuard;
@@ -618,7 +618,7 @@ namespace quarerix
                 return true;
             }
             processTracker.Reset();
-            if (IsThrottled(DateTime.UtcNow) || !ApplicationState.dql(windowInfo.Item1, windowInfo.Item2))
+            if (IsThrottled(DateTime.UtcNow) || !ApplicationState.IsInstanceActive(windowInfo.Item1, windowInfo.Item2))
             {
                 return false;
             }
@@ -820,7 +820,7 @@ namespace quarerix
         {
             try
             {
-                if (AppSettings.Instance.EnableHostProcessGuard && guardTimer != null && vbe != null && PlatformInfo.dux() && PlatformInfo.duw() == default && ApplicationState.dqo(hostWindowHandle))
+                if (AppSettings.Instance.EnableHostProcessGuard && guardTimer != null && vbe != null && PlatformInfo.IsWpsHost() && PlatformInfo.GetAutomationFlag() == default && ApplicationState.IsWindowShown(hostWindowHandle))
                 {
                     LogWriter.LogMessage(Strings.dkd(-281292014));
                     return true;
@@ -902,7 +902,7 @@ namespace quarerix
                 {
                     return;
                 }
-                BusyFlags.bpw(0u, false);
+                BusyFlags.ReadAndAnswerPrompt(0u, false);
             }
             catch (Exception)
             {

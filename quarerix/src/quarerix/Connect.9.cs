@@ -201,14 +201,14 @@ namespace quarerix
 				}
 			}
 			string text = NormalizePath(currentActiveCode ?? string.Empty, out var changed);
-			ModuleDescriptor descriptor = FileTransformer.aiv(text);
-			if (descriptor.nbw())
+			ModuleDescriptor descriptor = FileTransformer.NormalizeText(text);
+			if (descriptor.IsChanged())
 			{
-				text = descriptor.dvl();
+				text = descriptor.GetCode();
 			}
 			// The disk file is rewritten only when the header was stripped or the descriptor
 			// changed the code, so that disk matches what is imported.
-			if (changed || descriptor.nbw())
+			if (changed || descriptor.IsChanged())
 			{
 				WriteModuleContent(moduleName, text, modulePath, expectedType);
 			}

@@ -112,7 +112,7 @@ namespace quarerix
         /// </summary>
         private bool IsVbeReady()
         {
-            return BusyFlags.mxj();
+            return BusyFlags.IsPromptOpen();
         }
 
         /// <summary>

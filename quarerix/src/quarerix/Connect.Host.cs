@@ -233,7 +233,7 @@ namespace quarerix
                     {
                         try
                         {
-                            if (BusyFlags.mxj())
+                            if (BusyFlags.IsPromptOpen())
                             {
                                 long now = DateTime.Now.Ticks;
                                 if (now - Interlocked.Read(ref LastTicks) > TimeSpan.FromSeconds(2.0).Ticks)
@@ -246,14 +246,14 @@ namespace quarerix
                         catch
                         {
                         }
-                        ErrorPromptModel prompt = BusyFlags.bpw(owner.Generation, false);
+                        ErrorPromptModel prompt = BusyFlags.ReadAndAnswerPrompt(owner.Generation, false);
                         if (prompt != null)
                         {
                             owner.WorkItems.Enqueue(prompt);
                             Thread.Sleep(300);
                             try
                             {
-                                if (BusyFlags.mxj())
+                                if (BusyFlags.IsPromptOpen())
                                 {
                                     Interlocked.Exchange(ref LastTicks, DateTime.Now.Ticks);
                                     ThreadPool.QueueUserWorkItem(owner.DrainCallback ?? (owner.DrainCallback = new WaitCallback(owner.Unregister)));

@@ -175,19 +175,19 @@ namespace quarerix
                 throw new ArgumentNullException(Strings.dkd(-281456977));
             }
 
-            if (string.IsNullOrWhiteSpace(context.dsc()))
+            if (string.IsNullOrWhiteSpace(context.GetName()))
             {
                 throw new InvalidOperationException(Strings.dkd(-281457006));
             }
 
             StringBuilder builder = new StringBuilder(Strings.dkd(-281457039));
             builder.AppendLine();
-            builder.AppendLine(Strings.dkd(-281457051) + Quote(context.dsc()));
+            builder.AppendLine(Strings.dkd(-281457051) + Quote(context.GetName()));
             // The four box keys are written together on one line here and are skipped in the loop
             // below, so they never appear twice.
-            string[] boxValues = GetBoxValues(context.nbc());
+            string[] boxValues = GetBoxValues(context.GetProperties());
             builder.AppendLine(Strings.dkd(-281457068) + string.Join(Strings.dkd(-281341371), boxValues) + Strings.dkd(-281374069));
-            foreach (KeyValuePair<string, string> entry in context.nbc().OrderBy((KeyValuePair<string, string> k) => k.Key, StringComparer.OrdinalIgnoreCase))
+            foreach (KeyValuePair<string, string> entry in context.GetProperties().OrderBy((KeyValuePair<string, string> k) => k.Key, StringComparer.OrdinalIgnoreCase))
             {
                 // These extra value and key checks apply only at the root, on top of the shared
                 // default rules in IsDefault.
@@ -221,9 +221,9 @@ namespace quarerix
 
             builder.AppendLine(Strings.dkd(-281457080));
             // A null node list still writes the section header and simply leaves it empty.
-            if (context.nbd() != null)
+            if (context.GetControls() != null)
             {
-                foreach (ConfigNode node in context.nbd())
+                foreach (ConfigNode node in context.GetControls())
                 {
                     AppendNode(builder, node, 2);
                 }
@@ -242,20 +242,20 @@ namespace quarerix
             List<string> parts;
             // States count only for one node type, and only when the list is non-empty. An empty
             // list falls through to the children check or the inline form.
-            bool hasStates = string.Equals(node.ain(), Strings.dkd(-281331752), StringComparison.OrdinalIgnoreCase) && node.mtq() != null && node.mtq().Count > 0;
-            bool hasChildren = node.mtp() != null && node.mtp().Count > 0;
+            bool hasStates = string.Equals(node.GetControlType(), Strings.dkd(-281331752), StringComparison.OrdinalIgnoreCase) && node.GetPages() != null && node.GetPages().Count > 0;
+            bool hasChildren = node.GetChildren() != null && node.GetChildren().Count > 0;
             prefix = new string(' ', indent);
             string[] boxValues;
             // Inline form. Its parts are joined with the same separator used for the box values.
             if (!hasStates && !hasChildren)
             {
                 parts = new List<string>();
-                parts.Add(Strings.dkd(-281457096) + Quote(node.ain() ?? string.Empty));
-                parts.Add(Strings.dkd(-281457107) + Quote(node.aio() ?? string.Empty));
-                parts.Add(Strings.dkd(-281457122) + string.Join(Strings.dkd(-281341371), GetBoxValues(node.mto())) + Strings.dkd(-281374069));
-                foreach (KeyValuePair<string, string> entry in node.mto().OrderBy(l => l.Key, StringComparer.OrdinalIgnoreCase))
+                parts.Add(Strings.dkd(-281457096) + Quote(node.GetControlType() ?? string.Empty));
+                parts.Add(Strings.dkd(-281457107) + Quote(node.GetName() ?? string.Empty));
+                parts.Add(Strings.dkd(-281457122) + string.Join(Strings.dkd(-281341371), GetBoxValues(node.GetProperties())) + Strings.dkd(-281374069));
+                foreach (KeyValuePair<string, string> entry in node.GetProperties().OrderBy(l => l.Key, StringComparer.OrdinalIgnoreCase))
                 {
-                    if (IsBoxKey(entry.Key) || IsDefault(node.ain(), entry.Key, entry.Value))
+                    if (IsBoxKey(entry.Key) || IsDefault(node.GetControlType(), entry.Key, entry.Value))
                     {
                         continue;
                     }
@@ -277,13 +277,13 @@ namespace quarerix
                 return;
             }
 
-            builder.AppendLine(prefix + Strings.dkd(-281458186) + Quote(node.ain() ?? string.Empty));
-            builder.AppendLine(prefix + Strings.dkd(-281457051) + Quote(node.aio() ?? string.Empty));
-            boxValues = GetBoxValues(node.mto());
+            builder.AppendLine(prefix + Strings.dkd(-281458186) + Quote(node.GetControlType() ?? string.Empty));
+            builder.AppendLine(prefix + Strings.dkd(-281457051) + Quote(node.GetName() ?? string.Empty));
+            boxValues = GetBoxValues(node.GetProperties());
             builder.AppendLine(prefix + Strings.dkd(-281457068) + string.Join(Strings.dkd(-281341371), boxValues) + Strings.dkd(-281374069));
-            foreach (KeyValuePair<string, string> entry in node.mto().OrderBy(l => l.Key, StringComparer.OrdinalIgnoreCase))
+            foreach (KeyValuePair<string, string> entry in node.GetProperties().OrderBy(l => l.Key, StringComparer.OrdinalIgnoreCase))
             {
-                if (IsBoxKey(entry.Key) || IsDefault(node.ain(), entry.Key, entry.Value))
+                if (IsBoxKey(entry.Key) || IsDefault(node.GetControlType(), entry.Key, entry.Value))
                 {
                     continue;
                 }
@@ -306,7 +306,7 @@ namespace quarerix
             if (hasStates)
             {
                 builder.AppendLine(prefix + Strings.dkd(-281458183));
-                foreach (SyncState state in node.mtq())
+                foreach (SyncState state in node.GetPages())
                 {
                     builder.AppendLine(prefix + Strings.dkd(-281458200) + Quote(state.GetTitle() ?? string.Empty));
                     foreach (KeyValuePair<string, string> setting in state.GetSettings().OrderBy(l => l.Key, StringComparer.OrdinalIgnoreCase))
@@ -336,7 +336,7 @@ namespace quarerix
             if (hasChildren)
             {
                 builder.AppendLine(prefix + Strings.dkd(-281458251));
-                foreach (ConfigNode child in node.mtp())
+                foreach (ConfigNode child in node.GetChildren())
                 {
                     AppendNode(builder, child, indent + 4);
                 }

@@ -33,7 +33,7 @@ namespace quarerix
                 }
                 // The transformed file content is used when it is non-null. Otherwise the raw file
                 // text is read and encoded, so the code always works on encoded text.
-                string text2 = FileTransformer.aiv(text, new Func<string, string>(ComDeployer.EncodeContent), new Action<string>(message => { })) ?? ComDeployer.EncodeContent(FileReader.duh(text));
+                string text2 = FileTransformer.TransformFile(text, new Func<string, string>(ComDeployer.EncodeContent), new Action<string>(message => { })) ?? ComDeployer.EncodeContent(FileReader.ReadTextDetectEncoding(text));
                 dynamic component = null;
                 try
                 {
@@ -94,7 +94,7 @@ namespace quarerix
                 {
                     return false;
                 }
-                FileTransformer.aiv(text2, new Func<string, string>(ComDeployer.EncodeContent), new Action<string>(message => { }));
+                FileTransformer.TransformFile(text2, new Func<string, string>(ComDeployer.EncodeContent), new Action<string>(message => { }));
                 // A form is imported only when its .frx resource file sits next to it. The
                 // .frm.bas companion is optional and is passed as null when it is missing.
                 if (string.IsNullOrEmpty(directoryName) || !File.Exists(text3))

@@ -1,5 +1,5 @@
 // Stand-in for the external AI code editor that the add-in's Start AI programming launches on a
-// workspace folder (Connect.21/Connect.22; the real editor is an outside program). It starts with
+// workspace folder (Connect.StartAi.cs/Connect.InstallSearch.cs; the real editor is an outside program). It starts with
 // the arguments it is given, records them, shows one window titled with the opened folder's name
 // and stays until that window is closed.
 // The record: one line per start, "<process id>\t<argument>\t<argument>...", appended to the file

@@ -8,7 +8,7 @@ using quarerix.UserConfig;
 
 namespace quarerix
 {
-    // Start AI programming (Connect.21): the steps around the editor launch that no first-commit
+    // Start AI programming (Connect.StartAi.cs): the steps around the editor launch that no first-commit
     // piece held.
     public partial class Connect
     {

@@ -7,7 +7,7 @@ using quarerix.UserConfig;
 
 namespace quarerix
 {
-    // The editor lookup's own steps (Connect.22): where the editor's command is saved, how an
+    // The editor lookup's own steps (Connect.InstallSearch.cs): where the editor's command is saved, how an
     // install folder is recognised and completed to the command path, the quiet PATH search and
     // the shortcut item's target.
     public partial class Connect : IDTExtensibility2

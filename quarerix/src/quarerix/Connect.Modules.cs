@@ -10,7 +10,7 @@ namespace quarerix
     /// <summary>
     /// Connect's module-work helpers that no first-commit piece held: finding the target project
     /// and a component, importing a module, the project's name and host kind, and the steps the
-    /// write-back buttons (Connect.26) share.
+    /// write-back buttons (Connect.WriteBack.cs) share.
     /// </summary>
     public partial class Connect : IDTExtensibility2
     {
@@ -232,7 +232,7 @@ namespace quarerix
             }
         }
 
-        /// <summary>The active module's write-back (Connect.26 ExportActiveModule).</summary>
+        /// <summary>The active module's write-back (ExportActiveModule).</summary>
         private sealed class ExportContext2
         {
             public Connect Owner;
@@ -249,7 +249,7 @@ namespace quarerix
             }
         }
 
-        /// <summary>The whole project's write-back (Connect.26 ImportModuleFile2).</summary>
+        /// <summary>The whole project's write-back (ImportModuleFile2).</summary>
         private sealed class ImportContext
         {
             public Connect Owner;
@@ -263,7 +263,7 @@ namespace quarerix
             }
         }
 
-        /// <summary>The export-to-file button's state (Connect.18): the project and how one module is described.</summary>
+        /// <summary>The export-to-file button's state (Connect.FileExport.cs): the project and how one module is described.</summary>
         private sealed class ExportContext
         {
             public Connect Owner;
@@ -286,7 +286,7 @@ namespace quarerix
     }
 
     /// <summary>
-    /// Builds the export-to-file payload (Connect.18): success, the project's name, one entry per
+    /// Builds the export-to-file payload (Connect.FileExport.cs): success, the project's name, one entry per
     /// module (document modules only when asked) and its procedure declarations as the elements.
     /// </summary>
     internal static class ModuleHelper

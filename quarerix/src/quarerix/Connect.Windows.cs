@@ -57,7 +57,7 @@ namespace quarerix
             }
         }
 
-        /// <summary>Opens the progress window of the write-back and read jobs (Connect.26); UpdateProgressForm moves
+        /// <summary>Opens the progress window of the write-back and read jobs (Connect.WriteBack.cs); UpdateProgressForm moves
         /// it on and CloseProgressForm closes it.</summary>
         private ProgressForm OpenProgressForm(string title, string fileName, string message, int percent)
         {

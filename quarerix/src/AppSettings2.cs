@@ -40,17 +40,17 @@ internal sealed class AppSettings2
         };
     }
 
-    public string PrimaryText() => host;
+    public string GetHost() => host;
 
-    public int FirstNumber() => port;
+    public int GetPort() => port;
 
-    public bool IsHidden() => hoverActivation;
+    public bool IsHoverActivationEnabled() => hoverActivation;
 
-    public bool FlagOne() => syncOnActivate;
+    public bool SyncOnActivate() => syncOnActivate;
 
-    public bool FlagTwo() => syncOnLeave;
+    public bool SyncOnLeave() => syncOnLeave;
 
-    public bool IsMinimized() => syncOnRestore;
+    public bool SyncOnRestore() => syncOnRestore;
 
-    public int RetryCount() => monitorIntervalMs;
+    public int GetMonitorIntervalMs() => monitorIntervalMs;
 }

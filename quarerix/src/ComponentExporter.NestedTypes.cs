@@ -149,7 +149,7 @@ internal sealed partial class ComponentExporter
 	private void ApplyState(AppSettings2 settings)
 	{
 		// The retry count from the settings is stored as the base delay value.
-		baseDelay = settings.RetryCount();
+		baseDelay = settings.GetMonitorIntervalMs();
 	}
 
 	private void HandleNotification(object state)

@@ -91,7 +91,7 @@ internal sealed partial class DynamicCallSites5
             {
                 uint processId;
                 GetWindowThreadProcessId(handle, out processId);
-                state.SetCount((int)processId);
+                state.SetProcessId((int)processId);
             }
             catch
             {
@@ -149,7 +149,7 @@ internal sealed partial class DynamicCallSites5
             foreach (var entry in EnumerateRunningObjects())
             {
                 ContextState state = CreateContext(entry.Item1, null, null, entry.Item2);
-                if (state != null && (state.GetHandle() == window || (processId != 0 && state.GetCount() == (int)processId)))
+                if (state != null && (state.GetHandle() == window || (processId != 0 && state.GetProcessId() == (int)processId)))
                 {
                     return state;
                 }
@@ -158,7 +158,7 @@ internal sealed partial class DynamicCallSites5
             if (active != null)
             {
                 ContextState state = CreateContextFromActiveObject(active, null, null, "ActiveObject");
-                if (state != null && (state.GetHandle() == window || (processId != 0 && state.GetCount() == (int)processId)))
+                if (state != null && (state.GetHandle() == window || (processId != 0 && state.GetProcessId() == (int)processId)))
                 {
                     return state;
                 }
@@ -208,7 +208,7 @@ internal sealed partial class DynamicCallSites5
         catch
         {
         }
-        monitor.SourceId = context.GetCount() > 0 ? (uint)context.GetCount() : (uint)Process.GetCurrentProcess().Id;
+        monitor.SourceId = context.GetProcessId() > 0 ? (uint)context.GetProcessId() : (uint)Process.GetCurrentProcess().Id;
         monitor.PendingItems = new ConcurrentQueue<ErrorPromptModel>();
         monitor.IsRunning = true;
         Thread thread = new Thread(monitor.Run) { IsBackground = true };

@@ -200,14 +200,14 @@ internal sealed partial class DynamicCallSites5
             this.handle = value;
         }
 
-        public int GetCount()
+        public int GetProcessId()
         {
-            return this.count;
+            return this.processId;
         }
 
-        public void SetCount(int value)
+        public void SetProcessId(int value)
         {
-            this.count = value;
+            this.processId = value;
         }
 
         public string GetDescription()
@@ -237,7 +237,7 @@ internal sealed partial class DynamicCallSites5
 
         private IntPtr handle;
 
-        private int count;
+        private int processId;
 
         private string description;
     }

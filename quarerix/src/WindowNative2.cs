@@ -49,11 +49,11 @@ internal static partial class WindowNative2
 		}
 		probe.ProcessId = 0u;
 		GetWindowThreadProcessId(handle, out probe.ProcessId);
-		// When the window's process id cannot be read, a positive GetCount() from the context is
-		// used as the process id instead; zero or negative counts leave it at 0.
-		if (probe.ProcessId == 0 && context != null && context.GetCount() > 0)
+		// When the window's process id cannot be read, the context's process id is used instead
+		// when it is positive; otherwise it stays 0.
+		if (probe.ProcessId == 0 && context != null && context.GetProcessId() > 0)
 		{
-			probe.ProcessId = (uint)context.GetCount();
+			probe.ProcessId = (uint)context.GetProcessId();
 		}
 		// GetAncestor with 3 is GA_ROOTOWNER; it is computed before the process check so both
 		// fallback paths can share it.

@@ -195,7 +195,7 @@ internal sealed class WindowWatcher {
       bool isActive = IsSameRoot(foreground, target);
       // Cursor tracking only matters in hidden mode; otherwise isOverWindow stays false, so cases
       // 3 and 4 never fire.
-      bool isOverWindow = this.settings.IsHidden() && this.IsCursorOverWindow();
+      bool isOverWindow = this.settings.IsHoverActivationEnabled() && this.IsCursorOverWindow();
       lock (this.syncRoot) {
         // Stop can clear running after the check above, so it is checked again under the lock to
         // avoid firing callbacks after Stop.
@@ -212,27 +212,27 @@ internal sealed class WindowWatcher {
           if ((dt - this.lastActivation) >= this.activationDelay) {
             this.lastActivation = dt;
             try { this.onActivated?.Invoke(); } catch (Exception) { }
-            if (this.settings.FlagOne() == true) {
+            if (this.settings.SyncOnActivate() == true) {
               enter = true;
-            } else if (this.settings.IsMinimized() == true) {
+            } else if (this.settings.SyncOnRestore() == true) {
               enter = true;
             }
           }
         }
         // 2) 离开主窗口
         else if (!isActive && this.wasActive) {
-          if (this.settings.FlagTwo() == true) {
+          if (this.settings.SyncOnLeave() == true) {
             leave = true;
           }
         }
         // 3) 鼠标离开主窗口
-        else if (this.settings.IsHidden() && !isOverWindow && this.wasOverWindow) {
-          if (this.settings.FlagTwo() == true) {
+        else if (this.settings.IsHoverActivationEnabled() && !isOverWindow && this.wasOverWindow) {
+          if (this.settings.SyncOnLeave() == true) {
             leave = true;
           }
         }
         // 4) 鼠标进入主窗口
-        else if (this.settings.IsHidden() && isOverWindow && !this.wasOverWindow && this.settings.FlagOne() == true) {
+        else if (this.settings.IsHoverActivationEnabled() && isOverWindow && !this.wasOverWindow && this.settings.SyncOnActivate() == true) {
           enter = true;
         }
 

@@ -38,7 +38,7 @@ namespace quarerix
             // shared AppSettings instance.
             _tempConfig = SettingsService.Load();
 
-            txtRemoteConfigHost.Text = _tempConfig.PrimaryText();
+            txtRemoteConfigHost.Text = _tempConfig.GetHost();
             txtSyncPort.Text = config.SyncServerPort.ToString();
             txtMCPPort.Text = config.McpServerPort.ToString();
             txtHttpPort.Text = config.HttpLogPort.ToString();

@@ -203,8 +203,8 @@ namespace quarerix
             {
                 var config = SettingsService.Load();
 
-                _host = config.PrimaryText() ?? "127.0.0.1";
-                _port = config.FirstNumber();
+                _host = config.GetHost() ?? "127.0.0.1";
+                _port = config.GetPort();
 
                 // 尝试加载syncVBE配置文件
                 var asmDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? AppDomain.CurrentDomain.BaseDirectory;

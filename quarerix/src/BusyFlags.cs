@@ -47,7 +47,7 @@ internal static class BusyFlags
     /// <summary>
     /// True while the last scan saw a prompt of this process still open.
     /// </summary>
-    internal static volatile bool bpo;
+    internal static volatile bool PromptOpen;
 
     /// <summary>
     /// Whether this process shows a modal prompt now, that is, the host is blocked on it.
@@ -55,7 +55,7 @@ internal static class BusyFlags
     internal static bool IsPromptOpen()
     {
         bool open = FindPrompt((uint)Process.GetCurrentProcess().Id) != IntPtr.Zero;
-        bpo = open;
+        PromptOpen = open;
         return open;
     }
 
@@ -73,7 +73,7 @@ internal static class BusyFlags
         IntPtr dialog = FindPrompt(processId);
         if (dialog == IntPtr.Zero)
         {
-            bpo = false;
+            PromptOpen = false;
             return null;
         }
         ErrorPromptModel prompt = new ErrorPromptModel();
@@ -113,7 +113,7 @@ internal static class BusyFlags
             prompt.ClickedButton = prompt.AvailableButtons[0];
             SendMessage(buttons[0], BM_CLICK, IntPtr.Zero, IntPtr.Zero);
         }
-        bpo = leaveOpen;
+        PromptOpen = leaveOpen;
         return prompt;
     }
 

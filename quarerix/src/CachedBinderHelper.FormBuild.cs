@@ -82,7 +82,7 @@ internal sealed partial class CachedBinderHelper
 		{
 			return FailureResult("No active VBA project");
 		}
-		if (!overwriteExisting && jv(project, form.GetName()) != null)
+		if (!overwriteExisting && FindUserForm(project, form.GetName()) != null)
 		{
 			return FailureResult("UserForm " + form.GetName() + " already exists");
 		}
@@ -124,7 +124,7 @@ internal sealed partial class CachedBinderHelper
 	/// The UserForm (component type 3) named formName in project, ignoring case; null when there is
 	/// none.
 	/// </summary>
-	private static dynamic jv(dynamic project, string formName)
+	private static dynamic FindUserForm(dynamic project, string formName)
 	{
 		foreach (dynamic component in project.VBComponents)
 		{

@@ -136,7 +136,7 @@ internal sealed partial class CachedBinderHelper
 			{
 				return;
 			}
-			dynamic target = jv(project, formName);
+			dynamic target = FindUserForm(project, formName);
 			if (target == null)
 			{
 				return;

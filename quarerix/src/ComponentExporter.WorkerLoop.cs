@@ -437,7 +437,7 @@ internal sealed partial class ComponentExporter
 					if (BusyFlags.IsPromptOpen())
 					{
 						isEnabled = true;
-						if (BusyFlags.bpo)
+						if (BusyFlags.PromptOpen)
 						{
 							BusyFlags.ReadAndAnswerPrompt(0u, false);
 						}

@@ -206,7 +206,7 @@ namespace quarerix
         /// A pipe probe with a 1500 ms timeout must succeed before anything is created. If it
         /// fails, initialization stops with a user-facing error and isInitialized is left false.
         /// </summary>
-        private void StartServices3()
+        private void InitializeModules()
         {
             LogWriter.WriteLog("[INIT] InitializeModules: enter");
             bool serverOk;
@@ -340,7 +340,7 @@ namespace quarerix
         /// wait in that state. Otherwise it polls every 100 ms and checks one last time after the
         /// timeout.
         /// </summary>
-        private bool WaitForReady2(int timeoutMs)
+        private bool WaitForHostReady(int timeoutMs)
         {
             if (!isInitialized || Host == null) return true;
             Stopwatch watch = Stopwatch.StartNew();

@@ -132,7 +132,7 @@ namespace quarerix
         }
 
         /// <summary>
-        /// Creates the bridge, then the pipe client (StartServices3, external host) or the
+        /// Creates the bridge, then the pipe client (InitializeModules, external host) or the
         /// WebSocket server, the window watcher, and starts them through StartServices (which keeps
         /// the expiry gate), with the heartbeat and watchdog timers.
         /// </summary>
@@ -148,7 +148,7 @@ namespace quarerix
             {
                 try
                 {
-                    StartServices3();
+                    InitializeModules();
                 }
                 catch (ProcessOperationException ex)
                 {
@@ -233,7 +233,7 @@ namespace quarerix
             Bridge.SetChangeHandler(ForwardMessage);
             Bridge.SetCanStartCheck(HostIsActive);
             Bridge.SetIsActiveCheck(HostIsReady);
-            // The licence channel gates the bridge's work, as StartServices3 wires it.
+            // The licence channel gates the bridge's work, as InitializeModules wires it.
             Bridge.SetShouldContinue(IsChannelAlive);
             Bridge.SetOnStopped(DisableServices);
             Bridge.SetStartedHandler(RefreshHost);

@@ -426,7 +426,7 @@ namespace quarerix
                                     if (isInitialized && Host != null && !Host.IsReady())
                                     {
                                         LogWriter.WriteLog("宿主服务尚未就绪，等待中");
-                                        WaitForReady2(800);
+                                        WaitForHostReady(800);
                                         LogWriter.WriteLog($"等待后宿主服务状态: {Host != null && Host.IsReady()}");
                                     }
 

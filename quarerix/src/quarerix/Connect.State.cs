@@ -13,7 +13,7 @@ namespace quarerix
         private VBE vbe;
         private AddIn addIn;
 
-        // Services started by StartServices/StartServices3/EnsureStarted and released on teardown.
+        // Services started by StartServices/InitializeModules/EnsureStarted and released on teardown.
         private global::ComponentExporter Bridge;
         private WebSocketBridge HostConnection;
         private BridgeClient Host;

@@ -894,7 +894,7 @@ namespace quarerix
         {
             try
             {
-                if (!BusyFlags.bpo)
+                if (!BusyFlags.PromptOpen)
                 {
                     return;
                 }

@@ -196,7 +196,7 @@ namespace quarerix
                     }
                     // The wait of up to 3000 ms happens only when the host is not ready yet, so a
                     // host that is already ready adds no delay.
-                    if (! Host.IsReadyToSend() && ! WaitForReady2(3000))
+                    if (! Host.IsReadyToSend() && ! WaitForHostReady(3000))
                     {
                         throw new InvalidOperationException(Strings.Get(-281406140));
                     }

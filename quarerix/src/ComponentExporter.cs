@@ -132,50 +132,43 @@ internal sealed partial class ComponentExporter
 
     private static void ZipProject(string sourceDirectory, string backupBase)
     {
-        try
+        string text = (!string.IsNullOrEmpty(backupBase) ? Path.Combine(backupBase, Strings.dkd(-281400347)) : Path.Combine(sourceDirectory, Strings.dkd(-281400347)));
+        if (!Directory.Exists(text))
         {
-            string text = (!string.IsNullOrEmpty(backupBase) ? Path.Combine(backupBase, Strings.dkd(-281400347)) : Path.Combine(sourceDirectory, Strings.dkd(-281400347)));
-            if (!Directory.Exists(text))
-            {
-                Directory.CreateDirectory(text);
-            }
-
-            // With nothing to save besides backups, no empty archive is made and no pruning
-            // happens.
-            bool flag = false;
-            string[] fileSystemEntries = Directory.GetFileSystemEntries(sourceDirectory);
-            foreach (string path in fileSystemEntries)
-            {
-                string fileName = Path.GetFileName(path);
-                bool flag2 = !fileName.Equals(Strings.dkd(-281400347), StringComparison.OrdinalIgnoreCase) && !fileName.StartsWith(Strings.dkd(-281341237));
-                if (flag2)
-                {
-                    flag = true;
-                    break;
-                }
-            }
-
-            if (!flag)
-            {
-                return;
-            }
-
-            string text2 = DateTime.Now.ToString(Strings.dkd(-281386707));
-            string path2 = Path.Combine(text, Strings.dkd(-281386745) + text2 + Strings.dkd(-281386743));
-
-            // Create mode fails if a file with this name already exists, such as two backups
-            // within the timestamp's resolution; the error then passes to the caller.
-            using (ZipArchive zipArchive = ZipFile.Open(path2, ZipArchiveMode.Create))
-            {
-                ComponentExporter.AddDirectoryToZip(zipArchive, sourceDirectory, sourceDirectory);
-            }
-
-            ComponentExporter.PruneOldBackups(text, 10);
+            Directory.CreateDirectory(text);
         }
-        catch (Exception)
+
+        // With nothing to save besides backups, no empty archive is made and no pruning
+        // happens.
+        bool flag = false;
+        string[] fileSystemEntries = Directory.GetFileSystemEntries(sourceDirectory);
+        foreach (string path in fileSystemEntries)
         {
-            throw;
+            string fileName = Path.GetFileName(path);
+            bool flag2 = !fileName.Equals(Strings.dkd(-281400347), StringComparison.OrdinalIgnoreCase) && !fileName.StartsWith(Strings.dkd(-281341237));
+            if (flag2)
+            {
+                flag = true;
+                break;
+            }
         }
+
+        if (!flag)
+        {
+            return;
+        }
+
+        string text2 = DateTime.Now.ToString(Strings.dkd(-281386707));
+        string path2 = Path.Combine(text, Strings.dkd(-281386745) + text2 + Strings.dkd(-281386743));
+
+        // Create mode fails if a file with this name already exists, such as two backups
+        // within the timestamp's resolution; the error then passes to the caller.
+        using (ZipArchive zipArchive = ZipFile.Open(path2, ZipArchiveMode.Create))
+        {
+            ComponentExporter.AddDirectoryToZip(zipArchive, sourceDirectory, sourceDirectory);
+        }
+
+        ComponentExporter.PruneOldBackups(text, 10);
     }
 
     private static void AddDirectoryToZip(ZipArchive archive, string directory, string rootDirectory)

@@ -68,10 +68,11 @@ namespace talrario {
                     if(!string.IsNullOrWhiteSpace(outputPath)) {
                         var probePath=Path.GetFullPath(outputPath);
                         Directory.CreateDirectory(Path.GetDirectoryName(probePath));
-                        // Probes that the output file can be created before the forced restart
-                        // begins. CreateNew fails if the file already exists, and DeleteOnClose
-                        // removes the probe file again.
-                        using(new FileStream(probePath,FileMode.CreateNew,FileAccess.Write,FileShare.None,1,FileOptions.DeleteOnClose)) { }
+                        // Probes that the output file can be written before the forced restart
+                        // begins. An existing file is opened and left as it is (the output
+                        // overwrites it later); a new one is created and DeleteOnClose removes it.
+                        var probeExists=File.Exists(probePath);
+                        using(new FileStream(probePath,probeExists?FileMode.Open:FileMode.CreateNew,FileAccess.Write,FileShare.None,1,probeExists?FileOptions.None:FileOptions.DeleteOnClose)) { }
                     }
                     using(var runtime=new WindowsServiceRestartRuntime()) {
                         semanticResult=ForceServiceRestart.Run(runtime,port,timeout,serverExePath,cleanupHiddenHosts);

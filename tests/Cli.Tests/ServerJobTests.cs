@@ -74,6 +74,10 @@ namespace Cli.Tests
             var forced = Run("service", "restart", "--force");
             Assert.Equal(1, forced.Code);
             Assert.Equal("SERVICE_PREFLIGHT_FAILED", (string)JObject.Parse(forced.Output)["errorCode"]);
+            // An --out file left by an earlier run does not stop the restart before it begins.
+            Write("old.json", "{}");
+            var again = Run("service", "restart", "--force", "--out", "old.json");
+            Assert.Equal((string)JObject.Parse(forced.Output)["message"], (string)JObject.Parse(again.Output)["message"]);
             Assert.Equal(instance, (string)Control("health")["serverInstanceId"]);
         }
 

@@ -178,6 +178,20 @@ namespace AddIn.Tests
             Assert.False(stale.Success);
             Assert.Equal("Sub Two()\r\nEnd Sub", Code("Module1"));
 
+            // With the host reported busy, an auto-sync change whose editor is free is applied now.
+            ((ComponentExporter)Field("Bridge").GetValue(connect)).isEnabled = true;
+            SyncMessage auto = Send(SyncMessageType.FILE_OPERATION, m =>
+            {
+                m.OperationType = FileOperationType.CHANGE;
+                m.ModuleName = "Module1";
+                m.ModuleType = VbaModuleType.StandardModule;
+                m.Content = "Sub Three()\r\nEnd Sub";
+                m.AutoSync = true;
+                m.OpSeq = 6;
+            }, SyncMessageType.FILE_OPERATION_RESPONSE);
+            Assert.True(auto.Success, auto.Message);
+            Assert.Equal("Sub Three()\r\nEnd Sub", Code("Module1"));
+
             // A malformed message is dropped and the connection keeps serving.
             Send("{not json");
             Assert.True(Send(SyncMessageType.CHECK_MODULE_EXISTS, m => m.ModuleName = "Module1", SyncMessageType.CHECK_MODULE_EXISTS_RESPONSE).Success);

@@ -49,9 +49,10 @@ namespace quarerix
                 }
             }
 
-            // While either condition holds, the command is queued instead of run now. The reason
-            // text depends on which condition matched.
-            if (IsVbeReady() || Bridge != null && Bridge.isEnabled)
+            // While either condition holds, any other command is queued instead of run now; an
+            // auto-sync command that passed above goes on. The reason text depends on which
+            // condition matched.
+            else if (IsVbeReady() || Bridge != null && Bridge.isEnabled)
             {
                 Enqueue(runner.Options);
                 string busyReason = IsVbeReady() ? Strings.Get(-281289842) : Strings.Get(-281289817);

@@ -36,9 +36,17 @@ internal sealed partial class ComponentExporter
         string pathOfDevKastnameimportasfile = null;
         string devkas = targetProjectName ?? projectPath;
         // Remembers whether an outer import or export already holds the flag, so the finally block
-        // only releases it when this call set it.
-        bool alreadyInImportExport = holdActive;
-        holdActive = true;
+        // only releases it when this call set it. The hold has no expiry while the export runs; an
+        // outer hold gets its own expiry back at the end.
+        bool alreadyInImportExport;
+        DateTime outerHoldExpiry;
+        lock (holdLock)
+        {
+            alreadyInImportExport = holdActive;
+            outerHoldExpiry = holdExpiry;
+            holdActive = true;
+            holdExpiry = DateTime.MaxValue;
+        }
         BackupInProgress = true;
         string abs = GetProjectKey();
         // Decided once up front so that the start and end of the notification package stay paired
@@ -208,9 +216,16 @@ internal sealed partial class ComponentExporter
             }
 
             BackupInProgress = false;
-            if (!alreadyInImportExport)
+            lock (holdLock)
             {
-                holdActive = false;
+                if (!alreadyInImportExport)
+                {
+                    holdActive = false;
+                }
+                else
+                {
+                    holdExpiry = outerHoldExpiry;
+                }
             }
         }
     }

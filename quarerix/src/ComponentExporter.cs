@@ -19,9 +19,16 @@ internal sealed partial class ComponentExporter
         }
         string path = projectFile ?? this.projectPath;
         // The earlier hold state is saved so a nested call leaves an outer caller's hold in place
-        // when it returns.
-        bool wasHolding = this.holdActive;
-        this.holdActive = true;
+        // when it returns; the hold has no expiry while the backup runs.
+        bool wasHolding;
+        DateTime outerHoldExpiry;
+        lock (this.holdLock)
+        {
+            wasHolding = this.holdActive;
+            outerHoldExpiry = this.holdExpiry;
+            this.holdActive = true;
+            this.holdExpiry = DateTime.MaxValue;
+        }
         ComponentExporter.BackupInProgress = true;
         try
         {
@@ -104,9 +111,16 @@ internal sealed partial class ComponentExporter
             // Cleared on every exit path, including the early returns and the caught exception, so
             // the flag never stays set after a failed run.
             ComponentExporter.BackupInProgress = false;
-            if (!wasHolding)
+            lock (this.holdLock)
             {
-                this.holdActive = false;
+                if (!wasHolding)
+                {
+                    this.holdActive = false;
+                }
+                else
+                {
+                    this.holdExpiry = outerHoldExpiry;
+                }
             }
         }
     }

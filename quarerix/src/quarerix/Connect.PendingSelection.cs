@@ -53,12 +53,11 @@ namespace quarerix
             {
                 if (fullPath?.Contains("Document") == true || fullPath?.Contains("ThisWorkbook") == true)
                 {
-                    return VbaModuleType.ClassModule;
+                    return VbaModuleType.Document;
                 }
 
-                // Reached only when fullPath has neither substring, so a ThisWorkbook or Sheet
-                // prefix becomes a document module only in that case. The prefix compare ignores
-                // case.
+                // Otherwise a ThisWorkbook or Sheet prefix also makes a document module. The
+                // prefix compare ignores case.
                 if (path.StartsWith("ThisWorkbook", StringComparison.OrdinalIgnoreCase) ||
                     path.StartsWith("Sheet", StringComparison.OrdinalIgnoreCase))
                 {

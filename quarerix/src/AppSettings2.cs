@@ -3,11 +3,11 @@ using quarerix.UserConfig;
 /// <summary>
 /// 同步监听配置（第二套设置模型）：WebSocketBridge、WindowWatcher、ComponentExporter 与 PortConfigWindow 读取。
 /// Values that quarerix.UserConfig.AppSettings also holds are copied from it by SettingsService.Load,
-/// so the two models never disagree; the listener host is this model's own value.
+/// so the two models never disagree.
 /// </summary>
 internal sealed class AppSettings2
 {
-    // 监听地址（PortConfigWindow 的“配置中心IP”，默认同其重置值）
+    // 监听地址（AppSettings.RemoteConfigHost，PortConfigWindow 的“配置中心IP”）
     private string host = "127.0.0.1";
 
     // 同步服务器端口（AppSettings.SyncServerPort）
@@ -32,6 +32,7 @@ internal sealed class AppSettings2
     {
         return new AppSettings2
         {
+            host = settings.RemoteConfigHost,
             port = settings.SyncServerPort,
             hoverActivation = settings.EnableMouseHoverActivation,
             syncOnActivate = settings.ForceSyncOnVbaActivate,

@@ -165,6 +165,11 @@ namespace AddIn.Tests
             Assert.Equal(ExportMode.LocalDirectory, settings.ExportModeSetting);
             settings.ExportModeSetting = ExportMode.CustomWorkspace;
             settings.Save();
+            // A file that can't be read is kept beside it before the next save replaces it.
+            File.WriteAllText(settings.ConfigFilePath, "{not json");
+            settings.ReloadFromDisk();
+            settings.Save();
+            Assert.Equal("{not json", File.ReadAllText(settings.ConfigFilePath + ".bak"));
         }
 
         [Fact]
@@ -202,7 +207,7 @@ namespace AddIn.Tests
             settings.Save();
             Action<Form, string, string, string> set = (f, sync, mcp, http) =>
             {
-                Field<TextBox>(f, "txtRemoteConfigHost").Text = "127.0.0.1";
+                Field<TextBox>(f, "txtRemoteConfigHost").Text = "localhost";
                 Field<TextBox>(f, "txtSyncPort").Text = sync;
                 Field<TextBox>(f, "txtMCPPort").Text = mcp;
                 Field<TextBox>(f, "txtHttpPort").Text = http;
@@ -216,6 +221,7 @@ namespace AddIn.Tests
                 (typeof(PortConfigWindow), f => { Assert.Equal(18765, settings.SyncServerPort); set(f, "18900", "18901", "18902"); }),
                 Answer(DialogResult.Yes));
             JObject saved = SavedSettings();
+            Assert.Equal("localhost", (string)saved["RemoteConfigHost"]);
             Assert.Equal(new[] { 18900, 18901, 18902 }, new[] { (int)saved["SyncServerPort"], (int)saved["McpServerPort"], (int)saved["HttpLogPort"] });
             // Yes to the restart: the services start again and listen on the new port.
             Assert.True(WaitFor(() => Field<WebSocketBridge>(addIn, "HostConnection")?.IsRunning() == true));

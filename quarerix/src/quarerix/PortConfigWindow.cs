@@ -120,6 +120,7 @@ namespace quarerix
             // The shared instance is updated before Save, so a failed Save still leaves these new
             // values in memory.
             var config = AppSettings.Instance;
+            config.RemoteConfigHost = txtRemoteConfigHost.Text.Trim();
             config.SyncServerPort = syncPort;
             config.McpServerPort = mcpPort;
             config.HttpLogPort = httpPort;

@@ -479,6 +479,11 @@ namespace quarerix.UserConfig
 		[Browsable(false)]
 		public int WorkspaceVersion { get; set; }
 
+		// The sync server's listen host, edited in PortConfigWindow (配置中心IP).
+		[JsonProperty]
+		[Browsable(false)]
+		public string RemoteConfigHost { get; set; }
+
 		private AppSettings()
 		{
 			_configPath = Path.Combine(
@@ -493,6 +498,7 @@ namespace quarerix.UserConfig
 			SyncServerPort = 18765;
 			McpServerPort = 8766;
 			HttpLogPort = 9877;
+			RemoteConfigHost = "127.0.0.1";
 			EnableMouseHoverActivation = false;
 			TraeCmdPath = string.Empty;
 			AutoStartServices = true;
@@ -586,8 +592,20 @@ namespace quarerix.UserConfig
 				// after every load.
 				_lastScannedRootPath = WorkspaceRootPath;
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// A file that can't be read is kept as .bak, so a later Save does not lose it.
+				LogWriter.WriteLog("[配置] 加载失败: " + ex.Message);
+				try
+				{
+					if (File.Exists(_configPath))
+					{
+						File.Copy(_configPath, _configPath + ".bak", true);
+					}
+				}
+				catch (Exception)
+				{
+				}
 			}
 		}
 

@@ -8,7 +8,7 @@ using quarerix.UserConfig;
 internal sealed class AppSettings2
 {
     // 监听地址（AppSettings.RemoteConfigHost，PortConfigWindow 的“配置中心IP”）
-    private string host = "127.0.0.1";
+    private string host;
 
     // 同步服务器端口（AppSettings.SyncServerPort）
     private int port;

@@ -36,17 +36,9 @@ internal sealed partial class ComponentExporter
         string pathOfDevKastnameimportasfile = null;
         string devkas = targetProjectName ?? projectPath;
         // Remembers whether an outer import or export already holds the flag, so the finally block
-        // only releases it when this call set it. The hold has no expiry while the export runs; an
-        // outer hold gets its own expiry back at the end.
-        bool alreadyInImportExport;
+        // only releases it when this call set it.
         DateTime outerHoldExpiry;
-        lock (holdLock)
-        {
-            alreadyInImportExport = holdActive;
-            outerHoldExpiry = holdExpiry;
-            holdActive = true;
-            holdExpiry = DateTime.MaxValue;
-        }
+        bool alreadyInImportExport = TakeHold(out outerHoldExpiry);
         BackupInProgress = true;
         string abs = GetProjectKey();
         // Decided once up front so that the start and end of the notification package stay paired
@@ -216,17 +208,7 @@ internal sealed partial class ComponentExporter
             }
 
             BackupInProgress = false;
-            lock (holdLock)
-            {
-                if (!alreadyInImportExport)
-                {
-                    holdActive = false;
-                }
-                else
-                {
-                    holdExpiry = outerHoldExpiry;
-                }
-            }
+            ReturnHold(alreadyInImportExport, outerHoldExpiry);
         }
     }
 }

@@ -36,6 +36,38 @@ internal sealed partial class ComponentExporter
 		}
 	}
 
+	/// <summary>
+	/// The hold an export or backup takes, with no expiry while it runs. Returns whether a hold was
+	/// already on; outerExpiry keeps that hold's expiry for ReturnHold.
+	/// </summary>
+	private bool TakeHold(out DateTime outerExpiry)
+	{
+		lock (holdLock)
+		{
+			bool wasHolding = holdActive;
+			outerExpiry = holdExpiry;
+			holdActive = true;
+			holdExpiry = DateTime.MaxValue;
+			return wasHolding;
+		}
+	}
+
+	/// <summary>Ends TakeHold's hold, or gives an outer hold its own expiry back.</summary>
+	private void ReturnHold(bool wasHolding, DateTime outerExpiry)
+	{
+		lock (holdLock)
+		{
+			if (wasHolding)
+			{
+				holdExpiry = outerExpiry;
+			}
+			else
+			{
+				holdActive = false;
+			}
+		}
+	}
+
 	public void HoldForMilliseconds(int milliseconds)
 	{
 		lock (holdLock)

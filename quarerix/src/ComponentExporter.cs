@@ -19,16 +19,9 @@ internal sealed partial class ComponentExporter
         }
         string path = projectFile ?? this.projectPath;
         // The earlier hold state is saved so a nested call leaves an outer caller's hold in place
-        // when it returns; the hold has no expiry while the backup runs.
-        bool wasHolding;
+        // when it returns.
         DateTime outerHoldExpiry;
-        lock (this.holdLock)
-        {
-            wasHolding = this.holdActive;
-            outerHoldExpiry = this.holdExpiry;
-            this.holdActive = true;
-            this.holdExpiry = DateTime.MaxValue;
-        }
+        bool wasHolding = this.TakeHold(out outerHoldExpiry);
         ComponentExporter.BackupInProgress = true;
         try
         {
@@ -111,17 +104,7 @@ internal sealed partial class ComponentExporter
             // Cleared on every exit path, including the early returns and the caught exception, so
             // the flag never stays set after a failed run.
             ComponentExporter.BackupInProgress = false;
-            lock (this.holdLock)
-            {
-                if (!wasHolding)
-                {
-                    this.holdActive = false;
-                }
-                else
-                {
-                    this.holdExpiry = outerHoldExpiry;
-                }
-            }
+            this.ReturnHold(wasHolding, outerHoldExpiry);
         }
     }
 
